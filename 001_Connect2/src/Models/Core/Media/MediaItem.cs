@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+
+namespace Connect2.Models.Core.Media
+{
+    /// <summary>
+    /// Base for media JSON with lower-case keys; size is a string, not a number.
+    /// </summary>
+    public class MediaItem
+    {
+        [JsonProperty(PropertyName = "id")]
+        public string ID { get; }
+        [JsonProperty(PropertyName = "fullpath")]
+        public string FullPath { get; }
+        [JsonProperty(PropertyName = "size")]
+        public string Size { get; }
+        [JsonProperty(PropertyName = "name")]
+        public string Name { get; }
+    }
+}

@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+
+namespace Connect2.Models.Protocol
+{
+    [JsonObject(MemberSerialization.OptIn)]
+    class CancelTransferMessage : Message
+    {
+        [JsonProperty(PropertyName = "itemId")]
+        public string ItemId;
+        /// <summary>
+        /// Mind the order: the item id comes first, then the context id stored in ID.
+        /// </summary>
+        public CancelTransferMessage(string itemId, string id): base(MessageType.CancelTransfer)
+        {
+            ID = id;
+            ItemId = itemId;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Newtonsoft.Json;
+
+namespace Connect2.Models.Protocol
+{
+    /// <summary>
+    /// Message for Password check
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class PasswordCheckNeedMessage : Message
+    {
+        /// <summary>
+        /// The JSON carries only "id" and "name". The message type is fixed here.
+        /// </summary>
+        [JsonConstructor]
+        protected PasswordCheckNeedMessage()
+            : base(MessageType.PasswordCheckRequest)
+        {
+        }
+
+        public PasswordCheckNeedMessage(string userName)
+            : base(MessageType.PasswordCheckRequest)
+        {
+            Name = userName;
+        }
+
+        [JsonProperty(PropertyName = "name")]
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Connect2.Views
+{
+    using System.Windows.Controls;
+}

@@ -1,0 +1,35 @@
+namespace Connect2.Views
+{
+    using System;
+    using System.Windows;
+    using System.Windows.Controls;
+    using GalaSoft.MvvmLight.Messaging;
+    using Views.Messages;
+
+    /// <summary>
+    /// Interaction logic for PhoneTransferPage.xaml
+    /// </summary>
+    public partial class PhoneTransferPage : Page
+    {
+        public PhoneTransferPage()
+        {
+            this.InitializeComponent();
+            this.Loaded += this.PhoneTransferPage_Loaded;
+        }
+
+        private void PhoneTransferPage_Loaded(object sender, RoutedEventArgs e)
+        {
+            // The titles can wrap to different heights; giving both the taller one keeps them
+            // aligned, e.g. 20 and 40 become 40 and 40.
+            var height = Math.Max(SendButtonTitle.ActualHeight, ReceiveButtonTitle.ActualHeight);
+            SendButtonTitle.Height = height;
+            ReceiveButtonTitle.Height = height;
+        }
+
+        private void NavigateTransfer(object sender, RoutedEventArgs e)
+        {
+            // Same target and token as the PC transfer page.
+            Messenger.Default.Send(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Transfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+        }
+    }
+}
