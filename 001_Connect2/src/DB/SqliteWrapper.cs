@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using NLog;
 
 using Connect2.Security;

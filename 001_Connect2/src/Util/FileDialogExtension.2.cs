@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows;
 using Connect2.Models.Core;
 using Connect2.Resources.Strings;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Connect2.Util
 {

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Connect2.Util
 {

@@ -4,7 +4,7 @@ using Connect2.Foundation.Metrics;
 using Connect2.Util;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Connect2.ViewModels
 {

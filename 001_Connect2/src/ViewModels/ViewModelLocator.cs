@@ -1,5 +1,5 @@
 using Connect2.Util;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 namespace Connect2.ViewModels
 {
 	/// <summary>

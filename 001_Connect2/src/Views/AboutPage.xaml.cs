@@ -3,7 +3,7 @@ namespace Connect2.Views
     using Connect2.Properties;
     using Connect2.Resources.Strings;
     using Connect2.Util;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using System;
     using System.Diagnostics;
     using System.Windows;

@@ -6,7 +6,7 @@ namespace Connect2.Views
     using Connect2.Bluetooth;
     using Connect2.Views.Messages;
     using Connect2.Communication;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using Connect2.Util.PortableSecurity;
     using Connect2.Views.Controls;
 

@@ -5,7 +5,7 @@ namespace Connect2.Views
     using Connect2.Util;
     using Connect2.Views.Flyouts;
     using GalaSoft.MvvmLight.Ioc;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using System;
     using System.Windows;
     using System.Windows.Controls;

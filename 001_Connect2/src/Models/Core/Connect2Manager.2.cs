@@ -4,7 +4,7 @@ namespace Connect2.Models.Core
     using Connect2.Models.Channel;
     using Connect2.Models.Protocol;
     using Connect2.Security;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using NLog;
 
     /// <summary>

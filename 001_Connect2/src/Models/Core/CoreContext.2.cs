@@ -28,7 +28,7 @@ using System.ComponentModel;
 
 using GalaSoft.MvvmLight.Command;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Connect2.Models.Core
 {

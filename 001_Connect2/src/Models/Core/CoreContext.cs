@@ -17,7 +17,7 @@ using Connect2.Foundation.Metrics;
 
 using NLog;
 using System.Windows.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Connect2.Models.Channel;
 using Connect2.Models.Channel.Cipher;
 

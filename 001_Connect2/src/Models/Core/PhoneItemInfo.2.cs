@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Connect2.Protocol.Command.Support;
 using GalaSoft.MvvmLight;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Connect2.Models.Core
 {

@@ -4,7 +4,7 @@ using System.Windows.Threading;
 using Connect2.Models.Protocol;
 using System.IO;
 using Connect2.Util;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Connect2.DB;
 
 

@@ -1,5 +1,5 @@
 using Connect2.Models.Protocol;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -5,7 +5,7 @@ using System.Linq;
 using Connect2.DB;
 using Connect2.Util;
 using System.Security.Cryptography;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Newtonsoft.Json;
 using System.IO;
 

@@ -10,7 +10,7 @@ using Connect2.Models.Connect.Configuration.Wireless;
 using Connect2.Models.Device;
 using Connect2.ViewModels;
 using Connect2.Views.Controls;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Connect2.ViewModels.Command;
 using System.Windows.Media.Animation;
 using GalaSoft.MvvmLight;
