@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace Connect2.Models.Network
 {
@@ -10,6 +11,7 @@ namespace Connect2.Models.Network
     private const string SetHotspotKeyCommand = "wlan set hostednetwork mode=allow key=\"{0}\"";
     private const string StartHotspotCommand = "wlan start hostednetwork";
     private const string StopHotspotCommand = "wlan stop hostednetwork";
+    private const string ShowDriversCommand = "wlan show drivers";
 
     #endregion
 
@@ -36,6 +38,36 @@ namespace Connect2.Models.Network
     public static int Stop()
     {
       return RunCommand(StopHotspotCommand);
+    }
+
+    /// <summary>
+    /// Whether the wireless driver offers the hosted network ("Hosted network supported : Yes" in
+    /// netsh's driver report). False if netsh cannot run or fails.
+    /// </summary>
+    public static bool IsHostedNetworkSupported()
+    {
+      try
+      {
+        var process = new Process
+                        {
+                          StartInfo =
+                            {
+                              FileName = "netsh",
+                              UseShellExecute = false,
+                              RedirectStandardOutput = true,
+                              CreateNoWindow = true,
+                              Arguments = ShowDriversCommand
+                            }
+                        };
+        process.Start();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 && Regex.IsMatch(output, @"Hosted network supported\s*:\s*Yes");
+      }
+      catch
+      {
+        return false;
+      }
     }
 
     private static bool IsSafeArgument(string value)
