@@ -267,11 +267,14 @@ namespace Connect2.Models.Discovery
             }
         }
         /// <summary>
-        /// Clears the flag so StartBroadcast rebuilds the send clients and starts fresh
-        /// broadcasters.
+        /// While advertising, stops the running broadcasters and clears the flag so StartBroadcast
+        /// rebuilds the send clients and starts fresh broadcasters.
         /// </summary>
         public void Reset()
         {
+            if (!advertising) return;
+            advertiseBroadcaster.CancelAsync();
+            mobileadvertiseBroadcaster.CancelAsync();
             advertising = false;
             StartBroadcast();
         }
