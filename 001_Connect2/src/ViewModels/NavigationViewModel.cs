@@ -1,4 +1,3 @@
-using Connect2.Foundation.Core;
 using Connect2.Models;
 using Connect2.Models.Core;
 using Connect2.Properties;

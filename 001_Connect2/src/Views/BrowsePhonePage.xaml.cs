@@ -3,11 +3,7 @@ namespace Connect2.Views
     using GalaSoft.MvvmLight.Messaging;
     using System.Windows;
     using System.Windows.Controls;
-    using Connect2.Bluetooth;
-    using Connect2.Views.Messages;
-    using Connect2.Communication;
     using CommonServiceLocator;
-    using Connect2.Util.PortableSecurity;
     using Connect2.Views.Controls;
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using Connect2.Resources;
 using Connect2.ViewModels;
-using Connect2.Views.Widget;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 

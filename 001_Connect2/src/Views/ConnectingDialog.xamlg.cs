@@ -4,11 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using Connect2.Foundation;
 using Connect2.Models.Core;
-using Connect2.Models.Foundation;
 using Connect2.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
-using Connect2.Models.Foundation;
 
 namespace Connect2.Views
 {

@@ -4,7 +4,6 @@ namespace Connect2.Views
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Threading;
-    using Connect2.Views.Messages;
     using Connect2.Views.Controls;
     /// <summary>
     /// Interaction logic for ContentDialog.xaml

@@ -1,14 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
-using Connect2.CoreProtocol;
-using Connect2.Models.Foundation;
 using Connect2.ViewModels;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using Connect2.Models.Information;
 using GalaSoft.MvvmLight.Threading;
-using Connect2.Services;
 
 namespace Connect2.Views
 {

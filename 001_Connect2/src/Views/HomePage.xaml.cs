@@ -6,10 +6,8 @@ namespace Connect2.Views
     using System.Windows.Controls;
     using System.Windows.Media.Media3D;
     using System.Windows.Threading;
-    using Messages;
     using GalaSoft.MvvmLight.Messaging;
     using Util;
-    using Connect2.Util.PortableSecurity;
 
     /// <summary>
     /// Interaction logic for HomePage.xaml

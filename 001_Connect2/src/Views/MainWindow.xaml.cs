@@ -3,14 +3,9 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Connect2.Foundation;
-using Connect2.Models.Accessory;
-using Connect2.Models.Connect;
-using Connect2.Models.Connect.Configuration.Wireless;
-using Connect2.Models.Device;
 using Connect2.Models.Network;
 using Connect2.Util;
 using Connect2.ViewModels;
-using Connect2.ViewModels.Command;
 using Connect2.Views.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -19,8 +14,6 @@ using GalaSoft.MvvmLight.Threading;
 using CommonServiceLocator;
 using NLog;
 using Connect2.Properties;
-using Connect2.Services;
-using Connect2.Services.Update;
 
 namespace Connect2.Views
 {

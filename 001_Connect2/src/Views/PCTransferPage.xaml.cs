@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight.Messaging;
-using Connect2.Views.Messages;
-using Connect2.Communication;
 
 namespace Connect2.Views
 {

@@ -3,7 +3,6 @@ namespace Connect2.Views
     using Connect2.Properties;
     using Connect2.Resources.Strings;
     using Connect2.Util;
-    using Connect2.Views.Flyouts;
     using GalaSoft.MvvmLight.Ioc;
     using CommonServiceLocator;
     using System;
