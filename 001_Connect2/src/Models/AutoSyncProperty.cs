@@ -31,14 +31,4 @@ namespace Connect2.Models
             }
         }
     }
-
-    [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class TrustDevice
-    {
-        [JsonProperty(PropertyName = "ID")]
-        public string ID { get; set; }
-
-        [JsonProperty(PropertyName = "Name")]
-        public string Name { get; set; }
-    }
 }
