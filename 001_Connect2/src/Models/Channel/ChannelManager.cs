@@ -10,15 +10,6 @@ namespace Connect2.Models.Channel
     using Connect2.Security;
     using Connect2.Models.Protocol;
 
-    internal enum ChannelManagerState
-    {
-        Idle = 0,
-        Running = 1,
-        Closing = 2,
-        Closed = 3,
-        Faulted = 4
-    }
-
     internal class ChannelManager
     {
         private const int DesktopChannelPort = 51689;
@@ -252,7 +243,7 @@ namespace Connect2.Models.Channel
 
             context.SocketChannel.RegisterHandler(MessageType.FileList, context.FileListMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.FileData, context.receiveManager.FileDataHandler);
-            context.SocketChannel.RegisterHandler(MessageType.ResumeFile, context.ResumeMessageHandler);
+            context.SocketChannel.RegisterHandler(MessageType.Resume, context.ResumeMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.ResumeList, context.ResumeListMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.FolderData, context.FolderDataMessageHandler);
             context.SocketChannel.RegisterHandler(MessageType.CancelTransfer, context.CancelTransferMessageHandler);

@@ -1021,7 +1021,7 @@ namespace Connect2.Models.Core
                     if (isTrust)
                     {
                         //设备自动连接
-                        _LocalMessenger?.Send<CoreContext>(this, MessageType.PeerRequested);
+                        _LocalMessenger?.Send<CoreContext>(this, CoreMessageTokens.PeerRequestedToken);
                     }
                 }
 
@@ -1355,7 +1355,7 @@ namespace Connect2.Models.Core
 
 
             // An acknowledgement is always sent, even when no item matched the id.
-            var msgAck = new PhoneInfoMessage() { ID = ContextID };
+            var msgAck = new PhoneInfoMessage() { ID = LocalDevice.ID };
             SocketChannel.SendCommand(msgAck);
         }
 
@@ -1394,7 +1394,7 @@ namespace Connect2.Models.Core
             }
 
 
-            var msgAck = new PhoneInfoMessage() { ID = ContextID };
+            var msgAck = new PhoneInfoMessage() { ID = LocalDevice.ID };
             SocketChannel.SendCommand(msgAck);
         }
 
@@ -1431,7 +1431,7 @@ namespace Connect2.Models.Core
             }
 
 
-            var msgAck = new PhoneInfoMessage() { ID = ContextID };
+            var msgAck = new PhoneInfoMessage() { ID = LocalDevice.ID };
             SocketChannel.SendCommand(msgAck);
         }
 
@@ -1498,7 +1498,7 @@ namespace Connect2.Models.Core
             {
                 case PasswordCheckState.PwdRequired:
                     TargetDevice = new Device() { UserName = (string)arg2, Type = DeviceType.Desktop };
-                    _LocalMessenger?.Send<CoreContext>(this, MessageType.PeerRequested);
+                    _LocalMessenger?.Send<CoreContext>(this, CoreMessageTokens.PeerRequestedToken);
                     break;
 
                 case PasswordCheckState.StartPwdCheck:

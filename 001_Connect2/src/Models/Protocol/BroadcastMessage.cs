@@ -12,11 +12,11 @@ namespace Connect2.Models.Protocol
     {
         /// <summary>
         /// Json.NET calls this when deserializing. MsgType is not in the JSON, so it is fixed to
-        /// UdpBroadcastIp here.
+        /// Broadcast here.
         /// </summary>
         [JsonConstructor]
         protected BroadcastMessage()
-            : base(MessageType.UdpBroadcastIp)
+            : base(MessageType.Broadcast)
         {
         }
 
@@ -25,7 +25,7 @@ namespace Connect2.Models.Protocol
         /// AppVersion is not set and stays null unless assigned.
         /// </summary>
         public BroadcastMessage(Device device, bool isback = false)
-            : base(MessageType.UdpBroadcastIp)
+            : base(MessageType.Broadcast)
         {
             ID = device.ID;
             Name = device.UserName;

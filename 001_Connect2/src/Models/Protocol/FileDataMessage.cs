@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Connect2.Foundation.Util;
 using Newtonsoft.Json;
+using static Connect2.Models.Protocol.PacketBase;
 
 namespace Connect2.Models.Protocol
 {

@@ -42,7 +42,7 @@ namespace Connect2.Models.Protocol
         private string _Id;
         private List<ItemInfoBase> _Items;
         private bool _isForAutoSync;
-        internal FileListSplitHelper(String id, IEnumerable<ItemInfoBase> items, bool isForAutoSync)
+        internal FileListSplitHelper(String id, IEnumerable<ItemInfoBase> items, bool isForAutoSync = false)
         {
             _Id = id;
             // items must not be null, because ToList throws on it.

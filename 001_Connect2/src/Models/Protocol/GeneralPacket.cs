@@ -20,10 +20,10 @@ namespace Connect2.Models.Protocol
 
         /// <summary>
         /// Used when parsing. The header given here replaces the one built by base, so the
-        /// Heartbeat type passed to base does not survive.
+        /// HeartBeat type passed to base does not survive.
         /// </summary>
         internal GeneralPacket(PacketHeader header)
-            : base(PacketType.Heartbeat, MessageType.None)
+            : base(PacketType.HeartBeat, MessageType.Ignore)
         {
             Header = header;
         }

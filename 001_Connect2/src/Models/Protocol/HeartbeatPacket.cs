@@ -5,7 +5,7 @@ namespace Connect2.Models.Protocol
     /// </summary>
     internal class HeartbeatPacket : PacketBase
     {
-        internal HeartbeatPacket() : base(PacketType.Heartbeat, MessageType.None)
+        internal HeartbeatPacket() : base(PacketType.HeartBeat, MessageType.Ignore)
         {
         }
 

@@ -9,12 +9,12 @@ namespace Connect2.Models.Protocol
         /// Protected parameterless constructor for Json.NET; Name is then filled from "name".
         /// </summary>
         [JsonConstructor]
-        protected PasswordCheckCancleMessage():base(MessageType.CancelPwdCheck) { }
+        protected PasswordCheckCancleMessage():base(MessageType.PasswordCheckCancel) { }
 
         /// <summary>
         /// PasswordCheck passes its target user name here.
         /// </summary>
-        public PasswordCheckCancleMessage(string userName) : base(MessageType.CancelPwdCheck)
+        public PasswordCheckCancleMessage(string userName) : base(MessageType.PasswordCheckCancel)
         {
            Name = userName;
         }

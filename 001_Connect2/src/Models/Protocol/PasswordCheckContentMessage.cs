@@ -9,17 +9,17 @@ namespace Connect2.Models.Protocol
     public class PasswordCheckContentMessage : Message
     {
         /// <summary>
-        /// Json.NET uses this on deserialization, and MsgType stays PasswordCheck because it is not
+        /// Json.NET uses this on deserialization, and MsgType stays PasswordCheckContent because it is not
         /// in the JSON.
         /// </summary>
         [JsonConstructor]
         public PasswordCheckContentMessage()
-            : base(MessageType.PasswordCheck)
+            : base(MessageType.PasswordCheckContent)
         {
         }
 
         public PasswordCheckContentMessage(byte[] payload, PayloadState state)
-            : base(MessageType.PasswordCheck)
+            : base(MessageType.PasswordCheckContent)
         {
             Payload = payload;
             PayloadState = state;

@@ -9,10 +9,10 @@ namespace Connect2.Models.Protocol
         /// Protected, for Json.NET only; senders use the constructor that takes the user name.
         /// </summary>
         [JsonConstructor]
-        protected PasswordCheckErrorMessage() : base(MessageType.PwdCheckError) { }
+        protected PasswordCheckErrorMessage() : base(MessageType.PasswordCheckError) { }
 
 
-        public PasswordCheckErrorMessage(string userName) : base(MessageType.PwdCheckError)
+        public PasswordCheckErrorMessage(string userName) : base(MessageType.PasswordCheckError)
         {
             Name = userName;
         }

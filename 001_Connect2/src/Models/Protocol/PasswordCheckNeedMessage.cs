@@ -13,12 +13,12 @@ namespace Connect2.Models.Protocol
         /// </summary>
         [JsonConstructor]
         protected PasswordCheckNeedMessage()
-            : base(MessageType.PasswordCheckRequest)
+            : base(MessageType.PasswordCheckRequire)
         {
         }
 
         public PasswordCheckNeedMessage(string userName)
-            : base(MessageType.PasswordCheckRequest)
+            : base(MessageType.PasswordCheckRequire)
         {
             Name = userName;
         }

@@ -10,7 +10,7 @@ namespace Connect2.Models.Protocol
         /// setters.
         /// </summary>
         [JsonConstructor]
-        public PhoneInfoMessage() : base(MessageType.GetPhoneInfo)
+        public PhoneInfoMessage() : base(MessageType.PhoneInfo)
         {
         }
 

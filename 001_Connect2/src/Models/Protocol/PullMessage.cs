@@ -9,7 +9,7 @@ namespace Connect2.Models.Protocol
         /// <summary>
         /// idOrPaths goes out as "ids", Type as "type" and the thumbnail flag as "thumbnail".
         /// </summary>
-        public PullMessage(string id, BrowseType type, List<string> idOrPaths, bool thumbnail) : base(MessageType.Pull)
+        public PullMessage(string id, BrowseType type, List<string> idOrPaths, bool thumbnail = false) : base(MessageType.Pull)
         {
             ID = id;
             Type = type;

@@ -8,7 +8,7 @@ namespace Connect2.Models.Protocol
         /// <summary>
         /// The full path is sent as given, under "path".
         /// </summary>
-        public RemoveMessage(string fullpath) : base(MessageType.RemoveItem)
+        public RemoveMessage(string fullpath) : base(MessageType.Remove)
         {
             Path = fullpath;
         }

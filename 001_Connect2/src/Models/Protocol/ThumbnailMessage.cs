@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Connect2.Foundation.Util;
 using Newtonsoft.Json;
+using static Connect2.Models.Protocol.PacketBase;
 
 namespace Connect2.Models.Protocol
 {
@@ -39,7 +40,7 @@ namespace Connect2.Models.Protocol
             var mediaIdBytes = Encoding.Unicode.GetBytes(MediaId);
             AppendBytes(BitConverter.GetBytes(mediaIdBytes.Length), result, ref position);
             AppendBytes(mediaIdBytes, result, ref position);
-            AppendBytes(BitConverter.GetBytes((short) (byte) Response), result, ref position);
+            AppendBytes(new[] { (byte)Response }, result, ref position);
 
             // Thumbnail must not be null, because its Length is read here.
             AppendBytes(BitConverter.GetBytes(Thumbnail.Length), result, ref position);
