@@ -137,6 +137,19 @@ namespace Connect2.Security
             }
         }
 
+        /// <summary>
+        /// The passphrase of an encrypted SQLite file: random bytes stored under the key name,
+        /// created on first use, given as hex.
+        /// </summary>
+        public string GetSqlitePassPhrase(string key)
+        {
+            if (!CredentialExists(key))
+            {
+                SaveCredential(key, GenerateKey(32));
+            }
+            return StringHelper.ToHexString(encoding.GetBytes(LoadCredential(key)));
+        }
+
         private bool CredentialExists(string key)
         {
             using (var credential = new Credential())

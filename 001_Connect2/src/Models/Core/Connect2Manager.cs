@@ -200,13 +200,13 @@ namespace Connect2.Models.Core
 
         public void Reject(CoreContext context)
         {
-            if (context.State == ContextState.Connected || context.State == ContextState.SecuredConnected)
+            if (context.State == ContextState.Connected)
             {
                 return;
             }
 
             //Reject should always be local. Not teling peer
-            if (context.State == ContextState.SecureConnecting || context.State == ContextState.None || context.State == ContextState.SecuredVerifyFailed)
+            if (context.State == ContextState.SecureConnecting || context.State == ContextState.Idle || context.State == ContextState.SecuredVerifyFailed)
             {
                 context.PasswordCheck?.CancelCheck();
                 context.State = ContextState.Canceled;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Connect2.Models.Ipc;
 using Connect2.Util;
 using Newtonsoft.Json;
 using NLog;
-using CommonUtil = Connect2.Util.CommonUtil;
 
 namespace Connect2.Models.Core
 {

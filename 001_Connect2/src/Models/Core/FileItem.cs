@@ -1,10 +1,8 @@
 using System.IO;
 using Newtonsoft.Json;
 using NLog;
-using CommonUtil = Connect2.Util.CommonUtil;
 using System;
 using Connect2.Util;
-using Connect2.Const;
 
 namespace Connect2.Models.Core
 {

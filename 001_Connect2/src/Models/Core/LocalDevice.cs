@@ -179,7 +179,7 @@ namespace Connect2.Models.Core
                         {
                             Name = networkInterface.Description,
                             IsWorking = true,
-                            Type = networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? NetworkType.Wifi : NetworkType.LAN,
+                            Type = networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? NetworkType.Wireless : NetworkType.Ethernet,
                             IpEndPoint = new IPEndPoint(localIP, 0),
                             Gateway = gateway,
                             Mask = mask,

@@ -25,12 +25,28 @@ namespace Connect2.Models.Core
             if (itemInfo != null && itemInfo.Remote != null && !String.IsNullOrEmpty(itemInfo.Remote.ID))
             {
                 var thumbnailPath = Path.Combine(config.DefaultThumbnailPath, itemInfo.Remote.ID);
-                if (!Directory.Exists(thumbnailPath))
+                var thumbnail = Path.Combine(thumbnailPath, itemInfo.MediaStoreId + config.DefaultThumbnailSuffix);
+                // Remote.ID and MediaStoreId come from the phone: the thumbnail is kept only when
+                // both paths stay inside their parent folder.
+                if (IsWithinFolder(config.DefaultThumbnailPath, thumbnailPath) && IsWithinFolder(thumbnailPath, thumbnail))
                 {
-                    Directory.CreateDirectory(thumbnailPath);
+                    if (!Directory.Exists(thumbnailPath))
+                    {
+                        Directory.CreateDirectory(thumbnailPath);
+                    }
+                    this.DefaultThumbnail = thumbnail;
                 }
-                this.DefaultThumbnail = Path.Combine(thumbnailPath, itemInfo.MediaStoreId + config.DefaultThumbnailSuffix);
             }
+        }
+
+        private static bool IsWithinFolder(string baseFolder, string path)
+        {
+            // The trailing separator stops a sibling like C:\t2\a matching root C:\t\. An empty
+            // base means the current directory. The base itself does not count as inside.
+            var root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var fullPath = Path.GetFullPath(path);
+            return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         public string Thumbnail

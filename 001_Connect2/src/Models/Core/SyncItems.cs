@@ -271,6 +271,22 @@ namespace Connect2.Models.Core
             }
         }
 
+        public override long ActualLength
+        {
+            get
+            {
+                return Children.Sum(child => child.ActualLength);
+            }
+        }
+
+        public override bool Exists
+        {
+            get
+            {
+                return Directory.Exists(FullName);
+            }
+        }
+
         public void AddChildren(ItemInfoBase item)
         {
             item.Root = this;
