@@ -87,6 +87,7 @@ namespace Connect2.Models.Channel
             int retryNum = 0;
             TcpClient client = null;
             bool exitFlag = false;
+            this.isCancelConnect = false;
             while (retryNum < 3 && !this.isCancelConnect)
             {
                 IAsyncResult result = null;
@@ -102,7 +103,8 @@ namespace Connect2.Models.Channel
 
                     if (result.AsyncWaitHandle.WaitOne(5000))
                     {
-                        // connection succeeded.
+                        // connection succeeded, or EndConnect throws the SocketException of a refused one.
+                        client.EndConnect(result);
                         Logger.Info("ConnectSocket: Connected!");
                         break;
                     }
@@ -190,11 +192,13 @@ namespace Connect2.Models.Channel
             var channel = new SocketChannel(client, false);
             channel.FirstPacketArrived += bytes =>
             {
-                AesSic sec = new AesSic(this.secureManager.GetTempKey());
-                byte[] bytesDec = sec.Decrypt(bytes);
+                AesSic sec = null;
+                byte[] bytesDec = null;
                
                 try
                 {
+                    sec = new AesSic(this.secureManager.GetTempKey());
+                    bytesDec = sec.Decrypt(bytes);
                     PacketHeader header = PacketHeader.Parse(bytesDec);
                     return sec;
                 }
