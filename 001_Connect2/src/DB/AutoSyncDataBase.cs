@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 using System.Text;
 
@@ -74,6 +75,7 @@ namespace Connect2.DB
             {
                 if (AutoSyncDataBase._defaultInstance == null)
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(AutoSyncDataBase._DefaultDatabaseFileFullPath));
                     AutoSyncDataBase._defaultInstance = new AutoSyncDataBase(AutoSyncDataBase._DefaultDatabaseFileFullPath);
                 }
                 return AutoSyncDataBase._defaultInstance;
@@ -82,9 +84,8 @@ namespace Connect2.DB
 
         private static string _DefaultDatabaseFileFullPath
         {
-            // File.Create does not create folders, so this folder must already exist. If it does
-            // not, the database stays unopened.
-            get { return System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evritra\\Connect2\\AutoSyncInfo.db"; }
+            // File.Create does not create folders: Default creates this folder first.
+            get { return Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "Connect2", "AutoSyncInfo.db"); }
         }
 
         private static string _TableName

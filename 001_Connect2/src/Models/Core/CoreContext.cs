@@ -183,6 +183,7 @@ namespace Connect2.Models.Core
                 _SocketChannel.RegisterItemTransferChanged(NotifyItemTransferChanged);
                 _SocketChannel.RegisterPreCheckItemState(PreCheckItemState);
                 this.sendManager = new SendFilesManager(this);
+                this.sendManager.ItemTransferErrorHappenned += HandleItemTransferError;
                 // This must come after the channel is assigned, because GetNetworkType reads
                 // SocketChannel.LocalEndPoint.
                 this.NetworkType = this.GetNetworkType();
@@ -596,12 +597,19 @@ namespace Connect2.Models.Core
                 var message2 = new CancelTransferMessage(item.FileId, LocalDevice.ID);
 
                 // The send list is searched first, then the receive list. The peer is told about
-                // the cancel only when an item is found.
+                // the cancel only when an item is found. A received item closes its write stream.
                 var sendItem = GetSendItem(item.FileId);
                 if (sendItem != null)
                 {
                     sendItem.State = ItemInfoState.Cancel;
-                    sendManager.Cancel(sendItem);
+                    if (sendItem.IsReceived)
+                    {
+                        receiveManager.Cancel(sendItem);
+                    }
+                    else
+                    {
+                        sendManager.Cancel(sendItem);
+                    }
                     SocketChannel.SendCommand(message2);
                     UpdateTransferState();
                 }
@@ -898,6 +906,7 @@ namespace Connect2.Models.Core
             var message = new TransferErrorMessage(item.FileId, LocalDevice.ID);
             SocketChannel.SendCommand(message);
             item.State = ItemInfoState.FileIOError;
+            sendManager.ManagerItemState(item);
             UpdateTransferState();
         }
 
@@ -1348,7 +1357,7 @@ namespace Connect2.Models.Core
                 if (item != null)
                 {
                     item.State = ItemInfoState.Cancel;
-                    receiveManager.Cancel(item);
+                    sendManager.Cancel(item);
                     UpdateTransferState();
                 }
             }
@@ -1405,6 +1414,8 @@ namespace Connect2.Models.Core
             {
                 throw new ArgumentException();
             }
+            TargetDevice.MemoryAvailableSize = msg.AvailableSize;
+            TargetDevice.MemoryTotalSize = msg.TotalSize;
         }
 
         internal void TransferCompleteMessageHandler(string json)

@@ -241,8 +241,16 @@ namespace Connect2.Models.Core
                 }
                 if (item.IsExist(item.Length))
                 {
+                    // A full-length leftover is the whole file: it is renamed, not appended to.
                     item.State = ItemInfoState.Completed;
                     ManagerItemState(item);
+                    if (item.Root != null)
+                    {
+                        item.Root.TransferBytes += item.Length - item.TransferBytes;
+                    }
+                    item.TransferBytes = item.Length;
+                    Rename(item);
+                    return null;
                 }
                 else if (File.Exists(item.FullName) && item.TransferBytes == 0)
                 {

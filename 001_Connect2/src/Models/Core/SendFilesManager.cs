@@ -322,6 +322,11 @@ namespace Connect2.Models.Core
                         SendingSingleFolder(item as DirectoryItem);
                         break;
                 }
+                // Only the root hears of completion, so each file closes its stream once sent.
+                if (item.Type == ItemInfoType.File)
+                {
+                    CloseReader(item as FileItem);
+                }
 
                 if (context.State != ContextState.Connected)
                     break;
