@@ -10,7 +10,7 @@ namespace Connect2.Util
     /// </summary>
     public class LaunchOptions
     {
-        [OptionList("report", Separator = ',')]
+        [Option("report", Separator = ',')]
         public IList<string> ReportAction { get; set; }
         [Option("noupdate")]
         public bool NoUpdate { get; set; }

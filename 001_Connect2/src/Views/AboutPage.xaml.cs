@@ -25,7 +25,7 @@ namespace Connect2.Views
 
         private void LicenseNavigate(object sender, RoutedEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Settings.Default.LicenseURL));
+            Process.Start(new ProcessStartInfo(Connect2.Properties.Settings.Default.LicenseURL));
             // Marks the click handled so it does not bubble further.
             e.Handled = true;
         }

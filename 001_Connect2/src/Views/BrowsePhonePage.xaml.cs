@@ -11,19 +11,6 @@ namespace Connect2.Views
     /// </summary>
     public partial class BrowsePhonePage : Page
     {
-        public BrowsePhonePage()
-        {
-            this.InitializeComponent();
-            this.Loaded += new RoutedEventHandler(BrowsePhonePage_Loaded);
-        }
-
-        private void BrowsePhonePage_Loaded(object sender, RoutedEventArgs e)
-        {
-            // Loaded can fire again when the page re-enters the tree, so a selection from an
-            // earlier visit is cleared each time.
-            this.PhoneItems.SelectedItems.Clear();
-        }
-
         private void GoBack(object sender, RoutedEventArgs e)
         {
             // When the page is not hosted directly in a Connect2Window, Parent does not cast and

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Connect2.ViewModels;
+using Connect2.Views.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
@@ -62,14 +63,11 @@ namespace Connect2.Views
                     }
                 }
 
-                // The notification is cast to string, so senders on this token must put a string
-                // there.
-                RejectedDialog dialog = new RejectedDialog((string)message.Notification)
-                {
-                    Owner = Parent as Window
-                };
-                dialog.ShowDialog();
-                // The sender's callback runs only after the user dismisses the rejection dialog.
+                // RejectedDialog is a UserControl: it shows in the window's flyout, and the
+                // sender's callback runs at once.
+                Connect2Window host = Parent as Connect2Window;
+                host.Flyout = new ContentDialog(new RejectedDialog(message.Notification));
+                host.OpenFlyout();
                 message.Execute(true);
             });
         }

@@ -1,5 +1,5 @@
 using Connect2.Models.Core;
-using Connect2.Resources;
+using Strings = Connect2.Resources.Strings;
 using System.Windows;
 using System.Windows.Controls;
 

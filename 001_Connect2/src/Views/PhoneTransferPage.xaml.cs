@@ -4,7 +4,6 @@ namespace Connect2.Views
     using System.Windows;
     using System.Windows.Controls;
     using GalaSoft.MvvmLight.Messaging;
-    using Views.Messages;
 
     /// <summary>
     /// Interaction logic for PhoneTransferPage.xaml
