@@ -84,7 +84,16 @@ namespace Connect2.Util
         /// </summary>
         public static string RebuildAbsolutePath(string name, string root, string ralativepath, string suffixal)
         {
-            var path = config.DefaultDir;
+            return RebuildAbsolutePath(false, name, root, ralativepath, suffixal);
+        }
+
+        /// <summary>
+        /// As above, under DefaultPhoneFilesPath instead of DefaultDir when phoneFile is true.
+        /// </summary>
+        public static string RebuildAbsolutePath(bool phoneFile, string name, string root, string ralativepath, string suffixal)
+        {
+            var baseDir = phoneFile ? config.DefaultPhoneFilesPath : config.DefaultDir;
+            var path = baseDir;
             if (!string.IsNullOrEmpty(root))
             {
                 path = Path.Combine(path, root);
@@ -93,12 +102,49 @@ namespace Connect2.Util
             {
                 path = Path.Combine(path, ralativepath);
             }
-            EnsureWithinDirectory(config.DefaultDir, path);
+            EnsureWithinDirectory(baseDir, path);
             var fullName = AddSpecifiedSuffixal(Path.Combine(path, name), suffixal);
-            EnsureWithinDirectory(config.DefaultDir, fullName);
+            EnsureWithinDirectory(baseDir, fullName);
             if (!Directory.Exists(path))
             {
                 CreateHierarchicalDir(path);
+            }
+            return fullName;
+        }
+
+        /// <summary>
+        /// The path of a phone media file: the Pictures, Music or Videos folder by MIME type (other
+        /// files go to the phone-files folder), a subfolder named by the device ID, then the name
+        /// and suffix. The same input gives the same path, so it also tells whether a file is
+        /// already there. A name or ID leading out of the folder throws UnauthorizedAccessException.
+        /// </summary>
+        public static string RebuildAbsolutePathByMimeType(string name, string mediaStoreId, string remoteUserName, string remoteId, string mimeType, string suffixal)
+        {
+            string baseDir;
+            if (mimeType.StartsWith("image"))
+            {
+                baseDir = config.DefaultPicturesPath;
+            }
+            else if (mimeType.StartsWith("audio"))
+            {
+                baseDir = config.DefaultMusicPath;
+            }
+            else if (mimeType.StartsWith("video"))
+            {
+                baseDir = config.DefaultVideosPath;
+            }
+            else
+            {
+                baseDir = config.DefaultPhoneFilesPath;
+            }
+
+            var path = string.IsNullOrEmpty(remoteId) ? baseDir : Path.Combine(baseDir, remoteId);
+            EnsureWithinDirectory(baseDir, path);
+            var fullName = AddSpecifiedSuffixal(Path.Combine(path, name), suffixal);
+            EnsureWithinDirectory(path, fullName);
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
             }
             return fullName;
         }
@@ -109,7 +155,15 @@ namespace Connect2.Util
         /// </summary>
         public static string RebuildChildrenFullName(string name, string rootName, string ralativepath)
         {
-            var path = config.DefaultDir;
+            return RebuildChildrenFullName(config.DefaultDir, name, rootName, ralativepath);
+        }
+
+        /// <summary>
+        /// As above, under rootDir instead of DefaultDir.
+        /// </summary>
+        public static string RebuildChildrenFullName(string rootDir, string name, string rootName, string ralativepath)
+        {
+            var path = rootDir;
             if (!string.IsNullOrEmpty(rootName))
             {
                 path = Path.Combine(path, rootName);
@@ -122,7 +176,7 @@ namespace Connect2.Util
             {
                 path = Path.Combine(path, name);
             }
-            EnsureWithinDirectory(config.DefaultDir, path);
+            EnsureWithinDirectory(rootDir, path);
             return path;
         }
 
