@@ -90,7 +90,6 @@ namespace Connect2.Softap
 
             // Set ssid
             publisher.Advertisement.LegacySettings.Ssid = name;
-            ssid = name;
 
         }
 
@@ -114,7 +113,6 @@ namespace Connect2.Softap
             }
 
             publisher.Advertisement.LegacySettings.Passphrase.Password = key;
-            presharedKey = key;
         }
 
 
@@ -167,6 +165,9 @@ namespace Connect2.Softap
                 }
             }
 
+            // ssid and presharedKey hold what the running publisher was started with.
+            ssid = name;
+            presharedKey = key;
             try
             {
                 publisher.Start();

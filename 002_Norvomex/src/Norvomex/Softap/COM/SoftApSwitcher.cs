@@ -83,6 +83,12 @@ namespace Norvomex.Softap.COM
             // update _Status while this one waits.
             lock (_switchLock)
             {
+                // Already running: the active SSID stays the one being broadcast
+                if (_Status == SoftApStatus.Running)
+                {
+                    return _Status;
+                }
+
                 try
                 {
                     // Already running, no need to restarting
