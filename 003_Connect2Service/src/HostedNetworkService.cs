@@ -8,6 +8,7 @@ using System.Text;
 using Connect2.Foundation;
 using Connect2.Foundation.HostedNetwork;
 using Connect2.Foundation.Native;
+using Connect2.Softap;
 using NLog;
 
 namespace Connect2.Service
@@ -164,7 +165,7 @@ namespace Connect2.Service
         {
             if (hostedNetworkManager == null)
             {
-                // -1 is not a named state and marks a missing manager. A caller comparing with
+                // -1 is the state Unknown and marks a missing manager. A caller comparing with
                 // Connected sees it as not running.
                 return (NativeMethods.WlanHostedNetworkState)(-1);
             }
