@@ -366,7 +366,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
                 Logger.Log(Logger.LogSeverity.Information, "Entering SubscriptionManager.DownloadSubscriptionFile");
 
                 bool ignoreSchedule = SubscriptionFileDownloader.HaveWeAttemptedToDownloadTheFile(MinDaysBetweenFileDownloads, ref lastCheckedDate);
-                bool fileTrusted = SubscriptionFileDownloader.IsFileTrusted(_subscriptionFile, showLog: false);
+                bool fileTrusted = SubscriptionFileDownloader.IsFileTrusted(_subscriptionFile, missingFileIsTrusted: false);
 
                 if (!ignoreSchedule || !fileTrusted)
                 {
@@ -429,7 +429,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
                     //load the file if we need to
                     if (_subscription == null)
                     {
-                        if (SubscriptionFileDownloader.IsFileTrusted(_subscriptionFile, showLog: false))
+                        if (SubscriptionFileDownloader.IsFileTrusted(_subscriptionFile, missingFileIsTrusted: false))
                         {
                             XmlSerializer xml = new XmlSerializer(typeof(QualityStatsSubscription));
 

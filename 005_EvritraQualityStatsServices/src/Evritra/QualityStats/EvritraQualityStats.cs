@@ -2,7 +2,6 @@ namespace Evritra.QualityStats
 {
     using Evritra.QualityStats;
     using Evritra.QualityStats.CoreTypes;
-    using Evritra.QualityStats.Repo3;
     using Evritra.QualityStats.Services;
     using Evritra.QualityStats.Services.EventOfflineCache;
     using Evritra.QualityStats.Services.FileAndDirectroryPermissions;
