@@ -808,6 +808,8 @@ namespace Evritra.QualityStats
                                     if(Pause(PauseTime))
                                     {
                                         Logger.Log(Logger.LogSeverity.Information, "Exiting because got thread kill event");
+                                        // The index file already counts the records left unsent.
+                                        successfullySent = false;
                                         break;
                                     }
                                     
