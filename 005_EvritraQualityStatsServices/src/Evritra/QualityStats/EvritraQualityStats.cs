@@ -2,7 +2,6 @@ namespace Evritra.QualityStats
 {
     using Evritra.QualityStats;
     using Evritra.QualityStats.CoreTypes;
-    using Evritra.QualityStats.Repo3;
     using Evritra.QualityStats.Services;
     using Evritra.QualityStats.Services.EventOfflineCache;
     using Evritra.QualityStats.Services.FileAndDirectroryPermissions;
@@ -809,6 +808,8 @@ namespace Evritra.QualityStats
                                     if(Pause(PauseTime))
                                     {
                                         Logger.Log(Logger.LogSeverity.Information, "Exiting because got thread kill event");
+                                        // The index file already counts the records left unsent.
+                                        successfullySent = false;
                                         break;
                                     }
                                     
