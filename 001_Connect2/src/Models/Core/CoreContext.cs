@@ -183,7 +183,15 @@ namespace Connect2.Models.Core
                 _SocketChannel.RegisterItemTransferChanged(NotifyItemTransferChanged);
                 _SocketChannel.RegisterPreCheckItemState(PreCheckItemState);
                 this.sendManager = new SendFilesManager(this);
-                this.sendManager.ItemTransferErrorHappenned += HandleItemTransferError;
+                // A send that throws while its item is still Transfering (not cancelled meanwhile)
+                // is an I/O error, and the peer is told.
+                this.sendManager.ItemTransferErrorHappenned += item =>
+                {
+                    if (item.State == ItemInfoState.Transfering)
+                    {
+                        HandleItemTransferError(item);
+                    }
+                };
                 // This must come after the channel is assigned, because GetNetworkType reads
                 // SocketChannel.LocalEndPoint.
                 this.NetworkType = this.GetNetworkType();
