@@ -141,7 +141,7 @@ namespace Connect2.ViewModels
 
             set
             {
-                if (this.Set(() => connectDevice, ref connectDevice, value))
+                if (this.Set(() => ConnectDevice, ref connectDevice, value))
                 {
                     if (value != null)
                     {
@@ -602,8 +602,6 @@ namespace Connect2.ViewModels
                 item.Local = Current.LocalDevice;
                 item.SessionTime = st;
                 item.State = ItemInfoState.Pending;
-                // Inserting at index 0 keeps the newest transfers at the top of the list.
-                this.Source.Insert(0, item);
                 items.Add(item);
             }
 
@@ -618,6 +616,9 @@ namespace Connect2.ViewModels
                 }
             }
 
+            // Listed only once they go out. Inserting at index 0 keeps the newest transfers at the
+            // top of the list.
+            items.ForEach(item => this.Source.Insert(0, item));
             Items.View?.Refresh();
 
             Current.Send(items);

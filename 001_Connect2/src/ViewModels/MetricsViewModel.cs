@@ -30,10 +30,11 @@ namespace Connect2.ViewModels
             {
                 configuration.IsCollelctMetrics = value;
 
-                // Withdrawing consent marks the change as coming from settings, so a later Accept
-                // returns to About instead of the setup flow.
+                // Withdrawing consent stops reporting and marks the change as coming from settings,
+                // so a later Accept returns to About instead of the setup flow.
                 if (!configuration.IsCollelctMetrics)
                 {
+                    metricManager.IsEnabled = false;
                     isSetting = true;
                     NavigationHelper.Navigate(UriBase.GetPage("RecomfirmRecordMetrics"));
                 }

@@ -142,9 +142,6 @@ namespace Connect2.ViewModels
 			{
 				return this.changedNavigateTransferPage ?? (this.changedNavigateTransferPage = new RelayCommand<TransferOpeationType>(delegate(TransferOpeationType type)
 				{
-					// The operation is stored before routing. A later Connected message then uses
-					// it in HandlerNavigateFileTransfer.
-					this.transferOpeation = type;
 					switch (type)
 					{
 						case TransferOpeationType.ToPhone:
@@ -154,10 +151,10 @@ namespace Connect2.ViewModels
 								if (((targetDevice != null) ? new DeviceType?(targetDevice.Type) : null) == DeviceType.Desktop)
 								{
 									CoreContext current = this.connection.Current;
-									// Current is cleared before Disconnect, so anything reading
-									// Current during the disconnect sees no connection.
-									this.connection.Current = null;
+									// Current is cleared after Disconnect, so the connection view
+									// model still sees the Disconnected state and broadcasts again.
 									this.sharable.Disconnect(current);
+									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.ScanQR);
 								}
 								else
@@ -183,8 +180,8 @@ namespace Connect2.ViewModels
 								if (((targetDevice3 != null) ? new DeviceType?(targetDevice3.Type) : null) == DeviceType.Desktop)
 								{
 									CoreContext current2 = this.connection.Current;
-									this.connection.Current = null;
 									this.sharable.Disconnect(current2);
+									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.ScanQR);
 								}
 								else
@@ -208,10 +205,10 @@ namespace Connect2.ViewModels
 								if (((targetDevice5 != null) ? new DeviceType?(targetDevice5.Type) : null) == DeviceType.Mobile)
 								{
 									CoreContext current3 = this.connection.Current;
-									this.connection.Current = null;
 									// Leaving a phone for a PC transfer unpairs the phone rather
 									// than just disconnecting.
 									this.sharable.Unpair(current3);
+									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.GetPage("DeviceFound"));
 								}
 								else
@@ -232,6 +229,9 @@ namespace Connect2.ViewModels
 							NavigationHelper.Navigate(UriBase.Connecting);
 							break;
 					}
+					// The operation is stored after routing, since a disconnect above resets it to
+					// None. A later Connected message then uses it in HandlerNavigateFileTransfer.
+					this.transferOpeation = type;
 				}));
 			}
 		}

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Connect2.Resources;
 using Connect2.ViewModels;
+using CommonServiceLocator;
 using GalaSoft.MvvmLight.Threading;
 using Connect2.Models.Core;
 using System.Windows.Controls.Primitives;
@@ -16,11 +17,12 @@ namespace Connect2.Views
     public partial class AutoSyncPage : Page
     {
         /// <summary>
-        /// The constructor only loads the XAML; this page has no handlers of its own.
+        /// Shows the stored sync setting of the connected phone.
         /// </summary>
         public AutoSyncPage()
         {
             InitializeComponent();
+            this.Loaded += (sender, e) => ServiceLocator.Current.GetInstance<ConnectionViewModel>().LoadSyncSetting.Execute(null);
         }
     }
 }

@@ -1,5 +1,6 @@
 namespace Connect2.Views
 {
+    using Connect2.Models.Core;
     using Connect2.Resources.Strings;
     using GalaSoft.MvvmLight.Messaging;
     using System.Windows;
@@ -15,6 +16,25 @@ namespace Connect2.Views
         {
             this.InitializeComponent();
             this.Title.Text = string.Format(Dialog.VerifyPinTitle, deviceName);
+            this.Loaded += (sender, e) => Messenger.Default.Register<ContextState>(this, this.HandlerContextState);
+            this.Unloaded += (sender, e) => Messenger.Default.Unregister<ContextState>(this);
+        }
+
+        /// <summary>
+        /// The dialog closes once the PIN has led to a connection.
+        /// </summary>
+        private void HandlerContextState(ContextState state)
+        {
+            if (state == ContextState.Connected)
+            {
+                Messenger.Default.Send<string>(null, "CloseDialogToken");
+            }
+        }
+
+        private void OK_Click(object sender, RoutedEventArgs e)
+        {
+            // Setting the password starts the check with the requesting PC.
+            this.Pin.GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         /// <summary>

@@ -2,6 +2,9 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Connect2.Models.Core;
+using Connect2.Resources.Strings;
 using Connect2.Foundation;
 using Connect2.Models.Network;
 using Connect2.Util;
@@ -78,37 +81,102 @@ namespace Connect2.Views
                 });
             });
 
-            messager.Register<string>(this, "ConnectingToken", str =>
+            // A PC asks to connect: the dialog takes the PIN that PC shows; Cancel, the X and
+            // Escape decline, which rejects the request.
+            messager.Register<NotificationMessageAction<bool>>(this, "ConnectingRequestToken", message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
                     // Each dialog message replaces the current flyout, so only the most recent
                     // dialog stays visible.
-                    this.Flyout = new ContentDialog(new ConnectingDialog());
+                    ConnectingRequestDialog dialog = new ConnectingRequestDialog(message.Notification);
+                    dialog.CancelButton.Command = new RelayCommand(() => message.Execute(false));
+                    this.Flyout = new ContentDialog(dialog);
                     this.OpenFlyout();
                 });
             });
 
-            messager.Register<string>(this, "ConnectingRequestToken", name =>
+            // The requesting PC gave up: the request dialog goes away.
+            messager.Register<string>(this, "CancelConnectRequestToken", str =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    this.Flyout = new ContentDialog(
-                    new ConnectingRequestDialog(name));
-                this.OpenFlyout();
-            });
+                    this.CloseFlyout();
+                });
             });
 
-            messager.Register<string>(this, "RejectedToken", name =>
+            // Unpair or disconnect asks first; the sender carries the peer's DeviceType.
+            messager.Register<NotificationMessageAction<bool>>(this, "DisconnectedToken", message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    this.Flyout = new ContentDialog(
-                    new RejectedDialog(name));
+                    DisconnectedDialog dialog = new DisconnectedDialog((DeviceType)message.Sender)
+                    {
+                        Owner = this
+                    };
+                    message.Execute(dialog.ShowDialog() == true);
+                });
+            });
 
-                this.OpenFlyout();
+            // True when the phone runs a newer version than this PC.
+            messager.Register<bool>(this, "DifferentVersionAcceptedToken", phoneIsNewer =>
+            {
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    new CommonMessageDialog(phoneIsNewer ? Dialog.ProtocolHiger : Dialog.ProtocolLower)
+                    {
+                        Owner = this
+                    }.ShowDialog();
+                });
             });
+
+            messager.Register<string>(this, "GoHomeToken", str =>
+            {
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    this.Navigate(UriBase.Home);
+                });
             });
+
+            // ConfigureChannelPage shows the network dialogs and exits when the user gives up, so
+            // the view model's checks are answered "go on": success starts discovery.
+            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckSuccessed", this.ContinueNetCheck);
+            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckFailed", this.ContinueNetCheck);
+            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckNoAdapter", this.ContinueNetCheck);
+
+            //在复制文件的时候,检测未知路径空间不足,留给用户相应发提示
+            // Heard on every page: a pull from BrowsePhone names the local disk, a send to a
+            // phone names the phone.
+            messager.Register<string>(this, "NoEnoughFreeSpace", diskName =>
+            {
+               // The message may come from the copy worker off the UI thread, so the dialog is
+               // built and shown on the dispatcher.
+               DispatcherHelper.CheckBeginInvokeOnUI(() =>
+               {
+                CommonMessageDialog dialog =
+                    new CommonMessageDialog(string.Format(Dialog.NoEnoughSpace, diskName))
+                    {
+                        Owner = this
+                    };
+                dialog.ShowDialog();
+               });
+            });
+        }
+
+        private void ContinueNetCheck(NotificationMessageAction<bool> message)
+        {
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                message.Execute(true);
+            });
+        }
+
+        /// <summary>
+        /// The template's menu button.
+        /// </summary>
+        private void OpenMenu(object sender, ExecutedRoutedEventArgs e)
+        {
+            Messenger.Default.Send<string>(null, "OpenMenuToken");
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using CommonServiceLocator;
+using Connect2.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace Connect2.Views
@@ -20,6 +22,15 @@ namespace Connect2.Views
             // Resolves to "/Connect2;component/Views/Pages/TransferPage.xaml"; that file must
             // exist, and the NavigationToken listener performs the navigation.
             Messenger.Default.Send(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Transfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+        }
+
+        private void OnDrop(object sender, DragEventArgs e)
+        {
+            // Dropped files and folders are sent like chosen ones.
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                ServiceLocator.Current.GetInstance<ConnectionViewModel>().DropFile.Execute(e.Data.GetData(DataFormats.FileDrop));
+            }
         }
     }
 }

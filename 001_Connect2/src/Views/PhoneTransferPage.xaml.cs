@@ -3,6 +3,8 @@ namespace Connect2.Views
     using System;
     using System.Windows;
     using System.Windows.Controls;
+    using CommonServiceLocator;
+    using Connect2.ViewModels;
     using GalaSoft.MvvmLight.Messaging;
 
     /// <summary>
@@ -29,6 +31,15 @@ namespace Connect2.Views
         {
             // Same target and token as the PC transfer page.
             Messenger.Default.Send(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Transfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+        }
+
+        private void OnDrop(object sender, DragEventArgs e)
+        {
+            // Dropped files and folders are sent like chosen ones.
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                ServiceLocator.Current.GetInstance<ConnectionViewModel>().DropFile.Execute(e.Data.GetData(DataFormats.FileDrop));
+            }
         }
     }
 }

@@ -19,6 +19,8 @@ namespace Connect2.Views
         public SettingPage()
         {
             this.InitializeComponent();
+            // Lists the trusted phones.
+            this.Loaded += (sender, e) => ServiceLocator.Current.GetInstance<Connect2.ViewModels.SettingViewModel>().Load.Execute(null);
         }
 
         /// <summary>

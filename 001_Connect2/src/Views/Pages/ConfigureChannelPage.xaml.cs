@@ -53,6 +53,9 @@ namespace Connect2.Views.Pages
             _dialogTimer.Start();
 
             ServiceLocator.Current.GetInstance<MetricManager>().Launch();
+            // The discover view model starts the hotspot when created, and starts discovery once its
+            // own network check passes (MainWindow answers its NetCheck messages).
+            ServiceLocator.Current.GetInstance<DiscoverViewModel>().CheckNetStart();
         }
 
         /// <summary>
