@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Connect2.Foundation.Metrics;
+using Evritra.QualityStats;
+using Evritra.QualityStats.CoreTypes;
+using Xunit;
+
+namespace Connect2.Tests
+{
+    public class MetricsTests
+    {
+        private const int UnableToDownloadSubscriptionFile = EvritraQualityStats.ErrorFlags.UnableToDownloadSubscriptionFile;
+
+        [Fact]
+        public void EventCachedOfflineIsSentWithTheNextOnceTheSubscriptionPointsToTheCollector()
+        {
+            using (var host = new MetricsHost())
+            {
+                var stats = host.Create();
+                Assert.Equal(UnableToDownloadSubscriptionFile, stats.Initialize());
+                Assert.Equal(LogEventStatus.Cached, stats.LogEventWaited("Offline", new Dictionary<string, string> { { "Detail", "first" } }, "Test"));
+                Assert.True(stats.DoesCacheContainData());
+
+                host.Start(host.Subscription("C2Test"));
+                Assert.Equal(LogEventStatus.SuccessfullySent, stats.LogEventWaited("Online", null));
+
+                Assert.False(stats.DoesCacheContainData());
+                Assert.Equal(new[] { "Online", "Offline" }, host.Events("google").Select(e => (string)e["e_name"]));
+                Assert.Equal(new[] { "Online", "Offline" }, host.Events("ludp").Select(e => (string)e["e_name"]));
+                var offline = host.Events("google")[1];
+                Assert.Equal("Test", (string)offline["e_cat"]);
+                Assert.Equal("first", (string)offline["e_data"]["Detail"]);
+            }
+        }
+
+        [Fact]
+        public void OptingOutClearsTheCacheAndDisablesMetrics()
+        {
+            using (var host = new MetricsHost())
+            {
+                var stats = host.Create();
+                Assert.Equal(LogEventStatus.Cached, stats.LogEventWaited("BeforeOptOut", null));
+                Assert.True(stats.AreMetricsEnabled());
+
+                stats.SetUserOptInState(false);
+
+                Assert.False(stats.DoesCacheContainData());
+                Assert.False(stats.AreMetricsEnabled());
+                Assert.Equal(SettingReason.DisabledByUserSetting, stats.GetOptInSettingLocation());
+                Assert.Equal(LogEventStatus.NotSent, stats.LogEventWaited("AfterOptOut", null));
+                Assert.False(stats.DoesCacheContainData());
+            }
+        }
+
+        [Fact]
+        public void DownloadedSubscriptionFailingTheSignatureCheckIsNotUsed()
+        {
+            using (var host = new MetricsHost())
+            {
+                host.Start(host.Subscription("C2Test", tampered: true));
+                var stats = host.Create();
+
+                Assert.Equal(UnableToDownloadSubscriptionFile, stats.Initialize());
+                Assert.True(host.SubscriptionRequests > 0);
+                Assert.False(File.Exists(Path.Combine(host.DataFolder, "subscription-1.2.xml")));
+                Assert.Null(stats.GetSettings());
+                Assert.Equal(LogEventStatus.Cached, stats.LogEventWaited("Untrusted", null));
+                Assert.Empty(host.Events("google"));
+                Assert.Empty(host.Events("ludp"));
+            }
+        }
+
+        [Fact]
+        public void CancelStopsACacheReplayWithoutLosingTheUnsentEvents()
+        {
+            using (var host = new MetricsHost())
+            {
+                var stats = host.Create();
+                for (int i = 0; i < 12; i++)
+                {
+                    Assert.Equal(LogEventStatus.Cached, stats.LogEventWaited("Backlog" + i, null));
+                }
+                stats.Cancel();
+                host.Start(host.Subscription("C2Test"));
+
+                // The replay sends from the newest and stops at its first pause, after two records.
+                Assert.False(stats.FlushCache());
+                Assert.Equal(2, host.Events("google").Count);
+                Assert.True(stats.DoesCacheContainData());
+
+                Assert.True(stats.FlushCache());
+                Assert.Equal(Enumerable.Range(0, 12).Select(i => "Backlog" + i).OrderBy(n => n), host.Events("google").Select(e => (string)e["e_name"]).OrderBy(n => n));
+                Assert.False(stats.DoesCacheContainData());
+            }
+        }
+
+        [Fact]
+        public void ReportFeatureThroughMetricManagerReachesTheCollector()
+        {
+            // The manager's own user folder: whichever of its levels the test creates is removed.
+            string userFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra");
+            foreach (string level in new[] { "Connect2", "QualityStats" })
+            {
+                if (Directory.Exists(userFolder))
+                {
+                    userFolder = Path.Combine(userFolder, level);
+                }
+            }
+            bool userFolderExisted = Directory.Exists(userFolder);
+            using (var host = new MetricsHost())
+            {
+                try
+                {
+                    host.Start(host.Subscription("Connect2"));
+                    var manager = new MetricManager();
+                    manager.IsEnabled = true;
+
+                    manager.ReportFeature("Sync", "Sync", MetricManager.SyncType.ManualSync.ToString());
+
+                    Assert.True(host.WaitFor(() => host.Events("google").Any(e => (string)e["e_name"] == "Sync")));
+                    var sync = host.Events("google").Single(e => (string)e["e_name"] == "Sync");
+                    Assert.Equal("Sync", (string)sync["e_cat"]);
+                    Assert.Equal("ManualSync", (string)sync["e_subcat"]);
+                }
+                finally
+                {
+                    if (!userFolderExisted && Directory.Exists(userFolder))
+                    {
+                        Directory.Delete(userFolder, true);
+                    }
+                }
+            }
+        }
+    }
+}
