@@ -14,6 +14,7 @@ namespace Connect2.Tests
     public class NetworkTests : IDisposable
     {
         private readonly string path = Environment.GetEnvironmentVariable("PATH");
+        private readonly string netshState = Environment.GetEnvironmentVariable("NETSH_STATE");
         private readonly string state = Path.GetTempFileName();
 
         public NetworkTests()
@@ -31,7 +32,7 @@ namespace Connect2.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("PATH", path);
-            Environment.SetEnvironmentVariable("NETSH_STATE", null);
+            Environment.SetEnvironmentVariable("NETSH_STATE", netshState);
             File.Delete(state);
         }
 
