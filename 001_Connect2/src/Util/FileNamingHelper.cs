@@ -195,7 +195,7 @@ namespace Connect2.Util
 
         /// <summary>
         /// Recurses up to the nearest existing ancestor, then creates each level on the way back.
-        /// Only '\' is treated as a separator. It returns false once no '\' remains past index 0.
+        /// '\' and the platform's separator count. It returns false once none remains past index 0.
         /// </summary>
         public static bool CreateHierarchicalDir(string folderPath)
         {
@@ -207,7 +207,7 @@ namespace Connect2.Util
             {
                 '\\'
             });
-            int num = folderPath.LastIndexOf(@"\");
+            int num = folderPath.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar });
             if (num <= 0)
             {
                 return false;
