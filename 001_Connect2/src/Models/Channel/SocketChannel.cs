@@ -514,6 +514,10 @@ namespace Connect2.Models.Channel
 
         private void OnFault()
         {
+            if (this._state == State.Closing || this._state == State.Closed)
+            {
+                return;
+            }
             this.Close();
             this._state = State.Faulted;
             SocketFaulted?.Invoke();
