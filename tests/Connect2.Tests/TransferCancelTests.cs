@@ -59,7 +59,7 @@ namespace Connect2.Tests
             using (var pc = new PcPeer())
             {
                 var context = app.PairPc(pc);
-                var item = (FileItem)TransferLoopback.Items(context, file).Single();
+                var item = (FileItem)TransferLoopback.Items(file).Single();
                 context.Send(new[] { item });
                 pc.Expect(MessageType.FileData);
 

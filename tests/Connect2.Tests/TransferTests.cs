@@ -109,7 +109,7 @@ namespace Connect2.Tests
         /// <summary>
         /// The items ConnectionViewModel.SendFiles builds for the chosen paths.
         /// </summary>
-        public static List<ItemInfoBase> Items(CoreContext context, params string[] paths)
+        public static List<ItemInfoBase> Items(params string[] paths)
         {
             return paths.Select(path =>
             {
@@ -231,7 +231,7 @@ namespace Connect2.Tests
             using (var pc = new PcPeer())
             {
                 var context = app.PairPc(pc);
-                var items = TransferLoopback.Items(context, file, album);
+                var items = TransferLoopback.Items(file, album);
                 context.Send(items);
 
                 var list = (JArray)pc.Expect(MessageType.FileList).Json["itemList"];
@@ -295,7 +295,7 @@ namespace Connect2.Tests
             {
                 runToken = pc.RunToken;
                 var context = app.PairPc(pc);
-                item = TransferLoopback.Items(context, file).Single();
+                item = TransferLoopback.Items(file).Single();
                 context.Send(new[] { item });
                 pc.Expect(MessageType.FileList);
                 before = new byte[0];
@@ -359,7 +359,7 @@ namespace Connect2.Tests
             using (var pc = new PcPeer())
             {
                 var context = app.PairPc(pc);
-                var item = TransferLoopback.Items(context, file).Single();
+                var item = TransferLoopback.Items(file).Single();
                 File.Delete(file);
                 context.Send(new[] { item });
 
