@@ -26,7 +26,15 @@ namespace Connect2.Tests
         public BrowseTests()
         {
             phone = new PhonePeer(app.Secure.CurrentQR);
-            context = app.PairPhone(phone);
+            try
+            {
+                context = app.PairPhone(phone);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
