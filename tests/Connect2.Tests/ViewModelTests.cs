@@ -4,6 +4,8 @@ using System.Linq;
 using CommonServiceLocator;
 using Connect2.Foundation.Metrics;
 using Connect2.Models;
+using Connect2.Models.Core;
+using Connect2.Models.Discovery;
 using Connect2.Security;
 using Connect2.Util;
 using Connect2.ViewModels;
@@ -80,6 +82,11 @@ namespace Connect2.Tests
             {
                 setting.Name = oldName;
                 setting.Save.Execute(null);
+                // Nothing runs the UI dispatcher here, and Mono lacks the BeginInvoke that
+                // DispatcherHelper posts with: the view model (a singleton) stops listening to
+                // discovery, so that later discovery events do not end in its handler.
+                ServiceLocator.Current.GetInstance<IDiscovery>().DeviceStatusChanged -=
+                    (Action<Device, DeviceState>)Delegate.CreateDelegate(typeof(Action<Device, DeviceState>), discover, "Discovery_DeviceStatusChanged");
             }
         }
 
