@@ -195,9 +195,22 @@ namespace Connect2.Tests
             WaitFor(cancelled, ContextState.Canceled);
 
             var context = sharable.Initialize(self);
-            // Dialled off the test's synchronization context, as the channel's workers would
-            // otherwise count as the test's pending operations.
-            var incoming = Requested(() => Assert.True(Task.Run(() => sharable.Connect(context)).Result));
+            // Dialled without the test's synchronization context, as the channel's workers would
+            // otherwise count as the test's pending operations, which xunit waits for (a Task.Run
+            // waited on may run inline, on the test's thread).
+            var incoming = Requested(() =>
+            {
+                var test = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
+                try
+                {
+                    Assert.True(sharable.Connect(context));
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(test);
+                }
+            });
             Assert.Equal(local.UserName, incoming.TargetDevice.UserName);
 
             // Declined like any request: the dialling side ends Rejected.
