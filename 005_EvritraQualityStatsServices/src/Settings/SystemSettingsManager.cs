@@ -161,6 +161,7 @@ namespace Evritra.QualityStats.Services.Settings
                     reader = new System.IO.StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsSystemSettings)xml.Deserialize(reader);
                     result = true;
+                    reader.Close();
                     _SettingsLock.ReleaseMutex();
                 }
 

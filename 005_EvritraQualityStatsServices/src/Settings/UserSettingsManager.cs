@@ -195,6 +195,7 @@ namespace Evritra.QualityStats.Services.Settings
                     reader = new System.IO.StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsUserSettings)xml.Deserialize(reader);
                     result = true;
+                    reader.Close();
                     _SettingsLock.ReleaseMutex();
                 }
 
