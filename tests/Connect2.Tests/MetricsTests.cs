@@ -115,6 +115,9 @@ namespace Connect2.Tests
                 {
                     host.Start(host.Subscription("Connect2"));
                     var manager = new MetricManager();
+                    // The app's events of earlier tests, cached under the same app, would be sent
+                    // after this one (an earlier sync's "Sync" among them): opting out drops them.
+                    manager.IsEnabled = false;
                     manager.IsEnabled = true;
 
                     manager.ReportFeature("Sync", "Sync", MetricManager.SyncType.ManualSync.ToString());
