@@ -62,7 +62,7 @@ namespace Connect2.Tests
                 {
                     peer.Dial(PcPeer.Port);
                     peer.Send(MessageType.PasswordCheckRequire, new { name = "Grüße-PC ✓" });
-                });
+                }, device => device.UserName == "Grüße-PC ✓");
                 Assert.Equal("Grüße-PC ✓", context.TargetDevice.UserName);
 
                 context.Password = Pin;
@@ -81,7 +81,7 @@ namespace Connect2.Tests
         {
             using (var peer = new PcPeer())
             {
-                var context = Requested(peer.RequestPassword);
+                var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
                 context.Password = "1234";
                 Assert.False(peer.RunPasswordCheck(Pin));
                 WaitFor(context, ContextState.SecuredVerifyFailed);
@@ -125,7 +125,7 @@ namespace Connect2.Tests
         {
             using (var peer = new PcPeer())
             {
-                var context = Requested(peer.RequestPassword);
+                var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
                 sharable.Reject(context);
                 peer.Expect(MessageType.PasswordCheckCancel);
                 WaitFor(context, ContextState.Canceled);
@@ -210,7 +210,7 @@ namespace Connect2.Tests
                 {
                     SynchronizationContext.SetSynchronizationContext(test);
                 }
-            });
+            }, device => device.UserName == local.UserName);
             Assert.Equal(local.UserName, incoming.TargetDevice.UserName);
 
             // Declined like any request: the dialling side ends Rejected.
@@ -224,7 +224,7 @@ namespace Connect2.Tests
         /// </summary>
         private CoreContext PairPc(PcPeer peer, bool connect = true)
         {
-            var context = Requested(peer.RequestPassword);
+            var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
             context.Password = Pin;
             Assert.True(peer.RunPasswordCheck(Pin));
             WaitFor(context, ContextState.SecuredConnected);
@@ -243,7 +243,7 @@ namespace Connect2.Tests
         /// </summary>
         private CoreContext AcceptPhone(Action connect, PhonePeer phone)
         {
-            var context = Requested(connect);
+            var context = Requested(connect, device => device.ID == phone.Id);
             Assert.Equal(phone.Id, context.TargetDevice.ID);
             sharable.Accept(context);
             phone.Expect(MessageType.Accept);
@@ -252,10 +252,21 @@ namespace Connect2.Tests
             return context;
         }
 
-        private CoreContext Requested(Action start)
+        /// <summary>
+        /// The request that start makes: the first PeerRequested whose device is ours (a PC's
+        /// request carries its name, a phone's its ID), so that one left over from an earlier
+        /// test is not taken for it.
+        /// </summary>
+        private CoreContext Requested(Action start, Func<Device, bool> ours)
         {
             var requested = new TaskCompletionSource<CoreContext>();
-            Action<CoreContext> handler = context => requested.TrySetResult(context);
+            Action<CoreContext> handler = context =>
+            {
+                if (ours(context.TargetDevice))
+                {
+                    requested.TrySetResult(context);
+                }
+            };
             sharable.PeerRequested += handler;
             try
             {

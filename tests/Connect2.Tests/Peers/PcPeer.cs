@@ -5,16 +5,17 @@ using Connect2.Security;
 namespace Connect2.Tests.Peers
 {
     /// <summary>
-    /// Another PC under its own device ID: dials 127.0.0.1:51689 as the initiator, asks for the
-    /// PIN check (96, plaintext) and runs the JPAKE rounds with the project's JPAKEManager in the
-    /// order PasswordCheck uses; once verified, frames go through the project's AesSic.
+    /// Another PC under its own device ID and name (a test picks out its request by the name):
+    /// dials 127.0.0.1:51689 as the initiator, asks for the PIN check (96, plaintext) and runs the
+    /// JPAKE rounds with the project's JPAKEManager in the order PasswordCheck uses; once verified,
+    /// frames go through the project's AesSic.
     /// </summary>
     public class PcPeer : Peer
     {
         public const int Port = 51689;
 
         public PcPeer(string id = null)
-            : base(id ?? "pc-" + Guid.NewGuid().ToString("N"), "Test PC")
+            : base(id ?? "pc-" + Guid.NewGuid().ToString("N"), "Test PC " + Guid.NewGuid().ToString("N").Substring(0, 8))
         {
         }
 
