@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Threading;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -13,7 +14,7 @@ using Xunit.Sdk;
 namespace Connect2.Tests
 {
     /// <summary>
-    /// Test harness only: xunit's own framework, with one addition made before any test runs.
+    /// Test harness only: xunit's own framework, with two settings made before any test runs.
     /// Mono's ResourceManager reads all of Connect2.exe's assembly attributes, and its ThemeInfo
     /// (WPF, for Themes/Generic.xaml on Windows) names PresentationFramework, which Mono lacks:
     /// every string-resource lookup would throw. This answers that name with an in-memory
@@ -45,6 +46,12 @@ namespace Connect2.Tests
         {
             AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
                 new AssemblyName(e.Name).Name == "PresentationFramework" ? ThemeInfoOnly.Value : null;
+
+            // Each connection keeps pool threads blocked in its workers (one for good: its
+            // SendFilesManager never ends), and the tests make dozens in a minute; Mono adds pool
+            // threads beyond the minimum only about twice a second, so later connections, timers
+            // and callbacks would wait seconds for a thread.
+            ThreadPool.SetMinThreads(100, 100);
         }
     }
 }
