@@ -66,9 +66,15 @@ namespace Connect2.Tests
             get { return Path.Combine(Folder, "QualityStats"); }
         }
 
+        /// <summary>
+        /// An instance for the app ID C2Test under the app's own name: the library keeps its named
+        /// locks in static fields, one app name per process, and an instance under another name
+        /// would swap the locks under the app's running instance (a lock taken on one and released
+        /// on the other stays held).
+        /// </summary>
         public EvritraQualityStats Create()
         {
-            return new EvritraQualityStats("C2Test", "1.0", Folder, "C2Test");
+            return new EvritraQualityStats("Connect2", "1.0", Folder, "C2Test");
         }
 
         /// <summary>
