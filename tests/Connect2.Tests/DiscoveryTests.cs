@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using CommonServiceLocator;
 using Connect2.Models.Core;
 using Connect2.Models.Discovery;
@@ -35,7 +38,7 @@ namespace Connect2.Tests
             Action<Device, DeviceState> handler = (device, state) => events.Add((device, state));
             var peer = new Device { ID = "discovery-test-pc", UserName = "Peer PC", OS = OS.Windows, OSVersion = new Version(10, 0, 0, 0), Type = DeviceType.Desktop };
             discovery.DeviceStatusChanged += handler;
-            discovery.StartListen();
+            StartListen();
             try
             {
                 using (var sender = new UdpClient(new IPEndPoint(PeerAddress, 0)))
@@ -61,7 +64,7 @@ namespace Connect2.Tests
         [PrivateNetworkFact]
         public void PhoneProbeOnTheMobilePortGetsAReply()
         {
-            discovery.StartListen();
+            StartListen();
             discovery.StartBroadcast();
             try
             {
@@ -80,7 +83,7 @@ namespace Connect2.Tests
         [PrivateNetworkFact]
         public void ResetAfterStopBroadcastingDoesNotAdvertiseAgain()
         {
-            discovery.StartListen();
+            StartListen();
             discovery.StartBroadcast();
             try
             {
@@ -94,6 +97,23 @@ namespace Connect2.Tests
             {
                 discovery.StopBroadcasting();
                 discovery.StopListening();
+            }
+        }
+
+        /// <summary>
+        /// Starts listening and waits (5 s at most) until both listeners hold the sockets they open
+        /// on their workers: StopListening closes the sockets its fields hold, so a stop before
+        /// that meets null, or an earlier test's socket, and leaves the new one bound.
+        /// </summary>
+        private void StartListen()
+        {
+            var fields = new[] { "listenerClient", "mobileListenerClient" }.Select(name => typeof(LANDiscovery).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)).ToArray();
+            var before = fields.Select(field => field.GetValue(discovery)).ToArray();
+            discovery.StartListen();
+            var end = DateTime.UtcNow.AddSeconds(5);
+            while (fields.Where((field, i) => field.GetValue(discovery) == null || field.GetValue(discovery) == before[i]).Any() && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(10);
             }
         }
 
