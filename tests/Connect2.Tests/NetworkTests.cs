@@ -19,7 +19,7 @@ namespace Connect2.Tests
 
         public NetworkTests()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(NetworkTests).Assembly.Location);
             while (!Directory.Exists(Path.Combine(dir, "stubs", "netsh")))
             {
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
