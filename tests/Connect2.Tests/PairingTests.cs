@@ -58,7 +58,7 @@ namespace Connect2.Tests
         {
             using (var peer = new PcPeer())
             {
-                var context = Requested(() =>
+                var context = TransferLoopback.Requested(sharable, () =>
                 {
                     peer.Dial(PcPeer.Port);
                     peer.Send(MessageType.PasswordCheckRequire, new { name = "Grüße-PC ✓" });
@@ -81,7 +81,7 @@ namespace Connect2.Tests
         {
             using (var peer = new PcPeer())
             {
-                var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
+                var context = TransferLoopback.Requested(sharable, peer.RequestPassword, device => device.UserName == peer.Name);
                 context.Password = "1234";
                 Assert.False(peer.RunPasswordCheck(Pin));
                 WaitFor(context, ContextState.SecuredVerifyFailed);
@@ -125,7 +125,7 @@ namespace Connect2.Tests
         {
             using (var peer = new PcPeer())
             {
-                var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
+                var context = TransferLoopback.Requested(sharable, peer.RequestPassword, device => device.UserName == peer.Name);
                 sharable.Reject(context);
                 peer.Expect(MessageType.PasswordCheckCancel);
                 WaitFor(context, ContextState.Canceled);
@@ -198,7 +198,7 @@ namespace Connect2.Tests
             // Dialled without the test's synchronization context, as the channel's workers would
             // otherwise count as the test's pending operations, which xunit waits for (a Task.Run
             // waited on may run inline, on the test's thread).
-            var incoming = Requested(() =>
+            var incoming = TransferLoopback.Requested(sharable, () =>
             {
                 var test = SynchronizationContext.Current;
                 SynchronizationContext.SetSynchronizationContext(null);
@@ -224,7 +224,7 @@ namespace Connect2.Tests
         /// </summary>
         private CoreContext PairPc(PcPeer peer, bool connect = true)
         {
-            var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
+            var context = TransferLoopback.Requested(sharable, peer.RequestPassword, device => device.UserName == peer.Name);
             context.Password = Pin;
             Assert.True(peer.RunPasswordCheck(Pin));
             WaitFor(context, ContextState.SecuredConnected);
@@ -243,41 +243,13 @@ namespace Connect2.Tests
         /// </summary>
         private CoreContext AcceptPhone(Action connect, PhonePeer phone)
         {
-            var context = Requested(connect, device => device.ID == phone.Id);
+            var context = TransferLoopback.Requested(sharable, connect, device => device.ID == phone.Id);
             Assert.Equal(phone.Id, context.TargetDevice.ID);
             sharable.Accept(context);
             phone.Expect(MessageType.Accept);
             phone.Expect(MessageType.PhoneInfo);
             WaitFor(context, ContextState.Connected);
             return context;
-        }
-
-        /// <summary>
-        /// The request that start makes: the first PeerRequested whose device is ours (a PC's
-        /// request carries its name, a phone's its ID), so that one left over from an earlier
-        /// test is not taken for it.
-        /// </summary>
-        private CoreContext Requested(Action start, Func<Device, bool> ours)
-        {
-            var requested = new TaskCompletionSource<CoreContext>();
-            Action<CoreContext> handler = context =>
-            {
-                if (ours(context.TargetDevice))
-                {
-                    requested.TrySetResult(context);
-                }
-            };
-            sharable.PeerRequested += handler;
-            try
-            {
-                start();
-                Assert.True(requested.Task.Wait(Timeout), "no PeerRequested");
-                return requested.Task.Result;
-            }
-            finally
-            {
-                sharable.PeerRequested -= handler;
-            }
         }
 
         private static void WaitFor(CoreContext context, ContextState state)

@@ -68,7 +68,7 @@ namespace Connect2.Tests
         /// </summary>
         public CoreContext PairPc(PcPeer peer)
         {
-            var context = Requested(peer.RequestPassword, device => device.UserName == peer.Name);
+            var context = Requested(Sharable, peer.RequestPassword, device => device.UserName == peer.Name);
             context.Password = Pin;
             Assert.True(peer.RunPasswordCheck(Pin));
             peer.SendConnect();
@@ -82,7 +82,7 @@ namespace Connect2.Tests
         /// </summary>
         public CoreContext PairPhone(PhonePeer phone)
         {
-            var context = Requested(phone.Connect, device => device.ID == phone.Id);
+            var context = Requested(Sharable, phone.Connect, device => device.ID == phone.Id);
             Sharable.Accept(context);
             phone.Expect(MessageType.Accept);
             WaitUntil(() => context.State == ContextState.Connected);
@@ -93,7 +93,7 @@ namespace Connect2.Tests
         /// The request that start makes: the first PeerRequested whose device is ours (a PC's
         /// request carries its name, a phone's its ID), not one left over from an earlier test.
         /// </summary>
-        public CoreContext Requested(Action start, Func<Device, bool> ours)
+        public static CoreContext Requested(ISharable sharable, Action start, Func<Device, bool> ours)
         {
             var requested = new TaskCompletionSource<CoreContext>();
             Action<CoreContext> handler = context =>
@@ -103,7 +103,7 @@ namespace Connect2.Tests
                     requested.TrySetResult(context);
                 }
             };
-            Sharable.PeerRequested += handler;
+            sharable.PeerRequested += handler;
             try
             {
                 start();
@@ -112,7 +112,7 @@ namespace Connect2.Tests
             }
             finally
             {
-                Sharable.PeerRequested -= handler;
+                sharable.PeerRequested -= handler;
             }
         }
 
@@ -321,7 +321,7 @@ namespace Connect2.Tests
             // The same PC comes back in the same run (same run token): the app asks it to resume.
             using (var pc = new PcPeer(pcId))
             {
-                var context = app.Requested(pc.RequestPassword, device => device.UserName == pc.Name);
+                var context = TransferLoopback.Requested(app.Sharable, pc.RequestPassword, device => device.UserName == pc.Name);
                 context.Password = "4711";
                 Assert.True(pc.RunPasswordCheck("4711"));
                 var connect = pc.ConnectBody(1);
