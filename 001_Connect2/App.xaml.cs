@@ -26,8 +26,10 @@ namespace Connect2
             // Unknown arguments leave the defaults in place.
             Parser.Default.ParseArguments<LaunchOptions>(e.Args).WithParsed(options => this.Options = options);
 
-            // The Locator resource of App.xaml has registered the model; these two hook the peer
-            // requests and the connection-state messages as soon as they exist.
+            // WPF creates the Locator resource of App.xaml on its first lookup, and its static
+            // constructor registers the model; these two hook the peer requests and the
+            // connection-state messages as soon as they exist.
+            this.FindResource("Locator");
             ServiceLocator.Current.GetInstance<ConnectionViewModel>();
             ServiceLocator.Current.GetInstance<NavigationViewModel>();
 

@@ -168,7 +168,7 @@ namespace Connect2.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.connect2.example/license")]
         public string LicenseURL {
             get {
                 return ((string)(this["LicenseURL"]));
@@ -177,7 +177,7 @@ namespace Connect2.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.connect2.example/help")]
         public string HelpURL {
             get {
                 return ((string)(this["HelpURL"]));
@@ -186,7 +186,7 @@ namespace Connect2.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://feedback.connect2.example/")]
         public string UservoiceURL {
             get {
                 return ((string)(this["UservoiceURL"]));
@@ -195,7 +195,7 @@ namespace Connect2.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.connect2.example/mobile")]
         public string GetMobileClient {
             get {
                 return ((string)(this["GetMobileClient"]));

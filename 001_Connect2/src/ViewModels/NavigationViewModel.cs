@@ -276,6 +276,8 @@ namespace Connect2.ViewModels
 				case ContextState.Failed:
 					// Resetting to None makes the next FileTransfers visit start at Connecting.
 					this.transferOpeation = TransferOpeationType.None;
+					// Home is the menu again (MainWindow navigates there), so FileTransfers navigates anew.
+					base.Set<NavigateMenuType>("NavigateMenu", ref this.navigateMenu, NavigateMenuType.Home, false);
 					base.MessengerInstance.Send<string>(null, "GoHomeToken");
 					break;
 			}

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using Connect2.Models.Core;
 using Connect2.Resources.Strings;
 using Connect2.Foundation;
@@ -41,6 +42,8 @@ namespace Connect2.Views
             // allows the current application not to be App.
             if ((Application.Current as App)?.Options.IsSilent == true)
             {
+                // Its handle is made without showing it, so that dialogs can take it as Owner.
+                new WindowInteropHelper(this).EnsureHandle();
                 this.Hide();
                 logger.Info("Mainwindow: mainwindow constructor, hide this window...");
             }
@@ -90,7 +93,7 @@ namespace Connect2.Views
                     // Each dialog message replaces the current flyout, so only the most recent
                     // dialog stays visible.
                     ConnectingRequestDialog dialog = new ConnectingRequestDialog(message.Notification);
-                    dialog.CancelButton.Command = new RelayCommand(() => message.Execute(false));
+                    dialog.CancelButton.Command = new RelayCommand(() => message.Execute(false), true);
                     this.Flyout = new ContentDialog(dialog);
                     this.OpenFlyout();
                 });
