@@ -18,7 +18,9 @@ namespace Connect2.Tests
     /// Mono's ResourceManager reads all of Connect2.exe's assembly attributes, and its ThemeInfo
     /// (WPF, for Themes/Generic.xaml on Windows) names PresentationFramework, which Mono lacks:
     /// every string-resource lookup would throw. This answers that name with an in-memory
-    /// assembly that holds just the two types the attribute needs, so the list can be read.
+    /// assembly that holds just the two types the attribute needs, so the list can be read, and
+    /// an Application whose Current is null, as it is when no WPF application runs (view models
+    /// read the App's launch options through it).
     /// </summary>
     public class TestSetup : XunitTestFramework
     {
@@ -38,6 +40,14 @@ namespace Connect2.Tests
             il.Emit(OpCodes.Call, typeof(Attribute).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null));
             il.Emit(OpCodes.Ret);
             attribute.CreateType();
+            var application = module.DefineType("System.Windows.Application", TypeAttributes.Public);
+            application.DefineDefaultConstructor(MethodAttributes.Public);
+            var current = application.DefineMethod("get_Current", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName, application, Type.EmptyTypes);
+            il = current.GetILGenerator();
+            il.Emit(OpCodes.Ldnull);
+            il.Emit(OpCodes.Ret);
+            application.DefineProperty("Current", PropertyAttributes.None, application, null).SetGetMethod(current);
+            application.CreateType();
             return assembly;
         });
 

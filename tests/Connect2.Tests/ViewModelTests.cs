@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using CommonServiceLocator;
 using Connect2.Foundation.Metrics;
@@ -12,6 +13,7 @@ using Connect2.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using Xunit;
+using ZXing;
 
 namespace Connect2.Tests
 {
@@ -76,7 +78,14 @@ namespace Connect2.Tests
                 setting.Save.Execute(null);
 
                 Assert.Contains("QRCode", changed);
+                Assert.Contains("QRCodeImage", changed);
                 Assert.NotEqual(oldQR, discover.QRCode);
+                // The page's image (QRCodeImage, up to the bitmap that ToBitmapSource turns into
+                // it on Windows) reads back as the exact pairing text.
+                using (Bitmap image = discover.QRCodeBitmap())
+                {
+                    Assert.Equal(discover.QRCode, new BarcodeReader().Decode(image)?.Text);
+                }
             }
             finally
             {

@@ -2,14 +2,18 @@ using Connect2.Foundation.Metrics;
 using Connect2.Models.Core;
 using Connect2.Models.Discovery;
 using Connect2.Models.Network;
+using Connect2.Util;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using CommonServiceLocator;
+using QRCoder;
 using System;
 using System.Collections.ObjectModel;
+using System.Drawing;
 using System.Timers;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 namespace Connect2.ViewModels
 {
@@ -79,6 +83,33 @@ namespace Connect2.ViewModels
 
         public string QRCode => secureManager.CurrentQR;
 
+        /// <summary>
+        /// The image the phone scans; raised together with QRCode.
+        /// </summary>
+        public BitmapSource QRCodeImage
+        {
+            get
+            {
+                using (Bitmap bitmap = QRCodeBitmap())
+                {
+                    return bitmap.ToBitmapSource();
+                }
+            }
+        }
+
+        /// <summary>
+        /// QRCode drawn as it is, nothing decoded or rewritten.
+        /// </summary>
+        public Bitmap QRCodeBitmap()
+        {
+            using (QRCodeGenerator generator = new QRCodeGenerator())
+            using (QRCodeData data = generator.CreateQrCode(QRCode, QRCodeGenerator.ECCLevel.Q))
+            using (QRCoder.QRCode code = new QRCoder.QRCode(data))
+            {
+                return code.GetGraphic(10);
+            }
+        }
+
         public bool NoResult
         {
             get { return noResult; }
@@ -86,8 +117,8 @@ namespace Connect2.ViewModels
         }
 
         /// <summary>
-        /// Only re-raises QRCode. It does not regenerate the code; OnLocalDeviceInfoChanged does
-        /// that.
+        /// Only re-raises QRCode and its image. It does not regenerate the code;
+        /// OnLocalDeviceInfoChanged does that.
         /// </summary>
         public RelayCommand CreateQR
         {
@@ -97,6 +128,7 @@ namespace Connect2.ViewModels
                     (createQR = new RelayCommand(() =>
                     {
                         RaisePropertyChanged(nameof(QRCode));
+                        RaisePropertyChanged(nameof(QRCodeImage));
                     }));
             }
         }
@@ -232,6 +264,12 @@ namespace Connect2.ViewModels
 
         private void StartSoftAP()
         {
+            // --nohotspot: neither this start nor the poll's retries start the hotspot.
+            if ((System.Windows.Application.Current as App)?.Options.NoHotspot == true)
+            {
+                return;
+            }
+
             if (NetworkManager.Instance.HasWirelessAdapter)
             {
                 NetworkManager.Instance.StartHostedNetwork($"CTHS_{Connect2.Util.DeviceNameHelper.DeviceDefaultName}", secureManager.HotspotPassphrase, 20000);
@@ -272,6 +310,7 @@ namespace Connect2.ViewModels
             // the old value.
             secureManager.UpdateQR();
             RaisePropertyChanged(nameof(QRCode));
+            RaisePropertyChanged(nameof(QRCodeImage));
         }
 
         /// <summary>
