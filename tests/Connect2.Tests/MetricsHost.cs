@@ -40,6 +40,11 @@ namespace Connect2.Tests
         /// </summary>
         public int SubscriptionRequests;
 
+        /// <summary>
+        /// The status the subscription file is served with.
+        /// </summary>
+        public HttpStatusCode SubscriptionStatus = HttpStatusCode.OK;
+
         public MetricsHost()
         {
             Folder = Path.Combine(Path.GetTempPath(), "c2-metrics-" + Guid.NewGuid().ToString("N"));
@@ -155,6 +160,7 @@ namespace Connect2.Tests
                 {
                     Interlocked.Increment(ref SubscriptionRequests);
                     reply = subscription;
+                    context.Response.StatusCode = (int)SubscriptionStatus;
                 }
                 else
                 {

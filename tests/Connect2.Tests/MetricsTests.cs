@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using Connect2.Foundation.Metrics;
 using Evritra.QualityStats;
 using Evritra.QualityStats.CoreTypes;
+using Evritra.QualityStats.Services.Xml;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Connect2.Tests
@@ -70,6 +74,70 @@ namespace Connect2.Tests
                 Assert.Empty(host.Events("google"));
                 Assert.Empty(host.Events("ludp"));
             }
+        }
+
+        [Fact]
+        public void SubscriptionServerErrorIsAFailedDownload()
+        {
+            using (var host = new MetricsHost())
+            {
+                host.SubscriptionStatus = HttpStatusCode.InternalServerError;
+                host.Start(host.Subscription("C2Test"));
+
+                Assert.Equal(UnableToDownloadSubscriptionFile, host.Create().Initialize());
+                Assert.True(host.SubscriptionRequests > 0);
+            }
+        }
+
+        [Fact]
+        public void PolicyDisablesMetricsBeforeAnySubscriptionIsDownloaded()
+        {
+            using (var host = new MetricsHost())
+            {
+                var stats = host.Create();
+                stats.SetUserOptInState(true);
+                Assert.True(stats.AreMetricsEnabled());
+                using (var policy = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Evritra\QualityStats"))
+                {
+                    policy.SetValue("ReportUsageStatistics", "Disabled");
+                    try
+                    {
+                        Assert.False(stats.AreMetricsEnabled());
+                        Assert.Equal(SettingReason.DisabledByPolicy, stats.GetOptInSettingLocation());
+                    }
+                    finally
+                    {
+                        policy.DeleteValue("ReportUsageStatistics");
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void UnreadableSettingsFilesLeaveTheSettingsLocksFree()
+        {
+            using (var host = new MetricsHost())
+            {
+                Directory.CreateDirectory(host.DataFolder);
+                File.WriteAllText(Path.Combine(host.DataFolder, "Settings.xml"), "<QualityStatsSystemSettings");
+                File.WriteAllText(Path.Combine(host.DataFolder, "UserSettings.xml"), "<QualityStatsUserSettings");
+                var stats = host.Create();
+                Assert.Equal(UnableToDownloadSubscriptionFile, stats.Initialize());
+                stats.AreMetricsEnabled();
+
+                // Another thread takes the same named locks.
+                var other = new Thread(() => host.Create().Initialize()) { IsBackground = true };
+                other.Start();
+                Assert.True(other.Join(TransferLoopback.Timeout));
+            }
+        }
+
+        [Fact]
+        public void XmlStringReadsBackTheValuesItWrote()
+        {
+            var values = new Dictionary<string, string> { { "Detail", "a & <b> \"c\"" } };
+
+            Assert.Equal(values, XmlString.ToDictionary(XmlString.FromDictionary(values)));
         }
 
         [Fact]

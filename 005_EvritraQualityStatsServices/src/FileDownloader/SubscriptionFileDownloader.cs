@@ -115,12 +115,13 @@ namespace Evritra.QualityStats.Services.FileDownloader
                     }
                     else
                     {
-                        // A status outside OK, NotModified and NotFound leaves the answer at
-                        // Success; only a missing status becomes ServerCannotBeFound.
+                        // Any other status fails the download; a missing status becomes
+                        // ServerCannotBeFound.
                         string httpStatus = "null";
                         if (fileDownloadHttpResult.HttpStatus.HasValue)
                         {
                             httpStatus = fileDownloadHttpResult.HttpStatus.ToString();
+                            answer = DownloadSubscriptionFileResult.Failed;
                         }
                         else
                         {

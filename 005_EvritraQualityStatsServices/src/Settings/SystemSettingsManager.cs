@@ -149,12 +149,13 @@ namespace Evritra.QualityStats.Services.Settings
             _settings = new QualityStatsSystemSettings();
 
             StreamReader reader = null;
+            bool locked = false;
 
             try
             {
                 if (File.Exists(_qualityStatsSettingsFile))
                 {
-                    _SettingsLock.WaitOne();
+                    locked = _SettingsLock.WaitOne();
 
                     XmlSerializer xml = new XmlSerializer(typeof(QualityStatsSystemSettings));
 
@@ -163,6 +164,7 @@ namespace Evritra.QualityStats.Services.Settings
                     result = true;
                     reader.Close();
                     _SettingsLock.ReleaseMutex();
+                    locked = false;
                 }
 
                 if (_settings == null)
@@ -182,10 +184,8 @@ namespace Evritra.QualityStats.Services.Settings
                     reader.Close();
                 }
 
-                // This releases the mutex if an exception left it held. The mutex is reentrant for
-                // its owning thread, so WaitOne(0) succeeds when the thread already holds it, and
-                // the extra acquire is released here.
-                if (_SettingsLock.WaitOne(0))
+                // This releases the mutex if an exception left it held.
+                if (locked)
                 {
                     _SettingsLock.ReleaseMutex();
                 }
@@ -201,12 +201,13 @@ namespace Evritra.QualityStats.Services.Settings
         private bool SaveSettings()
         {
             bool result = false;
+            bool locked = false;
 
             try
             {
                 if (_settings != null)
                 {
-                    _SettingsLock.WaitOne();
+                    locked = _SettingsLock.WaitOne();
                     XmlSerializer xml = new XmlSerializer(typeof(QualityStatsSystemSettings));
 
                     using (TextWriter writer = new StreamWriter(_qualityStatsSettingsFile))
@@ -214,6 +215,7 @@ namespace Evritra.QualityStats.Services.Settings
                         xml.Serialize(writer, _settings);
                     }
                     _SettingsLock.ReleaseMutex();
+                    locked = false;
                 }
                 else
                 {
@@ -226,7 +228,7 @@ namespace Evritra.QualityStats.Services.Settings
             }
             finally
             {
-                if (_SettingsLock.WaitOne(0))
+                if (locked)
                 {
                     _SettingsLock.ReleaseMutex();
                 }

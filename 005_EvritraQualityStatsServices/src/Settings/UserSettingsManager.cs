@@ -183,12 +183,13 @@ namespace Evritra.QualityStats.Services.Settings
             _settings = new QualityStatsUserSettings();
 
             StreamReader reader = null;
+            bool locked = false;
 
             try
             {
                 if (File.Exists(_qualityStatsSettingsFile))
                 {
-                    _SettingsLock.WaitOne();
+                    locked = _SettingsLock.WaitOne();
 
                     XmlSerializer xml = new XmlSerializer(typeof(QualityStatsUserSettings));
 
@@ -197,6 +198,7 @@ namespace Evritra.QualityStats.Services.Settings
                     result = true;
                     reader.Close();
                     _SettingsLock.ReleaseMutex();
+                    locked = false;
                 }
 
                 if (_settings == null)
@@ -216,7 +218,8 @@ namespace Evritra.QualityStats.Services.Settings
                     reader.Close();
                 }
 
-                if (_SettingsLock.WaitOne(0))
+                // This releases the mutex if an exception left it held.
+                if (locked)
                 {
                     _SettingsLock.ReleaseMutex();
                 }
@@ -232,12 +235,13 @@ namespace Evritra.QualityStats.Services.Settings
         private bool SaveSettings()
         {
             bool result = false;
+            bool locked = false;
 
             try
             {
                 if (_settings != null)
                 {
-                    _SettingsLock.WaitOne();
+                    locked = _SettingsLock.WaitOne();
                     if (Directory.Exists(_qualityStatsSettingsFolder) == false)
                     {
                         Directory.CreateDirectory(_qualityStatsSettingsFolder);
@@ -250,6 +254,7 @@ namespace Evritra.QualityStats.Services.Settings
                         xml.Serialize(writer, _settings);
                     }
                     _SettingsLock.ReleaseMutex();
+                    locked = false;
                 }
                 else
                 {
@@ -263,7 +268,7 @@ namespace Evritra.QualityStats.Services.Settings
             finally
             {
                 // Releases a mutex held after an exception, as in LoadSettings.
-                if (_SettingsLock.WaitOne(0))
+                if (locked)
                 {
                     _SettingsLock.ReleaseMutex();
                 }

@@ -160,8 +160,8 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         
         /// <summary>
         /// Returns the raw value: policy first, then the file's entry. The result is empty when the
-        /// name is empty, the file is not loaded, the name is unknown, or an exception occurs.
-        /// Exceptions are logged and swallowed.
+        /// name is empty, policy has no value and the file is not loaded or lacks the name, or an
+        /// exception occurs. Exceptions are logged and swallowed.
         /// </summary>
         public string GetSettingsValue(string settingName)
         {
@@ -171,13 +171,13 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
             {
                 QualityStatsSubscription subscription = DeserializeSubscriptionFile();
 
-                if (string.IsNullOrEmpty(settingName) == false && subscription != null && subscription.Settings != null)
+                if (string.IsNullOrEmpty(settingName) == false)
                 {
                     var adResults = ActiveDirectoryAblenessChecker.GetSettingValue(settingName);
 
                     if (adResults.Value == ActiveDirectoryResults.NotSet)
                     {
-                        var setting = subscription.Settings.FirstOrDefault(x => x.Key.Equals(settingName, StringComparison.OrdinalIgnoreCase));
+                        var setting = subscription?.Settings?.FirstOrDefault(x => x.Key.Equals(settingName, StringComparison.OrdinalIgnoreCase));
                         if (setting != null && !string.IsNullOrEmpty(setting.Key))
                         {
                             settingValue = setting.KeyValue;
@@ -407,7 +407,8 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
             }
             catch (Exception e)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}", e.Source, e.TargetSite.ToString());
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}", e.Source, e.TargetSite?.ToString());
+                fileDownloadResult = DownloadSubscriptionFileResult.Failed;
             }
 
             return fileDownloadResult;

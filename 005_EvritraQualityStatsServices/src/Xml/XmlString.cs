@@ -134,10 +134,8 @@ namespace Evritra.QualityStats.Services.Xml
             {
                 if (!String.IsNullOrEmpty(keyvalue.Key) && !String.IsNullOrEmpty(keyvalue.Value))
                 {
-                    // The value is escaped by SecurityElement.Escape and then escaped again by the
-                    // writer, so "a&b" is stored as "a&amp;amp;b"; ToDictionary returns "a&amp;b",
-                    // not the original.
-                    writer.WriteElementString(keyvalue.Key, SecurityElement.Escape(keyvalue.Value));
+                    // The writer escapes the value, so ToDictionary reads back the original.
+                    writer.WriteElementString(keyvalue.Key, keyvalue.Value);
                 }
             }
         }

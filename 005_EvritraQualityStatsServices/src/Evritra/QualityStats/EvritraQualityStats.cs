@@ -409,9 +409,10 @@ namespace Evritra.QualityStats
         private int DoInitialize()
         {
             int initializeErrors = 0;
+            bool locked = false;
             try
             {
-                _InitializeLock.WaitOne();
+                locked = _InitializeLock.WaitOne();
                 if (!_initialized)
                 {
                     // we have to redo the setup since we were likley installed silently
@@ -459,6 +460,7 @@ namespace Evritra.QualityStats
                     }
                 }
                 _InitializeLock.ReleaseMutex();
+                locked = false;
             }
             catch (Exception ex)
             {
@@ -467,7 +469,7 @@ namespace Evritra.QualityStats
             finally
             {
                 //if an exception was thrown previously lock is possibly still acquired
-                if (_InitializeLock.WaitOne(0))
+                if (locked)
                 {
                     _InitializeLock.ReleaseMutex();
                 }
