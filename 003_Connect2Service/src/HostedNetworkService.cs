@@ -30,7 +30,7 @@ namespace Connect2.Service
         private readonly HostedNetworkManagerBase hostedNetworkManager;
 
         /// <summary>
-        /// Any failure in the constructor is swallowed so the WCF host can still open.
+        /// Any failure in the constructor is logged and swallowed so the WCF host can still open.
         /// hostedNetworkManager then stays null, and every member returns null, -1 or false, or
         /// does nothing.
         /// </summary>
@@ -54,9 +54,9 @@ namespace Connect2.Service
 
                 hostedNetworkManager = new HostedNetworkManager();
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                Logger.Error(ex, "HostedNetworkService: Caught unexpected exception");
             }
         }
 

@@ -1720,9 +1720,9 @@ internal partial class Module1
                         {
                             // If the large growth fails, this falls back to growing by exactly 4
                             // entries, which is 16 bytes. The size in bytes is (capacity+4)*4,
-                            // written here as capacity*4 + 8. This matches the entry count only if
+                            // written here as capacity*4 + 16. This matches the entry count only if
                             // pointers take 4 bytes and the capacity fields agree.
-                            IntPtr intPtr2 = new IntPtr(*(int*)__pexit_list_size * 4 + 8);
+                            IntPtr intPtr2 = new IntPtr(*(int*)__pexit_list_size * 4 + 16);
                             IntPtr ptr6 = new IntPtr(ptr);
                             IntPtr intPtr3 = Marshal.ReAllocHGlobal(ptr6, intPtr2);
                             void* ptr7 = intPtr3.ToPointer();

@@ -67,9 +67,6 @@ namespace Norvomex.Softap
             }
 
             publisher.Advertisement.LegacySettings.Ssid = name;
-            // The accepted name is kept so StartHostedNetwork can tell whether a running network
-            // already uses these settings.
-            ssid = name;
         }
 
         public override string GetHostedNetworkKey()
@@ -93,7 +90,6 @@ namespace Norvomex.Softap
             }
 
             publisher.Advertisement.LegacySettings.Passphrase.Password = key;
-            presharedKey = key;
         }
 
         public override string GetHostedNetworkAuthAlgorithm()
@@ -123,7 +119,7 @@ namespace Norvomex.Softap
             var key = GetHostedNetworkKey();
 
             // While started, restarting is skipped only when the advertised name and key match the
-            // last values set through the setters.
+            // values the running network was started with.
             if (publisher.Status == Windows.Devices.WiFiDirect.WiFiDirectAdvertisementPublisherStatus.Started)
             {
                 if (this.ssid == ssid && presharedKey == key)
@@ -142,6 +138,9 @@ namespace Norvomex.Softap
                 }
             }
 
+            // The fields hold what the running publisher was started with.
+            this.ssid = ssid;
+            presharedKey = key;
             try
             {
                 publisher.Start();
