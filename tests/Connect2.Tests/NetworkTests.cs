@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Connect2.Foundation.Native;
 using Connect2.Models.Network;
 using Xunit;
@@ -40,6 +41,21 @@ namespace Connect2.Tests
         public void StatusIsHasConnectionOnAMachineWithAConnectedInterface()
         {
             Assert.Equal(NetworkManagerStatus.HasConnection, NetworkManager.Instance.NetworkManagerStatus);
+        }
+
+        [Fact]
+        public void HotspotThroughTheServiceFailsWithoutEndingTheProcess()
+        {
+            // Off Windows 10 the start goes through the hotspot service, which is not to be had
+            // here: the attempt ends as not started, on the pool thread that made it.
+            var manager = NetworkManager.Instance;
+            manager.IsHotspotStarted = null;
+            typeof(NetworkManager).GetMethod("StartHostedNetwork", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(manager, new object[] { "CTHS_Test PC", "passphrase-1", 1000.0 });
+
+            TransferLoopback.WaitUntil(() => manager.IsHotspotStarted.HasValue, "hotspot attempt");
+            Assert.False(manager.IsHotspotStarted.Value);
+            manager.IsHotspotStarted = null;
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace Connect2.Models.Network
             {
                 proxy.Abort();
             }
-            proxy = new HostedNetworkProxy(Binding, Address);
+            proxy = new HostedNetworkProxy(Binding, Address) { IsEnabled = true };
             proxy.InnerChannel.Faulted += (sender, args) => InitializeClient();
         }
 
@@ -77,9 +77,8 @@ namespace Connect2.Models.Network
 
         public static void StartHostedNetwork()
         {
-            ServiceProxy.StartHostedNetwork();
-            // The flag is set only after the call returns, so an exception leaves it unchanged.
-            IsHostedNetworkStarted = true;
+            // The flag takes the service's answer, so a refused or failed start leaves it false.
+            IsHostedNetworkStarted = ServiceProxy.StartHostedNetwork();
         }
 
         public static void StopHostedNetwork()

@@ -42,6 +42,9 @@ namespace Connect2.Models.Network
 
         public const int Timeout = 1;
 
+        /// <summary>ERROR_TIMEOUT: the service did not run within the wait.</summary>
+        private const uint ErrorTimeout = 1460;
+
         /// <summary>Object for lock.</summary>
         private static readonly object L = new object();
 
@@ -113,8 +116,9 @@ namespace Connect2.Models.Network
         /// <summary>
         /// Start Hosted network service synchronously.
         /// </summary>
+        /// <param name="maxWaitTime">max time, in milliseconds, to wait for the service to run.</param>
         /// <returns>If the service was started successfully, returns true, otherwise false.</returns>
-        private static unsafe bool StartServiceSync()
+        private static unsafe bool StartServiceSync(double maxWaitTime)
         {
             Logger.Info($"begin to {nameof(StartServiceSync)}");
             var services = ServiceController.GetServices();
@@ -150,12 +154,17 @@ namespace Connect2.Models.Network
                 {
                     NativeMethods.EventDescriptor startEventDescriptor = new NativeMethods.EventDescriptor();
                     result = NativeMethods.EventWrite(h, ref startEventDescriptor, 0, null);
-                    // wait until service is started.
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
-                    // Set only after WaitForStatus returns, which has no timeout, so this thread
-                    // blocks until the service runs. StopHostedNetwork talks to the service only
-                    // when this flag is true.
-                    hotspotServiceStarted = true;
+                    // wait until service is started, at most maxWaitTime. StopHostedNetwork talks
+                    // to the service only when this flag is true.
+                    try
+                    {
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(maxWaitTime));
+                        hotspotServiceStarted = true;
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                        result = ErrorTimeout;
+                    }
                 }
 
                 NativeMethods.EventUnregister(h);
@@ -495,11 +504,20 @@ namespace Connect2.Models.Network
                     return;
                 }
 
-                // Ensure the hotspot service is installed and started
-                StartServiceSync();
+                try
+                {
+                    // Ensure the hotspot service is installed and started
+                    StartServiceSync(maxWaitTime);
 
-                // Runs even when StartServiceSync returned false.
-                IsHotspotStarted = StartHotspot(ssid, pwd);
+                    // Runs even when StartServiceSync returned false.
+                    IsHotspotStarted = StartHotspot(ssid, pwd);
+                }
+                catch (Exception ex)
+                {
+                    // An exception on this pool thread would end the process.
+                    Logger.Error(ex, "StartHostedNetwork: Caught unexpected exception");
+                    IsHotspotStarted = false;
+                }
             });
         }
 
