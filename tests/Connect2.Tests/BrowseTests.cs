@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CommonServiceLocator;
 using Connect2.Models;
@@ -9,6 +11,7 @@ using Connect2.Models.Core;
 using Connect2.Models.Protocol;
 using Connect2.Tests.Peers;
 using Connect2.Util;
+using Connect2.ViewModels;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -88,6 +91,34 @@ namespace Connect2.Tests
             Assert.Equal(Path.Combine(ServiceLocator.Current.GetInstance<Configuration>().DefaultThumbnailPath, phone.Id, "101.jpg"), first.DefaultThumbnail);
             Assert.Equal(jpeg, File.ReadAllBytes(first.DefaultThumbnail));
             Assert.False(page.Task.Result[1].HasThumbnail());
+        }
+
+        [Fact]
+        public void BrowseViewFillsItsCountedSlotsInPlace()
+        {
+            // As ConnectionViewModel.BrowsePhone makes it, on a thread with a synchronization context.
+            var test = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            var view = new VirtualCollectionView(new PhoneItemInfoProvider(context));
+            SynchronizationContext.SetSynchronizationContext(test);
+            var changes = new List<NotifyCollectionChangedAction>();
+            view.CollectionChanged += (sender, e) => { lock (changes) changes.Add(e.Action); };
+
+            Assert.Equal(0, view.Count);
+            phone.Expect(MessageType.BrowseCount);
+            phone.Send(MessageType.BrowseCountResult, new { browsetype = BrowseType.Image, count = 2 });
+            TransferLoopback.WaitUntil(() => view.Count == 2, "count");
+            Assert.Null(view[1]);
+            phone.Expect(MessageType.BrowseItems);
+            phone.Send(MessageType.BrowseItemsResult, new { browsetype = BrowseType.Image, offset = 0, files = new[] { Picture("101", "IMG_101.jpg"), Picture("102", "IMG_102.jpg") } });
+            TransferLoopback.WaitUntil(() => view[1] != null, "page");
+
+            // The two slots were counted already: they are replaced, not added.
+            Assert.Equal("IMG_102.jpg", view[1].ItemInfo.Name);
+            lock (changes)
+            {
+                Assert.Equal(new[] { "Reset", "Replace", "Replace" }, changes.Select(action => action.ToString()));
+            }
         }
 
         [Fact]

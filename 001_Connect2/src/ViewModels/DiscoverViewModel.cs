@@ -203,8 +203,8 @@ namespace Connect2.ViewModels
         }
 
         /// <summary>
-        /// Polls status on a thread-pool thread. Only the success branch marshals to the UI before
-        /// touching the DispatcherTimer and sending the message.
+        /// Polls status on a thread-pool thread. The no-adapter and success branches marshal to the
+        /// UI before touching the DispatcherTimer and sending the message.
         /// </summary>
         private void OnCheckNetTimerElapsed(object sender, ElapsedEventArgs e)
         {
@@ -214,20 +214,23 @@ namespace Connect2.ViewModels
             {
                 case NetworkManagerStatus.NoAdapter:
                     {
-                        checkNetDialogTimer.Stop();
-
-                        var message = new NotificationMessageAction<bool>(this, null, (result) =>
+                        DispatcherHelper.CheckBeginInvokeOnUI(() =>
                         {
-                            if (result == true)
+                            checkNetDialogTimer.Stop();
+
+                            var message = new NotificationMessageAction<bool>(this, null, (result) =>
                             {
-                                ResetCheckNetTimers();
-                            }
-                            else
-                            {
-                                System.Environment.Exit(0);
-                            }
+                                if (result == true)
+                                {
+                                    ResetCheckNetTimers();
+                                }
+                                else
+                                {
+                                    System.Environment.Exit(0);
+                                }
+                            });
+                            MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckNoAdapter");
                         });
-                        MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckNoAdapter");
                     }
                     break;
                 case NetworkManagerStatus.HasConnection:

@@ -283,9 +283,16 @@ namespace Connect2.ViewModels
             // the list shows as empty meanwhile.
             count = 0;
             IsLoading = true;
+            // A reply for filters that have changed since the request is dropped.
+            var type = this.FileTypeFilter;
+            var path = this.relativePathFilter;
 
-            provider.GetCountAsync(this.FileTypeFilter, this.relativePathFilter, count =>
+            provider.GetCountAsync(type, path, count =>
                 {
+                    if (type != this.FileTypeFilter || path != this.relativePathFilter)
+                    {
+                        return;
+                    }
                     this.count = count;
                     IsLoading = false;
 
@@ -301,14 +308,27 @@ namespace Connect2.ViewModels
             {
                 // The null placeholder marks the page as requested, so it is fetched once even if
                 // many indexes in it are read before the reply.
-                this.pages.Add(index, null);
+                // The reply stores its page from another thread, hence the lock.
+                lock (this.pages)
+                {
+                    this.pages.Add(index, null);
+                }
                 IsLoading = true;
+                var type = this.FileTypeFilter;
+                var path = this.relativePathFilter;
 
-                provider.GetItemsAsync(index, FileTypeFilter, relativePathFilter, (pageIndex, items) =>
+                provider.GetItemsAsync(index, type, path, (pageIndex, items) =>
                     {
+                        if (type != this.FileTypeFilter || path != this.relativePathFilter)
+                        {
+                            return;
+                        }
                         // The provider hands back the page number, so this stores the page under
                         // the same key that LoadPage reserved.
-                        pages[pageIndex] = items;
+                        lock (this.pages)
+                        {
+                            pages[pageIndex] = items;
+                        }
                         IsLoading = false;
 
                         synchronizationContext.Send(state =>
@@ -320,7 +340,10 @@ namespace Connect2.ViewModels
         private void Reset()
         {
             this.count = -1;
-            this.pages.Clear();
+            lock (this.pages)
+            {
+                this.pages.Clear();
+            }
             // Raised directly on the calling thread. Listeners then read Count again, which starts
             // a fresh count request under the new filters.
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));

@@ -338,8 +338,11 @@ namespace Connect2.ViewModels
             {
                 // A null entry marks the page as requested, so later reads of the same page do not
                 // send a new request. Until the items arrive, the indexer returns null for every
-                // slot in that page.
-                this.pages.Add(index, null);
+                // slot in that page. The reply stores its page from another thread, hence the lock.
+                lock (this.pages)
+                {
+                    this.pages.Add(index, null);
+                }
                 IsLoading = true;
 
                 provider.GetItemsAsync(index, this.FileTypeFilter, this.relativePathFilter, (type, path, pageIndex, items) =>
@@ -349,17 +352,21 @@ namespace Connect2.ViewModels
                         return;
                     }
 
-                    this.pages[pageIndex] = items;
+                    lock (this.pages)
+                    {
+                        this.pages[pageIndex] = items;
+                    }
                     this.IsLoading = false;
 
                     this.synchronizationContext?.Send(state =>
                     {
                         // Each item is announced with its absolute index, so page 2 with Size 50
-                        // starts at index 100.
+                        // starts at index 100. Count already holds these slots (read as null until
+                        // now), so each is a replacement, not an addition.
                         var startingIndex = pageIndex * provider.Size;
                         for (int i = 0; i < items.Count; i++)
                         {
-                            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items[i], startingIndex + i));
+                            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, items[i], null, startingIndex + i));
                         }
                     }, null);
                 });
@@ -370,7 +377,10 @@ namespace Connect2.ViewModels
         {
             // -1 means the count has not been requested. The next read of Count starts a new load.
             this.count = -1;
-            this.pages.Clear();
+            lock (this.pages)
+            {
+                this.pages.Clear();
+            }
             this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
     }

@@ -34,10 +34,7 @@ namespace Connect2.Views
         {
             // Raises ShowQR's Click event so the text link runs the same Click handlers as
             // pressing the button.
-            MouseButtonEventArgs args = new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left)
-            {
-                RoutedEvent = Button.ClickEvent
-            };
+            RoutedEventArgs args = new RoutedEventArgs(Button.ClickEvent);
             ShowQR.RaiseEvent(args);
         }
     }
