@@ -72,6 +72,7 @@ namespace Connect2.Tests
                 Assert.NotNull(reply);
                 Assert.Equal(ServiceLocator.Current.GetInstance<LocalDevice>().ID, reply.ID);
                 Assert.True(reply.IsBack);
+                Assert.Equal(Environment.OSVersion.Version, reply.OSVersion);
             }
             finally
             {

@@ -1,4 +1,6 @@
+using Connect2.Models.Core.Media;
 using Connect2.Models.Protocol;
+using Connect2.Util;
 using Xunit;
 
 namespace Connect2.Tests
@@ -19,6 +21,15 @@ namespace Connect2.Tests
             Assert.Equal("media-7", received.MediaId);
             Assert.Equal(PullResponse.NotFound, received.Response);
             Assert.Equal(new byte[] { 1, 2, 3 }, received.Thumbnail);
+        }
+
+        [Fact]
+        public void MediaJsonFillsTheItemAndItsKind()
+        {
+            var audio = Convertor.FromJson<AudioItem>("{\"id\":\"42\",\"fullpath\":\"/sdcard/Music/a.mp3\",\"size\":\"3000\",\"name\":\"a.mp3\",\"album\":\"Live\",\"duration\":185000,\"artist\":\"Band\"}");
+
+            Assert.Equal(new[] { "42", "/sdcard/Music/a.mp3", "3000", "a.mp3" }, new[] { audio.ID, audio.FullPath, audio.Size, audio.Name });
+            Assert.Equal(new object[] { "Live", 185000L, "Band" }, new object[] { audio.AlbumName, audio.Duration, audio.Artist });
         }
     }
 }

@@ -345,6 +345,51 @@ namespace Connect2.Tests
         }
 
         [Fact]
+        public void FolderCutOffResumesAfterTheFilesItHadSentWhole()
+        {
+            var album = app.Folder("Album");
+            File.WriteAllBytes(Path.Combine(album, "a.bin"), TransferLoopback.Content(20000, 9));
+            File.WriteAllBytes(Path.Combine(album, "b.bin"), TransferLoopback.Content(4 << 20, 10));
+            var pcId = "pc-" + Guid.NewGuid().ToString("N");
+            string runToken;
+            DirectoryItem item;
+
+            using (var pc = new PcPeer(pcId))
+            {
+                runToken = pc.RunToken;
+                var context = app.PairPc(pc);
+                item = (DirectoryItem)TransferLoopback.Items(album).Single();
+                context.Send(new[] { item });
+                pc.Expect(MessageType.FileList);
+                pc.Expect(MessageType.FileData);
+                pc.Dispose();
+                TransferLoopback.WaitUntil(() => context.State == ContextState.Failed && item.State == ItemInfoState.SocketError);
+            }
+
+            // The PC comes back holding the first file whole and 1,000 bytes of the second.
+            var whole = item.Children[0];
+            var rest = item.Children[1];
+            using (var pc = new PcPeer(pcId))
+            {
+                TransferLoopback.Requested(app.Sharable, pc.RequestPassword, device => device.UserName == pc.Name).Password = "4711";
+                Assert.True(pc.RunPasswordCheck("4711"));
+                var connect = pc.ConnectBody(1);
+                connect["runToken"] = runToken;
+                pc.Send(MessageType.Connect, connect);
+                pc.Expect(MessageType.Resume);
+                var resume = TransferLoopback.FileItemJson(item.FileId, album, item.Length, type: 2);
+                resume["transferredInBytes"] = whole.Length + 1000;
+                pc.Send(MessageType.ResumeList, new { itemList = new[] { resume }, totalcount = 1 });
+
+                var offsets = new List<long>();
+                var received = TransferLoopback.ReceiveData(pc, rest.Length - 1000, seen: msg => offsets.Add(msg.Offset));
+                Assert.Equal(new[] { rest.Name }, received.Keys);
+                Assert.Equal(1000, offsets[0]);
+                Assert.Equal(ItemInfoState.Completed, whole.State);
+            }
+        }
+
+        [Fact]
         public void FullLengthLeftoverTempFileIsRenamedNotAppendedTo()
         {
             var content = TransferLoopback.Content(12000, 7);

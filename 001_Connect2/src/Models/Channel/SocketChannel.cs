@@ -514,7 +514,7 @@ namespace Connect2.Models.Channel
 
         private void OnFault()
         {
-            if (this._state == State.Closing || this._state == State.Closed)
+            if (this._state == State.Closing || this._state == State.Closed || this._state == State.Faulted)
             {
                 return;
             }

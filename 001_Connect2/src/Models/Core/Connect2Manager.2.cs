@@ -165,9 +165,7 @@ namespace Connect2.Models.Core
 
         public void Reject(CoreContext context)
         {
-            // SecuredConnected returns here, so the reject message branch further down is never
-            // reached.
-            if (context.State == ContextState.Connected || context.State == ContextState.SecuredConnected)
+            if (context.State == ContextState.Connected)
             {
                 return;
             }

@@ -282,7 +282,7 @@ namespace Connect2.Models.Core
         {
             get
             {
-                return this.Config.Version;
+                return Environment.OSVersion.Version;
             }
         }
 

@@ -149,11 +149,12 @@ namespace Connect2.Models.Core
             // item completes.
             this.FullName = FileNamingHelper.RebuildAbsolutePath(Name, this.Root == null ? String.Empty : this.Root.Name, this.RelativePath, suffixal);
 
-            // A file of the expected length marks the item Completed. Any other existing file at
-            // the path makes GetNewName pick a fresh name.
+            // A file of the expected length marks the item Completed and is not opened again. Any
+            // other existing file at the path makes GetNewName pick a fresh name.
             if (this.IsExist(this.Length))
             {
                 this.State = ItemInfoState.Completed;
+                return;
             }
             else if (File.Exists(this.FullName))
             {

@@ -210,7 +210,7 @@ namespace Connect2.Models.Core
             {
             }
 
-            return false;
+            return true;
         }
 
         public static bool operator ==(ItemInfoBase a, ItemInfoBase b)

@@ -209,7 +209,7 @@ namespace Connect2.Models.Core
 
         public override Version OSVersion
         {
-            get { return config.Version; }
+            get { return Environment.OSVersion.Version; }
         }
 
         public override DeviceType Type

@@ -304,7 +304,10 @@ namespace Connect2.Models.Core
                         {
                             if (item.Length <= sentTotalLength)
                             {
+                                // Sent whole before the break: it is not sent again.
                                 sentTotalLength -= item.Length;
+                                item.State = ItemInfoState.Completed;
+                                ManagerItemState(item);
                             }
                             else
                             {

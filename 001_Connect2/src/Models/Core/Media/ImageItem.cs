@@ -8,13 +8,13 @@ namespace Connect2.Models.Core.Media
     public class ImageItem : MediaItem
     {
         [JsonProperty(PropertyName = "album")]
-        public string AlbumName { get; }
+        public string AlbumName { get; private set; }
 
         [JsonProperty(PropertyName = "height")]
-        public string Height { get; }
+        public string Height { get; private set; }
 
         [JsonProperty(PropertyName = "width")]
-        public string Width { get; }
+        public string Width { get; private set; }
 
     }
 }

@@ -8,12 +8,12 @@ namespace Connect2.Models.Core.Media
     public class MediaItem
     {
         [JsonProperty(PropertyName = "id")]
-        public string ID { get; }
+        public string ID { get; private set; }
         [JsonProperty(PropertyName = "fullpath")]
-        public string FullPath { get; }
+        public string FullPath { get; private set; }
         [JsonProperty(PropertyName = "size")]
-        public string Size { get; }
+        public string Size { get; private set; }
         [JsonProperty(PropertyName = "name")]
-        public string Name { get; }
+        public string Name { get; private set; }
     }
 }

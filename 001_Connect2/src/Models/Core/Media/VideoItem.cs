@@ -8,12 +8,12 @@ namespace Connect2.Models.Core.Media
     public class VideoItem : MediaItem
     {
         [JsonProperty(PropertyName = "album")]
-        public string AlbumName { get; }
+        public string AlbumName { get; private set; }
 
         [JsonProperty(PropertyName = "duration")]
-        public long Duration { get;}
+        public long Duration { get; private set; }
 
         [JsonProperty(PropertyName = "resolution")]
-        public string Resolution { get; }
+        public string Resolution { get; private set; }
     }
 }
