@@ -1,5 +1,5 @@
 // Stand-in for the maker's logging library (Evritra.Tools.Logging), with only the members that
-// 005_EvritraQualityStatsServices calls. It writes through NLog: messages at or above the severity
+// EvritraQualityStatsServices calls. It writes through NLog: messages at or above the severity
 // given to Setup go to the logger "Evritra.QualityStats" and, once LogDirectory is set, to the
 // error log file in that folder.
 namespace Evritra.Tools.Logging

@@ -1,5 +1,5 @@
 // Stand-in for the maker's internet-access library (Evritra.Tools.InternetAccess), with only the
-// member that 005_EvritraQualityStatsServices calls: it answers from the machine's network
+// member that EvritraQualityStatsServices calls: it answers from the machine's network
 // interfaces, as the connected-state check does, without contacting any host.
 namespace Evritra.Tools.InternetAccess
 {

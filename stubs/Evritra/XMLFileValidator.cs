@@ -1,5 +1,5 @@
 // Stand-in for the maker's certificate-validation library (Evritra.CertificateValidation), with only
-// the members that 005_EvritraQualityStatsServices calls: a file is trusted when it carries an XML
+// the members that EvritraQualityStatsServices calls: a file is trusted when it carries an XML
 // signature (SignedXml) over the whole document that verifies against the key in its KeyInfo. It
 // does not check who signed.
 namespace Evritra.CertificateValidation

@@ -1,5 +1,5 @@
 // Stand-in for the Windows Runtime Wi-Fi Direct publisher (Windows.Devices.WiFiDirect), with only
-// the members 002_Norvomex calls. There is no radio here: the publisher keeps its status and raises
+// the members Norvomex calls. There is no radio here: the publisher keeps its status and raises
 // StatusChanged on every Start and Stop, as the device does once it has switched.
 namespace Windows.Devices.WiFiDirect
 {
