@@ -167,7 +167,7 @@ namespace Connect2.Service
             {
                 // -1 is the state Unknown and marks a missing manager. A caller comparing with
                 // Connected sees it as not running.
-                return (NativeMethods.WlanHostedNetworkState)(-1);
+                return NativeMethods.WlanHostedNetworkState.Unknown;
             }
 
             return hostedNetworkManager.GetHostedNetworkStatus();
