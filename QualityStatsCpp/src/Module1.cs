@@ -6,7 +6,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
+using _003CCrtImplementationDetails_003E;
 using Evritra.QualityStats;
 
 internal partial class Module1
