@@ -1298,7 +1298,7 @@ internal partial class Module1
     internal static bool ShouldInitialize()
     {
         int num;
-        if (acq() && !ua || acr() && !uh && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
         {
             num = 1;
         }
@@ -1353,9 +1353,9 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultDomain(LanguageSupport* self)
     {
-        // Set before acu runs, so a failure there reports this message.
+        // Set before EnterDefaultDomain runs, so a failure there reports this message.
         SetErrorMessage((nj*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        acu();
+        EnterDefaultDomain();
     }
 
     [DebuggerStepThrough]
@@ -1374,22 +1374,22 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Process exit hook. It runs the native exit callbacks, and calls _cexit only if ue was set.
-    /// It then resets the native startup state to uninitialized so a later reload can initialize
-    /// again.
+    /// Process exit hook. It runs the native exit callbacks, and calls _cexit only if
+    /// initializedNativeFromCctor was set. It then resets the native startup state to
+    /// uninitialized so a later reload can initialize again.
     /// </summary>
     [SecurityCritical]
     internal unsafe static int ExitCallback(void* cookie)
     {
         _exit_callback();
-        ua = false;
-        if (ue)
+        initializedPerProcess = false;
+        if (initializedNativeFromCctor)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            ue = false;
+            initializedNativeFromCctor = false;
         }
-        uh = false;
+        initializedNative = false;
         return 0;
     }
 
@@ -1400,13 +1400,13 @@ internal partial class Module1
     {
         if (!(initialized == 0) && Interlocked.Exchange(ref unloadStarted, 1) == 0)
         {
-            // ub counts live initializations. The last one to go, reaching 0, also runs adm after
-            // the app-domain exit callbacks.
-            bool flag = Interlocked.Decrement(ref ub) == 0;
+            // allocatedModules counts live initializations. The last one to go, reaching 0, also runs
+            // UninitializeDefaultDomain after the app-domain exit callbacks.
+            bool flag = Interlocked.Decrement(ref allocatedModules) == 0;
             RunAppExitCallbacks();
             if (flag)
             {
-                adm();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -1418,11 +1418,11 @@ internal partial class Module1
     {
         try
         {
-            bool obj = Interlocked.Decrement(ref ub) == 0;
+            bool obj = Interlocked.Decrement(ref allocatedModules) == 0;
             RunAppExitCallbacks();
             if (obj)
             {
-                adm();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception nestedException)
@@ -1458,7 +1458,7 @@ internal partial class Module1
         try
         {
             SetErrorMessage((nj*)self, "The C++ module failed to load.\n");
-            // The Increment of ub sits in a finally under a constrained region, so it cannot be
+            // The Increment of allocatedModules sits in a finally under a constrained region, so it cannot be
             // cut off by a thread abort. flag then reliably records whether Cleanup has to
             // decrement it again.
             RuntimeHelpers.PrepareConstrainedRegions();
@@ -1467,10 +1467,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ub);
+                Interlocked.Increment(ref allocatedModules);
                 flag = true;
             }
-            adj(self);
+            InitializeModule(self);
         }
         catch (Exception innerException)
         {
@@ -1772,9 +1772,9 @@ internal partial class Module1
         if (InitializeLock() == flag)
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            ur = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            uv = ur;
-            us = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             num = 1;
         }
         return num;
