@@ -1547,10 +1547,10 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void SetLockObject(object value)
     {
-        // The raw handle is cleared before adz stores the new object, so GetLockHandle never
-        // returns a handle to a stale object.
+        // The raw handle is cleared before StoreLockObject stores the new object, so GetLockHandle
+        // never returns a handle to a stale object.
         lockHandle = null;
-        adz(value);
+        StoreLockObject(value);
     }
 
     [DebuggerStepThrough]
@@ -1559,7 +1559,7 @@ internal partial class Module1
     internal static bool HasLockObject()
     {
         int num;
-        if (aea() != null)
+        if (GetLockObject() != null)
         {
             num = 1;
         }
@@ -1589,7 +1589,7 @@ internal partial class Module1
         lockRefCount--;
         if (lockRefCount == 0)
         {
-            aeb();
+            DestroyLockObject();
         }
     }
 
@@ -1597,14 +1597,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void EnterLock()
     {
-        Monitor.Enter(aea());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(aea());
+        Monitor.Exit(GetLockObject());
     }
 
     [SecurityCritical]
