@@ -305,7 +305,7 @@ internal partial class Module1
     {
         // The managed collector's GCHandle lives at offset 4 of the native object, after its first
         // 4 bytes. Every forwarding method below reads it the same way.
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         // When the handle's target is null, the call is skipped and 0 is still returned, so native
         // callers cannot tell skipped from done.
         if (TryGetManagedImpl(impl) != null)
@@ -317,7 +317,7 @@ internal partial class Module1
 
     internal unsafe static void ResetSession([In][Out] QualityStatsCpp* self)
     {
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             GetManagedImpl(impl).ResetSession();
@@ -326,7 +326,7 @@ internal partial class Module1
 
     internal unsafe static void Cancel([In][Out] QualityStatsCpp* self)
     {
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             GetManagedImpl(impl).Cancel();
@@ -338,7 +338,7 @@ internal partial class Module1
     {
         // Defaults to true when no managed collector is attached.
         bool result = true;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = GetManagedImpl(impl).AreMetricsEnabled();
@@ -351,7 +351,7 @@ internal partial class Module1
     {
         // Defaults to true when no managed collector is attached.
         bool result = true;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = GetManagedImpl(impl).CanUserChangeOptinSetting();
@@ -363,7 +363,7 @@ internal partial class Module1
     {
         // 6 is the SettingReason returned when no managed collector is attached.
         int result = 6;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = (int)GetManagedImpl(impl).GetOptInSettingLocation();
@@ -373,7 +373,7 @@ internal partial class Module1
 
     internal unsafe static void SetUserOptInState([In][Out] QualityStatsCpp* self, [MarshalAs(UnmanagedType.U1)] bool userOptedIn)
     {
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             GetManagedImpl(impl).SetUserOptInState(userOptedIn);
@@ -384,7 +384,7 @@ internal partial class Module1
     internal unsafe static bool DoesCacheContainData([In][Out] QualityStatsCpp* self)
     {
         bool result = false;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = GetManagedImpl(impl).DoesCacheContainData();
@@ -396,7 +396,7 @@ internal partial class Module1
     internal unsafe static bool FlushCache([In][Out] QualityStatsCpp* self)
     {
         bool result = false;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = GetManagedImpl(impl).FlushCache();
@@ -412,7 +412,7 @@ internal partial class Module1
     internal unsafe static bool LogEvent([In][Out] QualityStatsCpp* self, [In][Out] char* eventName, eVarElement_t* eVarArray, uint iNumEvars, [In][Out] char* category, [In][Out] char* subCategory, EventPriority_t iPriority)
     {
         bool result = false;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null && eventName != null && eVarArray != null && 0 < iNumEvars)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -444,7 +444,7 @@ internal partial class Module1
     internal unsafe static LogEventStatus_t LogEventWaited([In][Out] QualityStatsCpp* self, [In][Out] char* eventName, eVarElement_t* eVarArray, uint iNumEvars, [In][Out] char* category, [In][Out] char* subCategory, EventPriority_t iPriority)
     {
         LogEventStatus_t result = LogEventStatus_t.LOGEVENTRESULTFAIL_UNINITIALIZED;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null && eventName != null && eVarArray != null && 0 < iNumEvars)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -470,7 +470,7 @@ internal partial class Module1
         // The default opt-in state comes from a static member. The collector lookup only has to
         // succeed. Without a collector, the result is true.
         bool result = true;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             GetManagedImpl(impl);
@@ -486,7 +486,7 @@ internal partial class Module1
         bool result = false;
         if (wcMtm != null)
         {
-            ch* impl = (ch*)((byte*)self + 4);
+            EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
             if (TryGetManagedImpl(impl) != null)
             {
                 string value = new string(wcMtm);
@@ -506,7 +506,7 @@ internal partial class Module1
         bool result = false;
         if (wcBrand != null)
         {
-            ch* impl = (ch*)((byte*)self + 4);
+            EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
             if (TryGetManagedImpl(impl) != null)
             {
                 string value = new string(wcBrand);
@@ -526,7 +526,7 @@ internal partial class Module1
         bool result = false;
         if (wcSubBrand != null)
         {
-            ch* impl = (ch*)((byte*)self + 4);
+            EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
             if (TryGetManagedImpl(impl) != null)
             {
                 string value = new string(wcSubBrand);
@@ -546,7 +546,7 @@ internal partial class Module1
         bool result = false;
         if (wcFamily != null)
         {
-            ch* impl = (ch*)((byte*)self + 4);
+            EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
             if (TryGetManagedImpl(impl) != null)
             {
                 string value = new string(wcFamily);
@@ -564,7 +564,7 @@ internal partial class Module1
     internal unsafe static bool IsDebug([In][Out] QualityStatsCpp* self)
     {
         bool result = false;
-        ch* impl = (ch*)((byte*)self + 4);
+        EvritraQualityStatsHandle* impl = (EvritraQualityStatsHandle*)((byte*)self + 4);
         if (TryGetManagedImpl(impl) != null)
         {
             result = GetManagedImpl(impl).Debug;
@@ -573,24 +573,24 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Runs the destructor wc and then frees the 44 bytes. A null pointer is ignored.
+    /// Runs DestroyQualityStatsCpp and then frees the 44 bytes. A null pointer is ignored.
     /// </summary>
     internal unsafe static void DestroyAndFree([In][Out] QualityStatsCpp* p)
     {
         if (p != null)
         {
-            wc(p);
+            DestroyQualityStatsCpp(p);
             delete((void*)p, 44u);
         }
     }
 
     /// <summary>
-    /// Flag bit 0 decides whether the memory is freed after destruction. Without it, only wc runs,
-    /// for objects whose memory is owned elsewhere.
+    /// Flag bit 0 decides whether the memory is freed after destruction. Without it, only
+    /// DestroyQualityStatsCpp runs, for objects whose memory is owned elsewhere.
     /// </summary>
     internal unsafe static void* DeletingDestructor([In][Out] QualityStatsCpp* self, uint flags)
     {
-        wc(self);
+        DestroyQualityStatsCpp(self);
         if ((flags & 1u) != 0)
         {
             delete((void*)self, 44u);
@@ -603,9 +603,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Allocates the 44-byte QualityStatsCpp and constructs it with wa. If the constructor throws,
-    /// flag stays false and the finally block frees the raw memory. Returns null if the allocation
-    /// returned null.
+    /// Allocates the 44-byte QualityStatsCpp and constructs it with ConstructQualityStatsCpp. If the
+    /// constructor throws, flag stays false and the finally block frees the raw memory. Returns null
+    /// if the allocation returned null.
     /// </summary>
     internal unsafe static IQualityStatsCollector* GetQualityStatsCollector(char* appName, char* appVersion, char* installFolder, char* appID, char* appDeliveryChannel, [MarshalAs(UnmanagedType.U1)] bool debug)
     {
@@ -616,7 +616,7 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                ptr2 = wa(ptr, appName, appVersion, installFolder, appID, appDeliveryChannel, debug);
+                ptr2 = ConstructQualityStatsCpp(ptr, appName, appVersion, installFolder, appID, appDeliveryChannel, debug);
             }
             else
             {
@@ -652,22 +652,22 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static EvritraQualityStats GetManagedImpl(ch* self)
+    internal unsafe static EvritraQualityStats GetManagedImpl(EvritraQualityStatsHandle* self)
     {
-        // The first 4 bytes of ch hold a GCHandle made by AllocManagedImpl. Casting it back
-        // assumes a 32-bit handle value.
+        // The first 4 bytes of EvritraQualityStatsHandle hold a GCHandle made by AllocManagedImpl.
+        // Casting it back assumes a 32-bit handle value.
         return (EvritraQualityStats)((GCHandle)new IntPtr((void*)(*(uint*)self))).Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static EvritraQualityStats TryGetManagedImpl(ch* self)
+    internal unsafe static EvritraQualityStats TryGetManagedImpl(EvritraQualityStatsHandle* self)
     {
         return (EvritraQualityStats)((GCHandle)new IntPtr((void*)(*(uint*)self))).Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ch* SetManagedImpl([In][Out] ch* self, EvritraQualityStats value)
+    internal unsafe static EvritraQualityStatsHandle* SetManagedImpl([In][Out] EvritraQualityStatsHandle* self, EvritraQualityStats value)
     {
         // Replaces the target of the existing handle rather than allocating a new one, so the
         // native slot stays the same.
@@ -678,7 +678,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeManagedImpl([In][Out] ch* self)
+    internal unsafe static void FreeManagedImpl([In][Out] EvritraQualityStatsHandle* self)
     {
         ((GCHandle)new IntPtr((void*)(*(uint*)self))).Free();
         *(int*)self = 0;
@@ -686,7 +686,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static ch* AllocManagedImpl([In][Out] ch* self)
+    internal unsafe static EvritraQualityStatsHandle* AllocManagedImpl([In][Out] EvritraQualityStatsHandle* self)
     {
         *(int*)self = (int)(IntPtr)GCHandle.Alloc(null);
         return self;
@@ -1354,7 +1354,7 @@ internal partial class Module1
     internal unsafe static void InitializeDefaultDomain(LanguageSupport* self)
     {
         // Set before EnterDefaultDomain runs, so a failure there reports this message.
-        SetErrorMessage((nj*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((StringHandle*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         EnterDefaultDomain();
     }
 
@@ -1363,7 +1363,7 @@ internal partial class Module1
     internal unsafe static void InitializeUninitializer(LanguageSupport* self)
     {
         // Registers DomainUnload, so the exit callbacks run when the appdomain goes away.
-        SetErrorMessage((nj*)self, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((StringHandle*)self, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -1438,14 +1438,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* self)
     {
-        AllocErrorMessage((nj*)self);
+        AllocErrorMessage((StringHandle*)self);
         return self;
     }
 
     [SecurityCritical]
     internal unsafe static void DestroyLanguageSupport(LanguageSupport* self)
     {
-        FreeErrorMessage((nj*)self);
+        FreeErrorMessage((StringHandle*)self);
     }
 
     [DebuggerStepThrough]
@@ -1457,7 +1457,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetErrorMessage((nj*)self, "The C++ module failed to load.\n");
+            SetErrorMessage((StringHandle*)self, "The C++ module failed to load.\n");
             // The Increment of allocatedModules sits in a finally under a constrained region, so it cannot be
             // cut off by a thread abort. flag then reliably records whether Cleanup has to
             // decrement it again.
@@ -1478,7 +1478,7 @@ internal partial class Module1
             {
                 Cleanup(self, innerException);
             }
-            ThrowModuleLoadException(GetErrorMessage((nj*)self), innerException);
+            ThrowModuleLoadException(GetErrorMessage((StringHandle*)self), innerException);
         }
         catch
         {
@@ -1486,21 +1486,21 @@ internal partial class Module1
             {
                 Cleanup(self, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((nj*)self), null);
+            ThrowModuleLoadException(GetErrorMessage((StringHandle*)self), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GetErrorMessage(nj* s)
+    internal unsafe static string GetErrorMessage(StringHandle* s)
     {
-        // The error message is kept behind a GCHandle in the first 4 bytes of nj, the same layout
-        // as the collector handle.
+        // The error message is kept behind a GCHandle in the first 4 bytes of StringHandle, the same
+        // layout as the collector handle.
         return (string)((GCHandle)new IntPtr((void*)(*(uint*)s))).Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static nj* SetErrorMessage(nj* s, string value)
+    internal unsafe static StringHandle* SetErrorMessage(StringHandle* s, string value)
     {
         GCHandle handle = (GCHandle)new IntPtr((void*)(*(uint*)s));
         handle.Target = value;
@@ -1509,7 +1509,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeErrorMessage(nj* s)
+    internal unsafe static void FreeErrorMessage(StringHandle* s)
     {
         ((GCHandle)new IntPtr((void*)(*(uint*)s))).Free();
         *(int*)s = 0;
@@ -1517,7 +1517,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static nj* AllocErrorMessage(nj* s)
+    internal unsafe static StringHandle* AllocErrorMessage(StringHandle* s)
     {
         *(int*)s = (int)(IntPtr)GCHandle.Alloc(null);
         return s;
