@@ -126,7 +126,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, ExactSpelling = false)]
-    internal static extern void aev();
+    internal static extern void _Xbad_alloc();
 
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
@@ -692,118 +692,118 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static void DestroyString([In][Out] std.bz* s)
+    internal unsafe static void DestroyString([In][Out] std.basic_string* s)
     {
-        xt(s, true, 0u);
+        TidyString(s, true, 0u);
     }
 
     /// <summary>
-    /// Zeroes the size and capacity words at offsets 16 and 20 first, so xt sees an empty string.
-    /// Then xv copies all of _Right, since uint.MaxValue means everything from offset 0.
+    /// Zeroes the size and capacity words at offsets 16 and 20 first, so TidyString sees an empty string.
+    /// Then AssignString copies all of _Right, since uint.MaxValue means everything from offset 0.
     /// </summary>
     [SpecialName]
-    internal unsafe static std.bz* CopyString([In][Out] std.bz* s, std.bz* _Right)
+    internal unsafe static std.basic_string* CopyString([In][Out] std.basic_string* s, std.basic_string* _Right)
     {
         *(int*)((byte*)s + 16) = 0;
         *(int*)((byte*)s + 20) = 0;
-        xt(s, false, 0u);
-        xv(s, _Right, 0u, uint.MaxValue);
+        TidyString(s, false, 0u);
+        AssignString(s, _Right, 0u, uint.MaxValue);
         return s;
     }
 
-    internal unsafe static std.dq* SelectAllocator(std.dq* s, std.dq* other, std._Nil A_0)
+    internal unsafe static std._Wrap_alloc* SelectAllocator(std._Wrap_alloc* s, std._Wrap_alloc* other, std._Nil A_0)
     {
         return other;
     }
 
-    internal unsafe static uint* GetSizeField(std.ds* s)
+    internal unsafe static uint* GetSizeField(std._String_alloc* s)
     {
         return (uint*)((byte*)s + 16);
     }
 
-    internal unsafe static std.dq* GetBaseAllocator(std.ds* s)
+    internal unsafe static std._Wrap_alloc* GetBaseAllocator(std._String_alloc* s)
     {
-        return (std.dq*)s;
+        return (std._Wrap_alloc*)s;
     }
 
-    internal unsafe static std.dq* GetBaseAllocatorConst(std.ds* s)
+    internal unsafe static std._Wrap_alloc* GetBaseAllocatorConst(std._String_alloc* s)
     {
-        return (std.dq*)s;
+        return (std._Wrap_alloc*)s;
     }
 
-    internal unsafe static std.ds* InitStringValue([In][Out] std.ds* s, std.dt* _Al)
+    internal unsafe static std._String_alloc* InitStringValue([In][Out] std._String_alloc* s, std.allocator* _Al)
     {
         *(int*)((byte*)s + 16) = 0;
         *(int*)((byte*)s + 20) = 0;
         return s;
     }
 
-    internal unsafe static uint GetStringSize(std.bz* s)
+    internal unsafe static uint GetStringSize(std.basic_string* s)
     {
         return (uint)(*(int*)((byte*)s + 16));
     }
 
-    internal unsafe static std.dq* GetPairAllocator(std.eg* s)
+    internal unsafe static std._Wrap_alloc* GetPairAllocator(std._Compressed_pair* s)
     {
-        return (std.dq*)s;
+        return (std._Wrap_alloc*)s;
     }
 
-    internal unsafe static std.dq* GetPairAllocatorConst(std.eg* s)
+    internal unsafe static std._Wrap_alloc* GetPairAllocatorConst(std._Compressed_pair* s)
     {
-        return (std.dq*)s;
+        return (std._Wrap_alloc*)s;
     }
 
-    internal unsafe static std.dt* AssignAllocator([In][Out] std.dt* s, std.dt* _Al)
+    internal unsafe static std.allocator* AssignAllocator([In][Out] std.allocator* s, std.allocator* _Al)
     {
         return s;
     }
 
-    internal unsafe static void DeallocateChars([In][Out] std.dq* s, sbyte* _Ptr, uint _Count)
+    internal unsafe static void DeallocateChars([In][Out] std._Wrap_alloc* s, sbyte* _Ptr, uint _Count)
     {
         DeallocateBytes(_Ptr, _Count);
     }
 
-    internal unsafe static std.dq* ConvertAllocator([In][Out] std.dq* s, std.dt* _Right)
+    internal unsafe static std._Wrap_alloc* ConvertAllocator([In][Out] std._Wrap_alloc* s, std.allocator* _Right)
     {
         return s;
     }
 
-    internal unsafe static uint* GetCapacityField(std.ds* s)
+    internal unsafe static uint* GetCapacityField(std._String_alloc* s)
     {
         return (uint*)((byte*)s + 20);
     }
 
-    internal unsafe static uint* GetSizeFieldConst(std.ds* s)
+    internal unsafe static uint* GetSizeFieldConst(std._String_alloc* s)
     {
         return (uint*)((byte*)s + 16);
     }
 
-    internal unsafe static std.eh._Bxty* GetBuffer(std.ds* s)
+    internal unsafe static std._String_val._Bxty* GetBuffer(std._String_alloc* s)
     {
-        return (std.eh._Bxty*)s;
+        return (std._String_val._Bxty*)s;
     }
 
-    internal unsafe static std.eh* GetStringValue(std.ds* s)
+    internal unsafe static std._String_val* GetStringValue(std._String_alloc* s)
     {
-        return (std.eh*)s;
+        return (std._String_val*)s;
     }
 
-    internal unsafe static std.eh* GetStringValueConst(std.ds* s)
+    internal unsafe static std._String_val* GetStringValueConst(std._String_alloc* s)
     {
-        return (std.eh*)s;
+        return (std._String_val*)s;
     }
 
-    internal unsafe static std.eh* GetPairValue(std.eg* s)
+    internal unsafe static std._String_val* GetPairValue(std._Compressed_pair* s)
     {
-        return (std.eh*)s;
+        return (std._String_val*)s;
     }
 
-    internal unsafe static std.eh* GetPairValueConst(std.eg* s)
+    internal unsafe static std._String_val* GetPairValueConst(std._Compressed_pair* s)
     {
-        return (std.eh*)s;
+        return (std._String_val*)s;
     }
 
-    internal unsafe static uint GetMaxStringSize(std.bz* s)
+    internal unsafe static uint GetMaxStringSize(std.basic_string* s)
     {
         // One less than uint.MaxValue.
         return 4294967294u;
@@ -815,55 +815,55 @@ internal partial class Module1
         return s;
     }
 
-    internal unsafe static void DeallocateCharsFromAllocator([In][Out] std.dt* s, sbyte* _Ptr, uint _Count)
+    internal unsafe static void DeallocateCharsFromAllocator([In][Out] std.allocator* s, sbyte* _Ptr, uint _Count)
     {
         DeallocateBytes(_Ptr, _Count);
     }
 
     [SpecialName]
-    internal unsafe static std.dt* CopyAllocator([In][Out] std.dt* s, std.dt* A_0)
+    internal unsafe static std.allocator* CopyAllocator([In][Out] std.allocator* s, std.allocator* A_0)
     {
         return s;
     }
 
-    internal unsafe static uint GetMaxAllocSize(std.dq* s, std._Nil A_0)
+    internal unsafe static uint GetMaxAllocSize(std._Wrap_alloc* s, std._Nil A_0)
     {
         return uint.MaxValue;
     }
 
-    internal unsafe static sbyte* AllocateChars(std.dq* s, uint _Count)
+    internal unsafe static sbyte* AllocateChars(std._Wrap_alloc* s, uint _Count)
     {
         return AllocateBytes(_Count, null, _Try_aligned_allocation: true);
     }
 
-    internal unsafe static uint GetAllocatorMaxSize(std.dt* _Al)
+    internal unsafe static uint GetAllocatorMaxSize(std.allocator* _Al)
     {
         return uint.MaxValue;
     }
 
-    internal unsafe static sbyte* AllocateCharsFromAllocator(std.dt* s, uint _Count)
+    internal unsafe static sbyte* AllocateCharsFromAllocator(std.allocator* s, uint _Count)
     {
         return AllocateBytes(_Count, null, _Try_aligned_allocation: true);
     }
 
-    internal unsafe static uint GetAllocatorMaxSizeConst(std.dt* s)
+    internal unsafe static uint GetAllocatorMaxSizeConst(std.allocator* s)
     {
         return uint.MaxValue;
     }
 
-    internal unsafe static std.dt* ForwardAllocator([In][Out] std.dt* _Arg)
+    internal unsafe static std.allocator* ForwardAllocator([In][Out] std.allocator* _Arg)
     {
         return _Arg;
     }
 
-    internal unsafe static std.eg* InitPair([In][Out] std.eg* s, std._One_then_variadic_args_t __unnamed000, std.dt* _Val1)
+    internal unsafe static std._Compressed_pair* InitPair([In][Out] std._Compressed_pair* s, std._One_then_variadic_args_t __unnamed000, std.allocator* _Val1)
     {
         *(int*)((byte*)s + 16) = 0;
         *(int*)((byte*)s + 20) = 0;
         return s;
     }
 
-    internal unsafe static void DestroyPointer([In][Out] std.dq* s, sbyte** _Ptr)
+    internal unsafe static void DestroyPointer([In][Out] std._Wrap_alloc* s, sbyte** _Ptr)
     {
     }
 
@@ -872,7 +872,7 @@ internal partial class Module1
         return _Val;
     }
 
-    internal unsafe static void ConstructPointer([In][Out] std.dq* s, sbyte** _Ptr, sbyte** _Ptr2)
+    internal unsafe static void ConstructPointer([In][Out] std._Wrap_alloc* s, sbyte** _Ptr, sbyte** _Ptr2)
     {
         if (_Ptr != null)
         {
@@ -929,10 +929,10 @@ internal partial class Module1
         {
             uint blockSize = _Count + 35u;
             // If adding 35 wraps past uint.MaxValue, the sum comes out no larger than _Count, and
-            // aev is called instead of allocating a block that is too small.
+            // _Xbad_alloc is called instead of allocating a block that is too small.
             if (blockSize <= _Count)
             {
-                aev();
+                _Xbad_alloc();
             }
             uint raw_address_slot = (uint)@new(blockSize);
             if (raw_address_slot == 0)
@@ -953,7 +953,7 @@ internal partial class Module1
         return (sbyte*)ptr;
     }
 
-    internal unsafe static std.eh* InitValue([In][Out] std.eh* s)
+    internal unsafe static std._String_val* InitValue([In][Out] std._String_val* s)
     {
         *(int*)((byte*)s + 16) = 0;
         *(int*)((byte*)s + 20) = 0;
@@ -972,12 +972,12 @@ internal partial class Module1
         return s;
     }
 
-    internal unsafe static std.dt* ForwardAllocatorConst([In][Out] std.dt* _Arg)
+    internal unsafe static std.allocator* ForwardAllocatorConst([In][Out] std.allocator* _Arg)
     {
         return _Arg;
     }
 
-    internal unsafe static void DestroyAllocatedPointer([In][Out] std.dt* _Al, sbyte** _Ptr)
+    internal unsafe static void DestroyAllocatedPointer([In][Out] std.allocator* _Al, sbyte** _Ptr)
     {
     }
 
@@ -991,7 +991,7 @@ internal partial class Module1
         return _Arg;
     }
 
-    internal unsafe static void ConstructAllocatedPointer([In][Out] std.dt* _Al, sbyte** _Ptr, sbyte** _Ptr2)
+    internal unsafe static void ConstructAllocatedPointer([In][Out] std.allocator* _Al, sbyte** _Ptr, sbyte** _Ptr2)
     {
         if (_Ptr != null)
         {
@@ -999,11 +999,11 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void DestroyPointerWithAllocator([In][Out] std.dt* s, sbyte** _Ptr)
+    internal unsafe static void DestroyPointerWithAllocator([In][Out] std.allocator* s, sbyte** _Ptr)
     {
     }
 
-    internal unsafe static void ConstructPointerWithAllocator([In][Out] std.dt* s, sbyte** _Ptr, sbyte** _Ptr2)
+    internal unsafe static void ConstructPointerWithAllocator([In][Out] std.allocator* s, sbyte** _Ptr, sbyte** _Ptr2)
     {
         if (_Ptr != null)
         {
