@@ -62,7 +62,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe char* aen([In][Out] ATL.di* p0);
+    internal static extern unsafe char* GetStringChars([In][Out] ATL.CSimpleStringT* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -76,7 +76,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe ATL.er* aeo([In][Out] ATL.er* p0, [In][Out] char* p1);
+    internal static extern unsafe ATL.CStringT* AssignCString([In][Out] ATL.CStringT* p0, [In][Out] char* p1);
 
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, ExactSpelling = false)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -86,17 +86,17 @@ internal partial class Module1
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe ATL.er* aeo([In][Out] ATL.er* p0, [In][Out] ATL.er* p1);
+    internal static extern unsafe ATL.CStringT* AssignCString([In][Out] ATL.CStringT* p0, [In][Out] ATL.CStringT* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void aeq([In][Out] ATL.er* p0);
+    internal unsafe static extern void DestroyCString([In][Out] ATL.CStringT* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
-    internal unsafe static extern ATL.di* aer([In][Out] ATL.di* p0, [In][Out] ATL.IAtlStringMgr* p1);
+    internal unsafe static extern ATL.CSimpleStringT* ConstructSimpleString([In][Out] ATL.CSimpleStringT* p0, [In][Out] ATL.IAtlStringMgr* p1);
 
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
@@ -106,12 +106,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal unsafe static extern void aes([In][Out] ATL.di* p0);
+    internal unsafe static extern void DestroySimpleString([In][Out] ATL.CSimpleStringT* p0);
 
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal unsafe static extern ATL.er* aet([In][Out] ATL.er* p0);
+    internal unsafe static extern ATL.CStringT* ConstructCString([In][Out] ATL.CStringT* p0);
 
     [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl, ExactSpelling = false)]
     [SuppressUnmanagedCodeSecurity]
@@ -1110,7 +1110,7 @@ internal partial class Module1
     {
         // Only the embedded string at offset 20 is reinitialized. Nothing else is copied from
         // arSrc.
-        aet((ATL.er*)((byte*)self + 20));
+        ConstructCString((ATL.CStringT*)((byte*)self + 20));
         return self;
     }
 
