@@ -604,51 +604,40 @@ internal partial class Module1
 
     /// <summary>
     /// Allocates the 44-byte QualityStatsCpp and constructs it with ConstructQualityStatsCpp. If the
-    /// constructor throws, flag stays false and the finally block frees the raw memory. Returns null
-    /// if the allocation returned null.
+    /// constructor throws, constructed stays false and the finally block frees the raw memory.
+    /// Returns null if the allocation returned null.
     /// </summary>
     internal unsafe static IQualityStatsCollector* GetQualityStatsCollector(char* appName, char* appVersion, char* installFolder, char* appID, char* appDeliveryChannel, [MarshalAs(UnmanagedType.U1)] bool debug)
     {
-        QualityStatsCpp* ptr = (QualityStatsCpp*)(void*)@new(44u);
-        bool flag = false;
-        QualityStatsCpp* ptr2;
+        QualityStatsCpp* memory = (QualityStatsCpp*)@new(44u);
+        bool constructed = false;
+        QualityStatsCpp* collector;
         try
         {
-            if (ptr != null)
+            if (memory != null)
             {
-                ptr2 = ConstructQualityStatsCpp(ptr, appName, appVersion, installFolder, appID, appDeliveryChannel, debug);
+                collector = ConstructQualityStatsCpp(memory, appName, appVersion, installFolder, appID, appDeliveryChannel, debug);
             }
             else
             {
-                ptr2 = null;
+                collector = null;
             }
-            flag = true;
+            constructed = true;
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
-                delete((void*)ptr, 44u);
+                delete((void*)memory, 44u);
             }
         }
-        return (IQualityStatsCollector*)ptr2;
+        return (IQualityStatsCollector*)collector;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IsImplMissing(QualityStatsCpp* self, EvritraQualityStats thing)
+    internal unsafe static bool IsImplMissing(QualityStatsCpp* self, EvritraQualityStats impl)
     {
-        bool flag = false;
-        bool result;
-        if ((object)thing != null)
-        {
-            result = flag;
-        }
-        else
-        {
-            result = true;
-        }
-        flag = result;
-        return flag;
+        return impl == null;
     }
 
     [SecuritySafeCritical]
@@ -1263,25 +1252,15 @@ internal partial class Module1
         // Builds the Guid field by field from the native _GUID layout: a 4-byte Data1, two 2-byte
         // fields, then 8 single bytes, for 16 bytes in all.
         byte* bytes = (byte*)guid;
-        Guid result = new Guid(*(uint*)bytes, *(ushort*)(bytes + 4), *(ushort*)(bytes + 6), *(bytes + 8), *(bytes + 9), *(bytes + 10), *(bytes + 11), *(bytes + 12), *(bytes + 13), *(bytes + 14), *(bytes + 15));
-        return result;
+        return new Guid(*(uint*)bytes, *(ushort*)(bytes + 4), *(ushort*)(bytes + 6), *(bytes + 8), *(bytes + 9), *(bytes + 10), *(bytes + 11), *(bytes + 12), *(bytes + 13), *(bytes + 14), *(bytes + 15));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        int num;
         // Managed code may run only when the native DllMain reason is above 1. Under this check,
         // reasons 0 and 1 are treated as not allowed.
-        if (__scrt_native_dllmain_reason > 1)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return num != 0;
+        return __scrt_native_dllmain_reason > 1;
     }
 
     [SecuritySafeCritical]
@@ -1297,16 +1276,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldInitialize()
     {
-        int num;
-        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return (byte)num != 0;
+        return HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1402,9 +1372,9 @@ internal partial class Module1
         {
             // allocatedModules counts live initializations. The last one to go, reaching 0, also runs
             // UninitializeDefaultDomain after the app-domain exit callbacks.
-            bool flag = Interlocked.Decrement(ref allocatedModules) == 0;
+            bool lastModule = Interlocked.Decrement(ref allocatedModules) == 0;
             RunAppExitCallbacks();
-            if (flag)
+            if (lastModule)
             {
                 UninitializeDefaultDomain();
             }
@@ -1418,9 +1388,9 @@ internal partial class Module1
     {
         try
         {
-            bool obj = Interlocked.Decrement(ref allocatedModules) == 0;
+            bool lastModule = Interlocked.Decrement(ref allocatedModules) == 0;
             RunAppExitCallbacks();
-            if (obj)
+            if (lastModule)
             {
                 UninitializeDefaultDomain();
             }
@@ -1453,14 +1423,14 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal unsafe static void InitializeLanguageSupport(LanguageSupport* self)
     {
-        bool flag = false;
+        bool counted = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
             SetErrorMessage((StringHandle*)self, "The C++ module failed to load.\n");
-            // The Increment of allocatedModules sits in a finally under a constrained region, so it cannot be
-            // cut off by a thread abort. flag then reliably records whether Cleanup has to
-            // decrement it again.
+            // The Increment of allocatedModules sits in a finally under a constrained region, so it
+            // cannot be cut off by a thread abort. counted then reliably records whether Cleanup has
+            // to decrement it again.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1468,13 +1438,13 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref allocatedModules);
-                flag = true;
+                counted = true;
             }
             InitializeModule(self);
         }
         catch (Exception innerException)
         {
-            if (flag)
+            if (counted)
             {
                 Cleanup(self, innerException);
             }
@@ -1482,7 +1452,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (counted)
             {
                 Cleanup(self, null);
             }
@@ -1558,16 +1528,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasLockObject()
     {
-        int num;
-        if (GetLockObject() != null)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return (byte)num != 0;
+        return GetLockObject() != null;
     }
 
     [DebuggerStepThrough]
