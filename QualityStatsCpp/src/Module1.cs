@@ -1620,62 +1620,58 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
     {
-        bool flag = true;
         delegate*<void> registered = null;
         if (func == null)
         {
             return -1;
         }
-        if (TryEnterLock() == flag)
+        if (TryEnterLock())
         {
             try
             {
                 try
                 {
-                    delegate*<void>* ptr = (delegate*<void>*)DecodePointer(*(void**)__ponexitbegin_e);
-                    delegate*<void>* ptr3 = (delegate*<void>*)DecodePointer(*(void**)__ponexitend_e);
-                    // num2 is the used part of the table in bytes. Each entry is a 4-byte pointer,
-                    // so num2 >> 2 is the entry count.
-                    int num2 = (int)((byte*)ptr3 - (byte*)ptr);
+                    delegate*<void>* begin = (delegate*<void>*)DecodePointer(*(void**)__ponexitbegin_e);
+                    delegate*<void>* end = (delegate*<void>*)DecodePointer(*(void**)__ponexitend_e);
+                    // usedBytes is the used part of the table in bytes. Each entry is a 4-byte pointer,
+                    // so usedBytes >> 2 is the entry count.
+                    int usedBytes = (int)((byte*)end - (byte*)begin);
                     // The table is full when the count reaches the capacity. Capacity is a count
                     // of entries, not bytes. The unsigned subtraction means a capacity of 0 wraps
                     // to uint.MaxValue, so that case also counts as full.
-                    if ((uint)(*(int*)__pexit_list_size - 1) < (uint)(num2 >> 2))
+                    if ((uint)(*(int*)__pexit_list_size - 1) < (uint)(usedBytes >> 2))
                     {
                         try
                         {
                             // Growth first tries to add min(capacity*4 bytes, 2048 bytes). With 32
-                            // entries, num3 is 128 and the new block is 256 bytes. The entry count
+                            // entries, listBytes is 128 and the new block is 256 bytes. The entry count
                             // then grows by min(capacity, 512), so 32 becomes 64.
-                            uint num3 = (uint)(*(int*)__pexit_list_size * 4);
-                            uint num4;
-                            if (num3 < 2048)
+                            uint listBytes = (uint)(*(int*)__pexit_list_size * 4);
+                            uint growBytes;
+                            if (listBytes < 2048)
                             {
-                                num4 = num3;
+                                growBytes = listBytes;
                             }
                             else
                             {
-                                num4 = 2048u;
+                                growBytes = 2048u;
                             }
-                            IntPtr intPtr = new IntPtr((int)(num3 + num4));
-                            IntPtr ptr4 = new IntPtr(ptr);
-                            IntPtr dst = Marshal.ReAllocHGlobal(ptr4, intPtr);
-                            void* ptr5 = dst.ToPointer();
-                            // The end pointer is rebuilt from the byte offset num2. ReAllocHGlobal
+                            void* newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(listBytes + growBytes))).ToPointer();
+                            // The end pointer is rebuilt from the byte offset usedBytes. ReAllocHGlobal
                             // may move the block, and after that the old pointers are invalid.
-                            ptr3 = (delegate*<void>*)((byte*)ptr5 + num2);
-                            ptr = (delegate*<void>*)ptr5;
-                            uint num5 = (uint)(*(int*)__pexit_list_size);
-                            uint num6;
-                            if (512 < num5)
+                            end = (delegate*<void>*)((byte*)newBlock + usedBytes);
+                            begin = (delegate*<void>*)newBlock;
+                            uint listSize = (uint)(*(int*)__pexit_list_size);
+                            uint growEntries;
+                            if (512 < listSize)
                             {
-                                num6 = 512u;
+                                growEntries = 512u;
                             }
                             else
                             {
-                                num6 = num5;
+                                growEntries = listSize;
                             }
-                            *(int*)__pexit_list_size = (int)(num5 + num6);
+                            *(int*)__pexit_list_size = (int)(listSize + growEntries);
                         }
                         catch (OutOfMemoryException)
                         {
@@ -1683,26 +1679,23 @@ internal partial class Module1
                             // entries, which is 16 bytes. The size in bytes is (capacity+4)*4,
                             // written here as capacity*4 + 16. This matches the entry count only if
                             // pointers take 4 bytes and the capacity fields agree.
-                            IntPtr intPtr2 = new IntPtr(*(int*)__pexit_list_size * 4 + 16);
-                            IntPtr ptr6 = new IntPtr(ptr);
-                            IntPtr intPtr3 = Marshal.ReAllocHGlobal(ptr6, intPtr2);
-                            void* ptr7 = intPtr3.ToPointer();
-                            // Same rebasing as above, but it uses the pre-move offset (ptr3 -
-                            // ptr), because num2 is still that value.
-                            ptr3 = (delegate*<void>*)((byte*)ptr7 + ((byte*)ptr3 - (byte*)ptr));
-                            ptr = (delegate*<void>*)ptr7;
+                            void* newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr(*(int*)__pexit_list_size * 4 + 16)).ToPointer();
+                            // Same rebasing as above, but it uses the pre-move offset (end -
+                            // begin), because usedBytes is still that value.
+                            end = (delegate*<void>*)((byte*)newBlock + ((byte*)end - (byte*)begin));
+                            begin = (delegate*<void>*)newBlock;
                             *(int*)__pexit_list_size += 4;
                         }
                     }
-                    *ptr3 = func;
+                    *end = func;
                     // Moves end forward by one 4-byte slot. This assumes a 32-bit process, like
                     // every other pointer cast to int or uint in this file.
-                    ptr3 = (delegate*<void>*)((byte*)ptr3 + 4);
+                    end = (delegate*<void>*)((byte*)end + 4);
                     // registered is set only after the store succeeds. Because of that, an
                     // OutOfMemoryException swallowed below still leads to the -1 return.
                     registered = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer(ptr);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer(ptr3);
+                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer(begin);
+                    *__ponexitend_e = (delegate*<void>*)EncodePointer(end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1728,12 +1721,10 @@ internal partial class Module1
     {
         // Sets up the process-level exit table with 128 bytes, which is 32 four-byte slots. begin
         // equals end, so the table starts empty. It returns 0 if no lock object could be created.
-        bool flag = true;
         int num = 0;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32u;
             num = 1;
@@ -1747,11 +1738,9 @@ internal partial class Module1
     {
         // The same setup for the per-appdomain table. Unlike _initatexit_m, this returns 1 even
         // when the lock was not obtained, and in that case the table stays unallocated.
-        bool flag = true;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(128).ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
