@@ -883,21 +883,21 @@ internal partial class Module1
             {
                 _invalid_parameter_noinfo_noreturn();
             }
-            uint num = (uint)(*(int*)((byte*)_Ptr - 4));
-            if (num >= (ulong)(nint)_Ptr)
+            uint rawAddress = (uint)(*(int*)((byte*)_Ptr - 4));
+            if (rawAddress >= (ulong)(nint)_Ptr)
             {
                 _invalid_parameter_noinfo_noreturn();
             }
-            uint num2 = (uint)((byte*)_Ptr - (nint)num);
-            if (4u > num2)
+            uint gap = (uint)((byte*)_Ptr - (nint)rawAddress);
+            if (4u > gap)
             {
                 _invalid_parameter_noinfo_noreturn();
             }
-            if (num2 > 35u)
+            if (gap > 35u)
             {
                 _invalid_parameter_noinfo_noreturn();
             }
-            _Ptr = (sbyte*)(void*)num;
+            _Ptr = (sbyte*)rawAddress;
         }
         delete((void*)_Ptr);
     }
@@ -1024,11 +1024,11 @@ internal partial class Module1
     [SpecialName]
     internal unsafe static ATL.CComBSTR* CopyBstr([In][Out] ATL.CComBSTR* self, ATL.CComBSTR* src)
     {
-        char* ptr = CopyBstrValue(src);
-        *(int*)self = (int)ptr;
+        char* copy = CopyBstrValue(src);
+        *(int*)self = (int)copy;
         // A null copy from a non-null source means the allocation failed. A null source
         // legitimately gives a null copy.
-        if (*(int*)src != 0 && ptr == null)
+        if (*(int*)src != 0 && copy == null)
         {
             ThrowHResult(-2147024882);
         }
@@ -1037,13 +1037,13 @@ internal partial class Module1
 
     internal unsafe static char* CopyBstrValue([In][Out] ATL.CComBSTR* s)
     {
-        uint num = (uint)(*(int*)s);
-        if (num == 0)
+        uint bstr = (uint)(*(int*)s);
+        if (bstr == 0)
         {
             return null;
         }
         // The copy is made by byte length, so embedded nulls and odd byte counts survive.
-        return SysAllocStringByteLen(*(sbyte**)s, SysStringByteLen((char*)num));
+        return SysAllocStringByteLen(*(sbyte**)s, SysStringByteLen((char*)bstr));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1056,12 +1056,12 @@ internal partial class Module1
     internal unsafe static ATL.CComVariant* CopyVariant([In][Out] ATL.CComVariant* self, ATL.CComVariant* varSrc)
     {
         *(short*)self = 0;
-        int num = VariantCopy((tagVARIANT*)self, (tagVARIANT*)varSrc);
-        if (num < 0)
+        int hr = VariantCopy((tagVARIANT*)self, (tagVARIANT*)varSrc);
+        if (hr < 0)
         {
             *(short*)self = 10;
-            *(int*)((byte*)self + 8) = num;
-            ThrowHResult(num);
+            *(int*)((byte*)self + 8) = hr;
+            ThrowHResult(hr);
         }
         return self;
     }
@@ -1073,12 +1073,12 @@ internal partial class Module1
 
     internal unsafe static void InternalCopyVariantOrThrow([In][Out] ATL.CComVariant* self, tagVARIANT* pSrc)
     {
-        int num = VariantCopy((tagVARIANT*)self, pSrc);
-        if (num < 0)
+        int hr = VariantCopy((tagVARIANT*)self, pSrc);
+        if (hr < 0)
         {
             *(short*)self = 10;
-            *(int*)((byte*)self + 8) = num;
-            ThrowHResult(num);
+            *(int*)((byte*)self + 8) = hr;
+            ThrowHResult(hr);
         }
     }
 
