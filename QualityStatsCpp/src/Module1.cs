@@ -251,13 +251,13 @@ internal partial class Module1
 
     internal unsafe static void DestroyExceptionPtr([In][Out] std.exception_ptr* s)
     {
-        __ExceptionPtrDestroy((void*)s);
+        __ExceptionPtrDestroy(s);
     }
 
     [SpecialName]
     internal unsafe static std.exception_ptr* CopyExceptionPtr([In][Out] std.exception_ptr* s, std.exception_ptr* _Rhs)
     {
-        __ExceptionPtrCopy((void*)s, (void*)_Rhs);
+        __ExceptionPtrCopy(s, _Rhs);
         return s;
     }
 
@@ -270,7 +270,7 @@ internal partial class Module1
         }
         else
         {
-            result = (sbyte*)memmove((void*)_First1, (void*)_First2, _Count);
+            result = (sbyte*)memmove(_First1, _First2, _Count);
         }
         return result;
     }
@@ -580,7 +580,7 @@ internal partial class Module1
         if (p != null)
         {
             DestroyQualityStatsCpp(p);
-            delete((void*)p, 44u);
+            delete(p, 44u);
         }
     }
 
@@ -593,9 +593,9 @@ internal partial class Module1
         DestroyQualityStatsCpp(self);
         if ((flags & 1u) != 0)
         {
-            delete((void*)self, 44u);
+            delete(self, 44u);
         }
-        return (void*)self;
+        return self;
     }
 
     internal unsafe static void NoOpDestructor([In][Out] QualityStatsCpp* self)
@@ -628,7 +628,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)memory, 44u);
+                delete(memory, 44u);
             }
         }
         return (IQualityStatsCollector*)collector;
@@ -899,7 +899,7 @@ internal partial class Module1
             }
             _Ptr = (sbyte*)rawAddress;
         }
-        delete((void*)_Ptr);
+        delete(_Ptr);
     }
 
     /// <summary>
@@ -933,7 +933,7 @@ internal partial class Module1
         }
         else
         {
-            ptr = (void*)@new(_Count);
+            ptr = @new(_Count);
             if (ptr == null)
             {
                 _invalid_parameter_noinfo_noreturn();
