@@ -923,13 +923,13 @@ internal partial class Module1
             {
                 _Xbad_alloc();
             }
-            uint raw_address_slot = (uint)@new(blockSize);
-            if (raw_address_slot == 0)
+            uint rawAddress = (uint)@new(blockSize);
+            if (rawAddress == 0)
             {
                 _invalid_parameter_noinfo_noreturn();
             }
-            ptr = (void*)((raw_address_slot + 35u) & 0xFFFFFFE0u);
-            *(int*)((byte*)ptr - 4) = (int)raw_address_slot;
+            ptr = (void*)((rawAddress + 35u) & 0xFFFFFFE0u);
+            *(int*)((byte*)ptr - 4) = (int)rawAddress;
         }
         else
         {
