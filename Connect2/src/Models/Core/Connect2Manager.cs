@@ -19,7 +19,7 @@ namespace Connect2.Models.Core
     public class Connect2Manager : ISharable
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private Connect2.Util.Configuration config;
+        private Configuration config;
         private ChannelManager channelManager;
         private SecureManager secureManager;
         private LocalDevice localDevice;

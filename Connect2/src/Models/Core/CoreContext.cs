@@ -60,7 +60,7 @@ namespace Connect2.Models.Core
         private IAutoSyncCollection AutoSyncMgr = ServiceLocator.Current.GetInstance<IAutoSyncCollection>();
         DateTime startDateTime = DateTime.Now;
         DateTime currentDateTime;
-        Connect2.Util.Configuration config = ServiceLocator.Current.GetInstance<Util.Configuration>();
+        Configuration config = ServiceLocator.Current.GetInstance<Configuration>();
         ITrustDeviceCollection trustDeviceCollection = ServiceLocator.Current.GetInstance<ITrustDeviceCollection>();
         /// <summary>
         /// Guards SendFileList, ReceiveFileList and the auto-sync state against the thread-pool
@@ -208,7 +208,7 @@ namespace Connect2.Models.Core
             // interface list.
             if (ipLocal.Equals("192.168.173.1") || ipLocal.Equals("192.168.137.1"))
             {
-                return Models.Core.NetworkType.Hotspot;
+                return NetworkType.Hotspot;
             }
             try
             {
@@ -510,11 +510,11 @@ namespace Connect2.Models.Core
             });
         }
 
-        public DB.AutoSyncRecord TargetDeviceLatestAutoSyncRecord
+        public AutoSyncRecord TargetDeviceLatestAutoSyncRecord
         {
             get
             {
-                return DB.AutoSyncDataBase.Default.GetLatestRecord(TargetDevice.ID);
+                return AutoSyncDataBase.Default.GetLatestRecord(TargetDevice.ID);
             }
         }
         /// <summary>
@@ -648,11 +648,11 @@ namespace Connect2.Models.Core
             SocketChannel.SendCommand(msg);
         }
 
-        public void StartSyncPhone(Foundation.Metrics.MetricManager.SyncType type)
+        public void StartSyncPhone(MetricManager.SyncType type)
         {
             if (IsAutoSyncAvailable)
             {
-                ServiceLocator.Current.GetInstance<Foundation.Metrics.MetricManager>().ReportFeature("Sync", "Sync", type.ToString());
+                ServiceLocator.Current.GetInstance<MetricManager>().ReportFeature("Sync", "Sync", type.ToString());
                 var picturesDir = Properties.Settings.Default.DefaultPicturesDir;
                 picturesDir = Path.Combine(picturesDir, TargetDevice.ID);
                 CreateLocalizedDirectory(picturesDir);
@@ -1540,7 +1540,7 @@ namespace Connect2.Models.Core
                     // for that ConnectMessage.
                     if (IsConnectionInitiator)
                     {
-                        var msg = new ConnectMessage((Device)LocalDevice);
+                        var msg = new ConnectMessage(LocalDevice);
                         SocketChannel.SendCommand(msg);
                     }
                     break;

@@ -208,7 +208,7 @@ namespace Connect2.Models.Core
 
         public AutoSyncRecord GetCurrentStatus(AutoSyncResult autoSyncResult)
         {
-            return new DB.AutoSyncRecord()
+            return new AutoSyncRecord()
             {
                 DeviceID = this.targetDevice.ID,
                 SyncAction = this.Action,
