@@ -602,7 +602,7 @@ namespace Connect2.Models.Core
                     return;
                 }
                 item.State = ItemInfoState.Cancel;
-                var message2 = new CancelTransferMessage(item.FileId, LocalDevice.ID);
+                var cancelMessage = new CancelTransferMessage(item.FileId, LocalDevice.ID);
 
                 // The send list is searched first, then the receive list. The peer is told about
                 // the cancel only when an item is found. A received item closes its write stream.
@@ -618,7 +618,7 @@ namespace Connect2.Models.Core
                     {
                         sendManager.Cancel(sendItem);
                     }
-                    SocketChannel.SendCommand(message2);
+                    SocketChannel.SendCommand(cancelMessage);
                     UpdateTransferState();
                 }
             }
@@ -1142,11 +1142,11 @@ namespace Connect2.Models.Core
                 {
                     currentDateTime = DateTime.Now;
                 }
-                var _default = config.DefaultDir;
+                var defaultDir = config.DefaultDir;
                 var fileList = list.Select(o =>
                 {
                     // Only the file name of the remote path is kept, placed in the default folder.
-                    var fullName = Path.Combine(_default, Path.GetFileName(o.FullName));
+                    var fullName = Path.Combine(defaultDir, Path.GetFileName(o.FullName));
                     if (o.Type == ItemInfoType.File)
                     {
                         return new FileItem(new FileInfo(fullName), o.FileId)
@@ -1182,16 +1182,16 @@ namespace Connect2.Models.Core
                 }).ToList();
                 if (fileListMessage.IsForAutoSync)
                 {
-                    var list2 = new List<ItemInfoBase>();
+                    var toTransfer = new List<ItemInfoBase>();
                     foreach (var item in fileList)
                     {
                         // Every entry of a sync list must be a file, because this cast throws for
                         // anything else.
-                        var item2 = (FileItem)item;
+                        var fileItem = (FileItem)item;
                         // Media already present at its rebuilt local path is not transferred
                         // again. Under the Move action, the phone copy is removed because a local
                         // copy already exists.
-                        if (IsSyncMediaItemExist(item2))
+                        if (IsSyncMediaItemExist(fileItem))
                         {
                             lock (l)
                             {
@@ -1203,14 +1203,14 @@ namespace Connect2.Models.Core
                             }
                             continue;
                         }
-                        item2.IsSyncItem = true;
-                        list2.Add(item2);
+                        fileItem.IsSyncItem = true;
+                        toTransfer.Add(fileItem);
                     }
                     // This counts every listed item, including ones skipped because they already
                     // exist locally, so it can reach TotalFileCounts. For example, 30 listed with
                     // 12 present locally adds 18 children, but the count still reaches 30.
                     needAutoSyncFileCount += fileList.Count;
-                    _CurrentAutoSyncItem.AddChildren(list2.ToList());
+                    _CurrentAutoSyncItem.AddChildren(toTransfer.ToList());
                     if (needAutoSyncFileCount == fileListMessage.TotalFileCounts)
                     {
                         _CurrentAutoSyncItem.CheckNoFileChildren();
@@ -1219,12 +1219,12 @@ namespace Connect2.Models.Core
 
                     // The transfer request goes back only for the items not already present
                     // locally.
-                    var message2 = new FileListSplitHelper(LocalDevice.ID, list2, true);
+                    var splitHelper = new FileListSplitHelper(LocalDevice.ID, toTransfer, true);
 
-                    var list3 = message2.GetAllFileListMessage();
-                    if (list3 != null)
+                    var messages = splitHelper.GetAllFileListMessage();
+                    if (messages != null)
                     {
-                        list3.ForEach(msg =>
+                        messages.ForEach(msg =>
                         {
                             SocketChannel.SendCommand(msg);
                         });
@@ -1607,7 +1607,7 @@ namespace Connect2.Models.Core
                 {
                     // Media without a local thumbnail are requested together in one PullMessage.
                     // Each is remembered by MediaStoreId until its thumbnail arrives.
-                    var pretchList = new List<string>();
+                    var prefetchList = new List<string>();
                     foreach (var f in message.FileItems)
                     {
                         f.Remote = TargetDevice;
@@ -1616,16 +1616,16 @@ namespace Connect2.Models.Core
                         var info = new PhoneItemInfo(f, message.Type);
                         if (!info.HasThumbnail())
                         {
-                            pretchList.Add(f.MediaStoreId);
+                            prefetchList.Add(f.MediaStoreId);
                             // A repeated MediaStoreId replaces the earlier entry, so only the
                             // latest item receives the thumbnail.
                             phoneItemInfoDir[f.MediaStoreId] = info;
                         }
                         items.Add(info);
                     }
-                    if (pretchList.Count > 0)
+                    if (prefetchList.Count > 0)
                     {
-                        SocketChannel.SendCommand(new PullMessage(LocalDevice.ID, message.Type, pretchList, true));
+                        SocketChannel.SendCommand(new PullMessage(LocalDevice.ID, message.Type, prefetchList, true));
                     }
                 }
             }
