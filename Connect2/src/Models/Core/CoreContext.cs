@@ -596,7 +596,7 @@ namespace Connect2.Models.Core
                     }
                     // The sync stays ongoing while any child has not yet finished or been
                     // cancelled.
-                    _isAutoSyncOngoing = _CurrentAutoSyncItem.Children.Any(i => i.State == 0 || i.State == ItemInfoState.Pending || i.State == ItemInfoState.Transfering);
+                    _isAutoSyncOngoing = _CurrentAutoSyncItem.Children.Any(i => i.State == ItemInfoState.Idle || i.State == ItemInfoState.Pending || i.State == ItemInfoState.Transfering);
                     UpdateTransferState();
                     UpdateAutoSyncState();
                     return;
@@ -932,8 +932,7 @@ namespace Connect2.Models.Core
             // The existence check uses the path rebuilt from name, media id and MIME type, with an
             // empty parent path.
             var filePath = FileNamingHelper.RebuildAbsolutePathByMimeType(fileName, item.MediaStoreId, item.Remote?.UserName, item.Remote?.ID, MimeTypeHelper.GetMimeType(fileName), parentPath);
-            bool exist = File.Exists(filePath);
-            return exist;
+            return File.Exists(filePath);
         }
 
         /// <summary>
@@ -993,7 +992,6 @@ namespace Connect2.Models.Core
                         // count replaces the local one and the item goes back to Pending.
                         sendItem.State = ItemInfoState.Pending;
                         sendItem.TransferBytes = item.TransferBytes;
-                        var now = sendItem.SessionTime;
                     }
                     SessionFileList.Add(item);
                 }

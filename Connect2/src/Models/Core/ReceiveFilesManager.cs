@@ -69,7 +69,7 @@ namespace Connect2.Models.Core
             }
 
             FileDataMessage fileMsg = (FileDataMessage)message;
-            ItemInfoBase item = context.GetReceiveItems(fileMsg.FileID); ;
+            ItemInfoBase item = context.GetReceiveItems(fileMsg.FileID);
             if (item != null)
             {
                 if (item.State == ItemInfoState.Pending || item.State == ItemInfoState.Transfering)
