@@ -1230,7 +1230,7 @@ namespace Connect2.Models.Core
                     }
                     // When the whole list has arrived and nothing is left to transfer, the sync
                     // finishes here, because no transfer will ever call UpdateAutoSyncState.
-                    if (needAutoSyncFileCount == fileListMessage.TotalFileCounts && _CurrentAutoSyncItem.GetgrandchildrenCount() == 0)
+                    if (needAutoSyncFileCount == fileListMessage.TotalFileCounts && _CurrentAutoSyncItem.GetGrandChildrenLength() == 0)
                     {
                         _isAutoSyncOngoing = false;
                         _CurrentAutoSyncItem.SyncFinishedTime = DateTime.Now;

@@ -148,10 +148,10 @@ namespace Connect2.Models.Core
             {
                 if (item as SyncItem != null)
                 {
-                    SyncItem syncState = (item as SyncItem);
-                    if (syncState.Count == 0)
+                    SyncItem syncItem = (item as SyncItem);
+                    if (syncItem.Count == 0)
                     {
-                        syncState.State = ItemInfoState.Completed;
+                        syncItem.State = ItemInfoState.Completed;
                     }
                 }
             });
@@ -196,7 +196,7 @@ namespace Connect2.Models.Core
             return children;
         }
 
-        public long GetgrandchildrenCount()
+        public long GetGrandChildrenLength()
         {
             long count = 0;
             foreach (var item in this.Children)
