@@ -2,7 +2,7 @@ using System;
 
 namespace Connect2.Util
 {
-    public static class UriBase
+    public static partial class UriBase
     {
         /// <summary>
         /// {0} is the page name; for example, "Home" gives

@@ -1,6 +1,6 @@
 namespace Connect2.Views
 {
-    public static class Tokens
+    public static partial class Tokens
     {
         /// <summary>
         /// Message tokens are compared by string value, so two tokens with equal text would receive
