@@ -41,18 +41,18 @@ namespace Connect2.Util
 		{
 			try
 			{
-				bool flag = false;
+				bool picked = false;
 				this._Items.Clear();
 				string sInitDir = this.configuration.DefaultDir;
 				string sErrorInfo = "This location cannot be selected to send.\nPlease try another location.";
-				int num = FileDialogExtension.ShowFileFolderDialog(sInitDir, FileTransferPage.FileDialogItems, FileTransferPage.FileDialogCopy, sErrorInfo);
-				if (num == 1)
+				int dialogResult = FileDialogExtension.ShowFileFolderDialog(sInitDir, FileTransferPage.FileDialogItems, FileTransferPage.FileDialogCopy, sErrorInfo);
+				if (dialogResult == 1)
 				{
 					// One builder of 256 characters is reused for every selected path. The same
 					// size is passed as iBufSize.
 					StringBuilder stringBuilder = new StringBuilder(256);
-					bool flag2 = FileDialogExtension.GetFirstSelected(stringBuilder, 256);
-					while (flag2)
+					bool hasPath = FileDialogExtension.GetFirstSelected(stringBuilder, 256);
+					while (hasPath)
 					{
 						FileItem fileItem = new FileItem(new FileInfo(stringBuilder.ToString()), null);
 						// Each path is tried as a file, then as a folder. A path that is neither
@@ -79,17 +79,17 @@ namespace Connect2.Util
 								this._Items.Add(directoryItem);
 							}
 						}
-						flag2 = FileDialogExtension.GetNextSelected(stringBuilder, 256);
+						hasPath = FileDialogExtension.GetNextSelected(stringBuilder, 256);
 					}
-					flag = true;
+					picked = true;
 				}
-				else if (num == -1)
+				else if (dialogResult == -1)
 				{
 					string messageBoxText = "This location cannot be selected to send.\nPlease try another location.";
 					string caption = "Connect 2";
 					MessageBox.Show(messageBoxText, caption);
 				}
-				return flag;
+				return picked;
 			}
 			catch
 			{

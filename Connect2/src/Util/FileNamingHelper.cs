@@ -207,12 +207,12 @@ namespace Connect2.Util
             {
                 '\\'
             });
-            int num = folderPath.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar });
-            if (num <= 0)
+            int lastSeparator = folderPath.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar });
+            if (lastSeparator <= 0)
             {
                 return false;
             }
-            if (FileNamingHelper.CreateHierarchicalDir(folderPath.Substring(0, num)))
+            if (FileNamingHelper.CreateHierarchicalDir(folderPath.Substring(0, lastSeparator)))
             {
                 Directory.CreateDirectory(folderPath);
                 return true;
@@ -230,12 +230,12 @@ namespace Connect2.Util
             {
                 return true;
             }
-            int num = filerPath.LastIndexOf(@"\");
-            if (num <= 0)
+            int lastSeparator = filerPath.LastIndexOf(@"\");
+            if (lastSeparator <= 0)
             {
                 return false;
             }
-            return FileNamingHelper.CreateHierarchicalDir(filerPath.Substring(0, num));
+            return FileNamingHelper.CreateHierarchicalDir(filerPath.Substring(0, lastSeparator));
         }
 
         /// <summary>
