@@ -51,21 +51,19 @@ namespace Connect2.ViewModels
 							NavigationHelper.Navigate(UriBase.Home);
 							break;
 						case NavigateMenuType.FileTransfers:
-							CoreContext current = this.connection.Current;
-							Connect2.Models.Core.Device device = (current != null) ? current.TargetDevice : null;
+							Device device = this.connection.Current?.TargetDevice;
 							// With no target device, the chosen operation decides the page. None
 							// goes to Connecting, phone operations go to ScanQR, and ToPC goes to
 							// DeviceFound.
 							if (device == null)
 							{
-								TransferOpeationType transferOpeationType = this.transferOpeation;
-								if (transferOpeationType == TransferOpeationType.None)
+								if (this.transferOpeation == TransferOpeationType.None)
 								{
 									NavigationHelper.Navigate(UriBase.Connecting);
 								}
 								else
 								{
-									switch (transferOpeationType)
+									switch (this.transferOpeation)
 									{
 										case TransferOpeationType.ToPhone:
 										case TransferOpeationType.FormPhone:
@@ -147,22 +145,19 @@ namespace Connect2.ViewModels
 						case TransferOpeationType.ToPhone:
 							if (this.connection.Current != null && this.connection.Current.State == ContextState.Connected)
 							{
-								Connect2.Models.Core.Device targetDevice = this.connection.Current.TargetDevice;
-								if (((targetDevice != null) ? new DeviceType?(targetDevice.Type) : null) == DeviceType.Desktop)
+								if (this.connection.Current.TargetDevice?.Type == DeviceType.Desktop)
 								{
-									CoreContext current = this.connection.Current;
 									// Current is cleared after Disconnect, so the connection view
 									// model still sees the Disconnected state and broadcasts again.
-									this.sharable.Disconnect(current);
+									this.sharable.Disconnect(this.connection.Current);
 									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.ScanQR);
 								}
 								else
 								{
-									Connect2.Models.Core.Device targetDevice2 = this.connection.Current.TargetDevice;
 									// When connected with no target device, or an unexpected type,
 									// nothing navigates.
-									if (((targetDevice2 != null) ? new DeviceType?(targetDevice2.Type) : null) == DeviceType.Mobile)
+									if (this.connection.Current.TargetDevice?.Type == DeviceType.Mobile)
 									{
 										NavigationHelper.Navigate(UriBase.GetPage("PhoneTransfer"));
 									}
@@ -176,18 +171,15 @@ namespace Connect2.ViewModels
 						case TransferOpeationType.FormPhone:
 							if (this.connection.Current != null && this.connection.Current.State == ContextState.Connected)
 							{
-								Connect2.Models.Core.Device targetDevice3 = this.connection.Current.TargetDevice;
-								if (((targetDevice3 != null) ? new DeviceType?(targetDevice3.Type) : null) == DeviceType.Desktop)
+								if (this.connection.Current.TargetDevice?.Type == DeviceType.Desktop)
 								{
-									CoreContext current2 = this.connection.Current;
-									this.sharable.Disconnect(current2);
+									this.sharable.Disconnect(this.connection.Current);
 									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.ScanQR);
 								}
 								else
 								{
-									Connect2.Models.Core.Device targetDevice4 = this.connection.Current.TargetDevice;
-									if (((targetDevice4 != null) ? new DeviceType?(targetDevice4.Type) : null) == DeviceType.Mobile)
+									if (this.connection.Current.TargetDevice?.Type == DeviceType.Mobile)
 									{
 										this.connection.BrowsePhone();
 									}
@@ -201,20 +193,17 @@ namespace Connect2.ViewModels
 						case TransferOpeationType.ToPC:
 							if (this.connection.Current != null && this.connection.Current.State == ContextState.Connected)
 							{
-								Connect2.Models.Core.Device targetDevice5 = this.connection.Current.TargetDevice;
-								if (((targetDevice5 != null) ? new DeviceType?(targetDevice5.Type) : null) == DeviceType.Mobile)
+								if (this.connection.Current.TargetDevice?.Type == DeviceType.Mobile)
 								{
-									CoreContext current3 = this.connection.Current;
 									// Leaving a phone for a PC transfer unpairs the phone rather
 									// than just disconnecting.
-									this.sharable.Unpair(current3);
+									this.sharable.Unpair(this.connection.Current);
 									this.connection.Current = null;
 									NavigationHelper.Navigate(UriBase.GetPage("DeviceFound"));
 								}
 								else
 								{
-									Connect2.Models.Core.Device targetDevice6 = this.connection.Current.TargetDevice;
-									if (((targetDevice6 != null) ? new DeviceType?(targetDevice6.Type) : null) == DeviceType.Desktop)
+									if (this.connection.Current.TargetDevice?.Type == DeviceType.Desktop)
 									{
 										NavigationHelper.Navigate(UriBase.GetPage("PCTransfer"));
 									}
@@ -251,7 +240,7 @@ namespace Connect2.ViewModels
 			{
 				case ContextState.Connected:
 					{
-						Connect2.Models.Core.Device targetDevice = this.connection.Current?.TargetDevice;
+						Device targetDevice = this.connection.Current?.TargetDevice;
 
 						// A Connected message without a target device is ignored.
 						if (targetDevice == null)
@@ -293,7 +282,7 @@ namespace Connect2.ViewModels
 		/// Requires a non-null device. If the device type does not fit the operation, the operation
 		/// resets to None and the user goes to Connecting.
 		/// </summary>
-		private void HandlerNavigateFileTransfer(Connect2.Models.Core.Device targetDevice)
+		private void HandlerNavigateFileTransfer(Device targetDevice)
 		{
 			switch (this.transferOpeation)
 			{
