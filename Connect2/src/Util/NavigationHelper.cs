@@ -1,5 +1,6 @@
 using System;
 using GalaSoft.MvvmLight.Messaging;
+using Connect2.Views;
 
 namespace Connect2.Util
 {
@@ -11,7 +12,7 @@ namespace Connect2.Util
     {
         public static void Navigate(Uri uri)
         {
-            Messenger.Default.Send<Uri>(uri, "NavigationToken");
+            Messenger.Default.Send<Uri>(uri, Tokens.Navigation);
         }
     }
 }

@@ -11,6 +11,7 @@ namespace Connect2.ViewModels
     using Connect2.Resources.Strings;
     using Connect2.Security;
     using Connect2.Util;
+    using Connect2.Views;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Command;
     using GalaSoft.MvvmLight.Messaging;
@@ -175,7 +176,7 @@ namespace Connect2.ViewModels
                         }
                     });
 
-                    MessengerInstance.Send(message, "ConnectingToken");
+                    MessengerInstance.Send(message, Tokens.Connecting);
                 }
             }, connectDevice);
         }
@@ -294,7 +295,7 @@ namespace Connect2.ViewModels
                                        }
                                    });
 
-                                   MessengerInstance.Send(message, "DisconnectedToken");
+                                   MessengerInstance.Send(message, Tokens.Disconnected);
                                }));
             }
         }
@@ -318,7 +319,7 @@ namespace Connect2.ViewModels
                                        }
                                    });
 
-                                   MessengerInstance.Send(message, "DisconnectedToken");
+                                   MessengerInstance.Send(message, Tokens.Disconnected);
                                }));
             }
         }
@@ -426,7 +427,7 @@ namespace Connect2.ViewModels
                                            string path = ServiceLocator.Current.GetInstance<Configuration>().DefaultDir.Substring(0, 1).ToUpper();
                                            path = Resources.Strings.Dialog.LocalDisk + " " + path;
 
-                                           MessengerInstance.Send<string>(path, "NoEnoughFreeSpace");
+                                           MessengerInstance.Send<string>(path, Tokens.NoEnoughFreeSpace);
                                            return;
                                        }
                                        
@@ -611,7 +612,7 @@ namespace Connect2.ViewModels
                 // reported available memory. Equal sizes count as too large.
                 if (items.Sum(f => f.Length) >= Current.TargetDevice.MemoryAvailableSize)
                 {
-                    MessengerInstance.Send<string>(Current.TargetDevice.UserName, "NoEnoughFreeSpace");
+                    MessengerInstance.Send<string>(Current.TargetDevice.UserName, Tokens.NoEnoughFreeSpace);
                     return;
                 }
             }
@@ -645,7 +646,7 @@ namespace Connect2.ViewModels
                          }
                      });
 
-                    this.MessengerInstance.Send(message, "ConnectingRequestToken");
+                    this.MessengerInstance.Send(message, Tokens.ConnectingRequest);
                 }
                 else if (this.current?.TargetDevice?.Type == DeviceType.Mobile)//Phone connect
                 {
@@ -658,12 +659,12 @@ namespace Connect2.ViewModels
                         if (current.Equals(target) == false)
                         {
                             // True means the phone runs a newer version than this computer.
-                            MessengerInstance.Send((target > current), "DifferentVersionAcceptedToken");
+                            MessengerInstance.Send((target > current), Tokens.DifferentVersionAccepted);
                         }
                     }
                     catch
                     {
-                        MessengerInstance.Send(false, "DifferentVersionAcceptedToken");
+                        MessengerInstance.Send(false, Tokens.DifferentVersionAccepted);
                     }
                 }
             }
@@ -711,7 +712,7 @@ namespace Connect2.ViewModels
                                 this.Current = null;
                                 this.ConnectDevice = null;
 
-                                this.MessengerInstance.Send((string)null, "CancelConnectToken");
+                                this.MessengerInstance.Send((string)null, Tokens.CancelConnect);
                             }
                         }
                     }
@@ -721,7 +722,7 @@ namespace Connect2.ViewModels
                         // request.
                         if (!context.IsConnectionInitiator)
                         {
-                            MessengerInstance.Send((string)null, "CancelConnectRequestToken");
+                            MessengerInstance.Send((string)null, Tokens.CancelConnectRequest);
                         }
                         this.Current = null;
                         this.ConnectDevice = null;
@@ -741,7 +742,7 @@ namespace Connect2.ViewModels
                                 });
                             });
 
-                            this.MessengerInstance.Send(message, "RejectedToken");
+                            this.MessengerInstance.Send(message, Tokens.Rejected);
                         }
                     }
                     else if (state == ContextState.Connected)

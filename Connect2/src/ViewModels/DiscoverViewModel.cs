@@ -3,6 +3,7 @@ using Connect2.Models.Core;
 using Connect2.Models.Discovery;
 using Connect2.Models.Network;
 using Connect2.Util;
+using Connect2.Views;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
@@ -185,7 +186,7 @@ namespace Connect2.ViewModels
                     CheckNetOK();
                 });
                 // The dialog's answer is ignored; discovery starts once it is handled.
-                MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckSuccessed");
+                MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckSuccessed);
             }
             else
             {
@@ -196,7 +197,7 @@ namespace Connect2.ViewModels
                         System.Environment.Exit(0);
                     }
                 });
-                MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckFailed");
+                MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckFailed);
 
                 checkNetDialogTimer.Start();
             }
@@ -229,7 +230,7 @@ namespace Connect2.ViewModels
                                     System.Environment.Exit(0);
                                 }
                             });
-                            MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckNoAdapter");
+                            MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckNoAdapter);
                         });
                     }
                     break;
@@ -244,7 +245,7 @@ namespace Connect2.ViewModels
                             {
                                 CheckNetOK();
                             });
-                            MessengerInstance.Send<NotificationMessageAction<bool>>(message, "NetCheckSuccessed");
+                            MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckSuccessed);
                         });
                     }
                     break;

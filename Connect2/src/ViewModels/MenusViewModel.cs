@@ -5,6 +5,8 @@ using System.Diagnostics;
 using Connect2.Models;
 using Connect2.Models.Core;
 using Connect2.Resources.Strings;
+using Connect2.Util;
+using Connect2.Views;
 
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -122,11 +124,11 @@ namespace Connect2.ViewModels
         private void NavigateHome()
         {
             // Only recipients registered with "NavigationToken" receive this page URI.
-            base.MessengerInstance.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Home"), UriKind.RelativeOrAbsolute), "NavigationToken");
+            base.MessengerInstance.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "Home"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
         }
         private void NavigateSetting()
         {
-            base.MessengerInstance.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Setting"), UriKind.RelativeOrAbsolute), "NavigationToken");
+            base.MessengerInstance.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "Setting"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
         }
         private void NavigateToFileTransfer(CoreContext context)
         {
@@ -134,33 +136,33 @@ namespace Connect2.ViewModels
             // message.
             if (context?.TargetDevice?.Type == DeviceType.Desktop)
             {
-                base.MessengerInstance.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "PCTransfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+                base.MessengerInstance.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "PCTransfer"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
             }
             if (context?.TargetDevice?.Type == DeviceType.Mobile)
             {
-                base.MessengerInstance.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "PhoneTransfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+                base.MessengerInstance.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "PhoneTransfer"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
             }
         }
         private void NavigateAbout()
         {
-            base.MessengerInstance.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "About"), UriKind.RelativeOrAbsolute), "NavigationToken");
+            base.MessengerInstance.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "About"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
         }
         private void Unpair(TrustDevice d)
         {
             this.trustDeviceCollection.Remove(d);
             // After the device is removed, a null message on "CloseDialogToken" asks for the open
             // dialog to close.
-            base.MessengerInstance.Send<string>(null, "CloseDialogToken");
+            base.MessengerInstance.Send<string>(null, Tokens.CloseDialog);
         }
         private void Disconnect(CoreContext context)
         {
             this.sharable.Disconnect(context);
-            base.MessengerInstance.Send<string>(null, "CloseDialogToken");
+            base.MessengerInstance.Send<string>(null, Tokens.CloseDialog);
         }
         private void Unpair(CoreContext context)
         {
             this.sharable.Unpair(context);
-            base.MessengerInstance.Send<string>(null, "CloseDialogToken");
+            base.MessengerInstance.Send<string>(null, Tokens.CloseDialog);
         }
 
         /// <summary>

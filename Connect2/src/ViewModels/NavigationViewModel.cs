@@ -2,6 +2,7 @@ using Connect2.Models;
 using Connect2.Models.Core;
 using Connect2.Properties;
 using Connect2.Util;
+using Connect2.Views;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
@@ -267,7 +268,7 @@ namespace Connect2.ViewModels
 					this.transferOpeation = TransferOpeationType.None;
 					// Home is the menu again (MainWindow navigates there), so FileTransfers navigates anew.
 					base.Set<NavigateMenuType>("NavigateMenu", ref this.navigateMenu, NavigateMenuType.Home, false);
-					base.MessengerInstance.Send<string>(null, "GoHomeToken");
+					base.MessengerInstance.Send<string>(null, Tokens.GoHome);
 					break;
 			}
 		}

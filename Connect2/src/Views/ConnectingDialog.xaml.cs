@@ -25,7 +25,7 @@ namespace Connect2.Views
         private void ConnectingDialog_Unloaded(object sender, RoutedEventArgs e)
         {
             IMessenger messenger = Messenger.Default;
-            messenger.Unregister<string>(this, "CancelConnectToken", HandlerCancelConnect);
+            messenger.Unregister<string>(this, Tokens.CancelConnect, HandlerCancelConnect);
             // This mirrors the Register calls in Loaded so a closed dialog stops reacting to
             // messages.
             messenger.Unregister<ContextState>(this, HandlerContextState);
@@ -34,7 +34,7 @@ namespace Connect2.Views
         private void ConnectingDialog_Loaded(object sender, RoutedEventArgs e)
         {
             IMessenger messenger = Messenger.Default;
-            messenger.Register<string>(this, "CancelConnectToken", HandlerCancelConnect);
+            messenger.Register<string>(this, Tokens.CancelConnect, HandlerCancelConnect);
             messenger.Register<ContextState>(this, HandlerContextState);
         }
 

@@ -27,7 +27,7 @@ namespace Connect2.Views
         {
             if (state == ContextState.Connected)
             {
-                Messenger.Default.Send<string>(null, "CloseDialogToken");
+                Messenger.Default.Send<string>(null, Tokens.CloseDialog);
             }
         }
 
@@ -61,7 +61,7 @@ namespace Connect2.Views
         {
             // Closes the host through the shared close token; a bound Command on the button still
             // runs on the same click.
-            Messenger.Default.Send<string>(null, "CloseDialogToken");
+            Messenger.Default.Send<string>(null, Tokens.CloseDialog);
         }
     }
 }

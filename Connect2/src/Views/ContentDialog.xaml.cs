@@ -37,7 +37,7 @@ namespace Connect2.Views
         private void CloseDialog(object sender, RoutedEventArgs e)
         {
             // The close message goes out first, then the content's cancel command runs.
-            Messenger.Default.Send<string>(null, "CloseDialogToken");
+            Messenger.Default.Send<string>(null, Tokens.CloseDialog);
             this.OnCancel();
         }
     }

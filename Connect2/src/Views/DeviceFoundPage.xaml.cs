@@ -27,18 +27,18 @@ namespace Connect2.Views
             // The tokens and handlers must match the Register calls in Loaded exactly, or the old
             // handlers stay subscribed.
             messenger.Unregister<NotificationMessageAction<bool>>(this,
-                "ConnectingToken", HandlerConnecting);
+                Tokens.Connecting, HandlerConnecting);
             messenger.Unregister<NotificationMessageAction<bool>>(this,
-                "RejectedToken", HandlerRejected);
+                Tokens.Rejected, HandlerRejected);
         }
 
         private void DeviceFoundPage_Loaded(object sender, RoutedEventArgs e)
         {
             var messenger = Messenger.Default;
             messenger.Register<NotificationMessageAction<bool>>(this,
-                "ConnectingToken", HandlerConnecting);
+                Tokens.Connecting, HandlerConnecting);
             messenger.Register<NotificationMessageAction<bool>>(this, 
-                "RejectedToken", HandlerRejected);
+                Tokens.Rejected, HandlerRejected);
         }
 
         /// <summary>

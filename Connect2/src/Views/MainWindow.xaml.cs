@@ -54,7 +54,7 @@ namespace Connect2.Views
             var messager = Messenger.Default;
             // Unlike the other handlers this one touches the flyout without marshalling, so it
             // assumes the message is sent on the UI thread.
-            messager.Register<string>(this, "OpenMenuToken", str =>
+            messager.Register<string>(this, Tokens.OpenMenu, str =>
             {
                 this.Flyout = new Controls.Menus();
                 this.OpenFlyout();
@@ -62,7 +62,7 @@ namespace Connect2.Views
 
             // Handlers below may be sent from worker threads, so flyout and navigation changes are
             // marshalled onto the UI dispatcher.
-            messager.Register<string>(this, "CloseDialogToken", str =>
+            messager.Register<string>(this, Tokens.CloseDialog, str =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -70,7 +70,7 @@ namespace Connect2.Views
                 });
             });
 
-            messager.Register<Uri>(this, "NavigationToken", uri =>
+            messager.Register<Uri>(this, Tokens.Navigation, uri =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -86,7 +86,7 @@ namespace Connect2.Views
 
             // A PC asks to connect: the dialog takes the PIN that PC shows; Cancel, the X and
             // Escape decline, which rejects the request.
-            messager.Register<NotificationMessageAction<bool>>(this, "ConnectingRequestToken", message =>
+            messager.Register<NotificationMessageAction<bool>>(this, Tokens.ConnectingRequest, message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -100,7 +100,7 @@ namespace Connect2.Views
             });
 
             // The requesting PC gave up: the request dialog goes away.
-            messager.Register<string>(this, "CancelConnectRequestToken", str =>
+            messager.Register<string>(this, Tokens.CancelConnectRequest, str =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -109,7 +109,7 @@ namespace Connect2.Views
             });
 
             // Unpair or disconnect asks first; the sender carries the peer's DeviceType.
-            messager.Register<NotificationMessageAction<bool>>(this, "DisconnectedToken", message =>
+            messager.Register<NotificationMessageAction<bool>>(this, Tokens.Disconnected, message =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -122,7 +122,7 @@ namespace Connect2.Views
             });
 
             // True when the phone runs a newer version than this PC.
-            messager.Register<bool>(this, "DifferentVersionAcceptedToken", phoneIsNewer =>
+            messager.Register<bool>(this, Tokens.DifferentVersionAccepted, phoneIsNewer =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -133,7 +133,7 @@ namespace Connect2.Views
                 });
             });
 
-            messager.Register<string>(this, "GoHomeToken", str =>
+            messager.Register<string>(this, Tokens.GoHome, str =>
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
@@ -143,14 +143,14 @@ namespace Connect2.Views
 
             // ConfigureChannelPage shows the network dialogs and exits when the user gives up, so
             // the view model's checks are answered "go on": success starts discovery.
-            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckSuccessed", this.ContinueNetCheck);
-            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckFailed", this.ContinueNetCheck);
-            messager.Register<NotificationMessageAction<bool>>(this, "NetCheckNoAdapter", this.ContinueNetCheck);
+            messager.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckSuccessed, this.ContinueNetCheck);
+            messager.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckFailed, this.ContinueNetCheck);
+            messager.Register<NotificationMessageAction<bool>>(this, Tokens.NetCheckNoAdapter, this.ContinueNetCheck);
 
             //在复制文件的时候,检测未知路径空间不足,留给用户相应发提示
             // Heard on every page: a pull from BrowsePhone names the local disk, a send to a
             // phone names the phone.
-            messager.Register<string>(this, "NoEnoughFreeSpace", diskName =>
+            messager.Register<string>(this, Tokens.NoEnoughFreeSpace, diskName =>
             {
                // The message may come from the copy worker off the UI thread, so the dialog is
                // built and shown on the dispatcher.
@@ -179,7 +179,7 @@ namespace Connect2.Views
         /// </summary>
         private void OpenMenu(object sender, ExecutedRoutedEventArgs e)
         {
-            Messenger.Default.Send<string>(null, "OpenMenuToken");
+            Messenger.Default.Send<string>(null, Tokens.OpenMenu);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using CommonServiceLocator;
+using Connect2.Util;
 using Connect2.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
 
@@ -21,7 +22,7 @@ namespace Connect2.Views
         {
             // Resolves to "/Connect2;component/Views/Pages/TransferPage.xaml"; that file must
             // exist, and the NavigationToken listener performs the navigation.
-            Messenger.Default.Send(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Transfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+            Messenger.Default.Send(new Uri(string.Format(UriBase.NavigationUriBase, "Transfer"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
         }
 
         private void OnDrop(object sender, DragEventArgs e)

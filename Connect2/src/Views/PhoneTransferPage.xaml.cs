@@ -4,6 +4,7 @@ namespace Connect2.Views
     using System.Windows;
     using System.Windows.Controls;
     using CommonServiceLocator;
+    using Connect2.Util;
     using Connect2.ViewModels;
     using GalaSoft.MvvmLight.Messaging;
 
@@ -30,7 +31,7 @@ namespace Connect2.Views
         private void NavigateTransfer(object sender, RoutedEventArgs e)
         {
             // Same target and token as the PC transfer page.
-            Messenger.Default.Send(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Transfer"), UriKind.RelativeOrAbsolute), "NavigationToken");
+            Messenger.Default.Send(new Uri(string.Format(UriBase.NavigationUriBase, "Transfer"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
         }
 
         private void OnDrop(object sender, DragEventArgs e)

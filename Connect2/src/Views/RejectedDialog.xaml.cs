@@ -19,7 +19,7 @@ namespace Connect2.Views
         private void OK_Click(object sender, RoutedEventArgs e)
         {
             // Same close token the other dialogs send, with a null payload.
-            Messenger.Default.Send<string>(null, "CloseDialogToken");
+            Messenger.Default.Send<string>(null, Tokens.CloseDialog);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Connect2.Views.Pages
                         tryagaindialog = null;
                     }
  
-                    Messenger.Default.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Home"), UriKind.RelativeOrAbsolute), "NavigationToken");
+                    Messenger.Default.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "Home"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
                 });
             }
             else
@@ -152,7 +152,7 @@ namespace Connect2.Views.Pages
                                 tryagaindialog.Close();
                                 tryagaindialog = null;
                             }
-                            Messenger.Default.Send<Uri>(new Uri(string.Format("/Connect2;component/Views/Pages/{0}Page.xaml", "Home"), UriKind.RelativeOrAbsolute), "NavigationToken");
+                            Messenger.Default.Send<Uri>(new Uri(string.Format(UriBase.NavigationUriBase, "Home"), UriKind.RelativeOrAbsolute), Tokens.Navigation);
                         });
                         break;
                     }
