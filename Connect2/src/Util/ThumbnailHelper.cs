@@ -49,12 +49,12 @@ namespace Connect2.Util {
             }
             // FromHbitmap copies the pixels into a managed Bitmap, so the HBITMAP can be freed in
             // the finally block below.
-            Bitmap originalBitmap = System.Drawing.Image.FromHbitmap(ptrHbitmap);
+            Bitmap originalBitmap = Image.FromHbitmap(ptrHbitmap);
 
             try {
                 // Bitmaps with fewer than 32 bits per pixel carry no alpha channel and are
                 // returned as decoded.
-                return System.Drawing.Image.GetPixelFormatSize(originalBitmap.PixelFormat) < 32 ? originalBitmap : CreateAlphaBitmap(originalBitmap, PixelFormat.Format32bppArgb);
+                return Image.GetPixelFormatSize(originalBitmap.PixelFormat) < 32 ? originalBitmap : CreateAlphaBitmap(originalBitmap, PixelFormat.Format32bppArgb);
             }
             catch {
                 return null;

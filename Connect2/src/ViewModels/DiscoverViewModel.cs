@@ -42,7 +42,7 @@ namespace Connect2.ViewModels
 
         private DispatcherTimer checkNetDialogTimer = new DispatcherTimer();
 
-        public ObservableCollection<Connect2.Models.Core.Device> Devices { get; } = new ObservableCollection<Connect2.Models.Core.Device>();
+        public ObservableCollection<Device> Devices { get; } = new ObservableCollection<Device>();
 
         private RelayCommand createQR;
 
@@ -194,7 +194,7 @@ namespace Connect2.ViewModels
                 {
                     if (result == false)
                     {
-                        System.Environment.Exit(0);
+                        Environment.Exit(0);
                     }
                 });
                 MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckFailed);
@@ -227,7 +227,7 @@ namespace Connect2.ViewModels
                                 }
                                 else
                                 {
-                                    System.Environment.Exit(0);
+                                    Environment.Exit(0);
                                 }
                             });
                             MessengerInstance.Send<NotificationMessageAction<bool>>(message, Tokens.NetCheckNoAdapter);
@@ -276,7 +276,7 @@ namespace Connect2.ViewModels
 
             if (NetworkManager.Instance.HasWirelessAdapter)
             {
-                NetworkManager.Instance.StartHostedNetwork($"CTHS_{Connect2.Util.DeviceNameHelper.DeviceDefaultName}", secureManager.HotspotPassphrase, 20000);
+                NetworkManager.Instance.StartHostedNetwork($"CTHS_{DeviceNameHelper.DeviceDefaultName}", secureManager.HotspotPassphrase, 20000);
             }
             else
             {
@@ -290,7 +290,7 @@ namespace Connect2.ViewModels
         /// Devices is bound to the UI, so changes are posted to the dispatcher. An online device
         /// stops the 10 s timer so NoResult cannot turn on afterwards.
         /// </summary>
-        private void Discovery_DeviceStatusChanged(Connect2.Models.Core.Device device, DeviceState state)
+        private void Discovery_DeviceStatusChanged(Device device, DeviceState state)
         {
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {

@@ -8,13 +8,13 @@ namespace Connect2.ViewModels
 {
     public class MetricsViewModel : ViewModelBase
     {
-        Connect2.Foundation.Metrics.MetricManager metricManager;
+        MetricManager metricManager;
         Configuration configuration;
         RelayCommand accept;
         RelayCommand<bool> decline;
         bool isSetting;
 
-        public MetricsViewModel(Configuration configuration, Connect2.Foundation.Metrics.MetricManager metricManager)
+        public MetricsViewModel(Configuration configuration, MetricManager metricManager)
         {
             this.metricManager = metricManager;
             this.configuration = configuration;

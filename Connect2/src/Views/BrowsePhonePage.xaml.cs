@@ -15,7 +15,7 @@ namespace Connect2.Views
         {
             // When the page is not hosted directly in a Connect2Window, Parent does not cast and
             // nothing happens.
-            Connect2.Views.Controls.Connect2Window con = this.Parent as Connect2.Views.Controls.Connect2Window;
+            Connect2Window con = this.Parent as Connect2Window;
             con?.Back();
         }
     }

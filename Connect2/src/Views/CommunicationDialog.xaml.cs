@@ -27,7 +27,7 @@ namespace Connect2.Views
             if (!bShowHintLink)
             {
                 // Hidden still reserves the link's space in the layout, unlike Collapsed.
-                hintAndTips.Visibility = System.Windows.Visibility.Hidden;
+                hintAndTips.Visibility = Visibility.Hidden;
             }
 
         }

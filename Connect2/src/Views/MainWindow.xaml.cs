@@ -78,7 +78,7 @@ namespace Connect2.Views
                     // next page sees what was saved there.
                     if (this.Content is SettingPage)
                     {
-                        ServiceLocator.Current.GetInstance<Connect2.Util.Configuration>().Reload();
+                        ServiceLocator.Current.GetInstance<Configuration>().Reload();
                     }
                     this.Navigate(uri);
                 });

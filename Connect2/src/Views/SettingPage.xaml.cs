@@ -42,7 +42,7 @@ namespace Connect2.Views
         private void GoBack(object sender, RoutedEventArgs e)
         {
             // Without a Connect2Window parent, the cast gives null and Back is skipped.
-            Connect2.Views.Controls.Connect2Window con = this.Parent as Connect2.Views.Controls.Connect2Window;
+            Connect2Window con = this.Parent as Connect2Window;
             con?.Back();
         }
 

@@ -11,7 +11,7 @@ namespace Connect2.Views
         {
             InitializeComponent();
             // The UpdateTitle placeholder {0} receives the application name.
-            Tips.Text = string.Format(Connect2.Resources.Strings.Dialog.UpdateTitle, Connect2.Resources.Strings.Common.AppName);
+            Tips.Text = string.Format(Dialog.UpdateTitle, Common.AppName);
         }
 
         private void OK_Click(object sender, RoutedEventArgs e)
