@@ -68,8 +68,8 @@ namespace Connect2.Util
 
         public void Remove(string id)
         {
-            var d = TrustDevices.FirstOrDefault(d2 => d2.ID.Equals(id));
-            this.Remove(d);
+            var device = TrustDevices.FirstOrDefault(d => d.ID.Equals(id));
+            this.Remove(device);
         }
 
         public void Remove(TrustDevice device)
