@@ -425,7 +425,7 @@ namespace Connect2.ViewModels
                                        {
                                            // The message names the disk by drive letter only.
                                            string path = ServiceLocator.Current.GetInstance<Configuration>().DefaultDir.Substring(0, 1).ToUpper();
-                                           path = Resources.Strings.Dialog.LocalDisk + " " + path;
+                                           path = Dialog.LocalDisk + " " + path;
 
                                            MessengerInstance.Send<string>(path, Tokens.NoEnoughFreeSpace);
                                            return;
