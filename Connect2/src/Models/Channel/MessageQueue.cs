@@ -34,7 +34,7 @@ namespace Connect2.Models.Channel
         {
             lock (syncRoot)
             {
-                if (packet.Header.PacketType == PacketType.General || (byte)packet.Header.PacketType == 0)
+                if (packet.Header.PacketType == PacketType.General || packet.Header.PacketType == PacketType.HeartBeat)
                 {
                     if (_CommandQueue.Count < MaxCmdQueueCount)
                     {

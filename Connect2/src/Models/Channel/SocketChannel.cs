@@ -303,7 +303,7 @@ namespace Connect2.Models.Channel
 
                 try
                 {
-                    var header = this.Receive(8192);
+                    var header = this.Receive(PacketBase.PacketMaxLength);
 
                     if (this.FirstPacketArrived != null && header != null && firstPacket)
                     {
@@ -452,14 +452,14 @@ namespace Connect2.Models.Channel
                 return;
             }
             var header = PacketHeader.Parse(dataBytes);
-            if ((byte)header.PacketType == 0)
+            if (header.PacketType == PacketType.HeartBeat)
             {
                 return;
             }
             else if (header.PacketType == PacketType.Data)
             {
-                byte[] bytesDataBody = new byte[8184];
-                Array.Copy(dataBytes, 8, bytesDataBody, 0, 8184);
+                byte[] bytesDataBody = new byte[PacketBase.PacketBodyLength];
+                Array.Copy(dataBytes, PacketHeader.Length, bytesDataBody, 0, PacketBase.PacketBodyLength);
                 var dataPacket = DataPacket.FromBytes(header, bytesDataBody);
                 while (!this._ReceivedQueue.Enqueue(dataPacket))
                 {
@@ -470,7 +470,7 @@ namespace Connect2.Models.Channel
             else
             {
                 byte[] body = new byte[header.BodyLength];
-                Array.Copy(dataBytes, 8, body, 0, body.Length);
+                Array.Copy(dataBytes, PacketHeader.Length, body, 0, body.Length);
                 var genPacket = GeneralPacket.FromBytes(header, body);
                 while (!this._ReceivedQueue.Enqueue(genPacket))
                 {
@@ -487,7 +487,7 @@ namespace Connect2.Models.Channel
             if (header != null && header.PacketType == PacketType.General)
             {
                 byte[] body = new byte[header.BodyLength];
-                Array.Copy(bytes, 8, body, 0, body.Length);
+                Array.Copy(bytes, PacketHeader.Length, body, 0, body.Length);
                 var packet = GeneralPacket.FromBytes(header, body);
                 if (!IsPasswordCheckMessage(packet.Header.MsgType))
                 {

@@ -40,7 +40,7 @@ namespace Connect2.Models.Protocol
             get
             {
                 //消息头（4）+  文件ID长度（4+FILEID）+ 相对路径长度（4+RelativePath）+头名称（4+FileName）+ 偏移量（8）+长度（4）+文件长度（8）
-                return 8184 - (36 + (ID.Length + FileID.Length + RelativePath.Length + FileName.Length) * 2);
+                return PacketBodyLength - (36 + (ID.Length + FileID.Length + RelativePath.Length + FileName.Length) * 2);
             }
         }
 
@@ -63,7 +63,7 @@ namespace Connect2.Models.Protocol
         {
             // Always a full 8184-byte frame, and bytes after Data stay zero. Lengths and numbers
             // go through BitConverter, so they are in host byte order.
-            byte[] result = new byte[8184];
+            byte[] result = new byte[PacketBodyLength];
             int position = 0;
             var idbytes = Encoding.Unicode.GetBytes(ID);
             AppendBytes(BitConverter.GetBytes(idbytes.Length), result, ref position);

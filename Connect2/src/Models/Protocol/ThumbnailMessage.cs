@@ -30,7 +30,7 @@ namespace Connect2.Models.Protocol
         {
             // Everything after the thumbnail stays zero; the ids and the thumbnail together must
             // fit in the frame.
-            byte[] result = new byte[8184];
+            byte[] result = new byte[PacketBodyLength];
             int position = 0;
 
             var idbytes = Encoding.Unicode.GetBytes(ID);
