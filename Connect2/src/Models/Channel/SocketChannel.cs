@@ -303,12 +303,12 @@ namespace Connect2.Models.Channel
 
                 try
                 {
-                    var header = this.Receive(PacketBase.PacketMaxLength);
+                    var packetBytes = this.Receive(PacketBase.PacketMaxLength);
 
-                    if (this.FirstPacketArrived != null && header != null && firstPacket)
+                    if (this.FirstPacketArrived != null && packetBytes != null && firstPacket)
                     {
                         firstPacket = false;
-                        var aesSic = this.FirstPacketArrived?.Invoke(header);
+                        var aesSic = this.FirstPacketArrived?.Invoke(packetBytes);
                         if (aesSic == null)
                         {
                             this.OnFault();
@@ -323,7 +323,7 @@ namespace Connect2.Models.Channel
                         _timeOutTimer.Start();
                     }
 
-                    if (header == null)
+                    if (packetBytes == null)
                     {
                         this.OnFault();
                         return;
@@ -331,11 +331,11 @@ namespace Connect2.Models.Channel
 
                     if (AesSic == null)
                     {
-                        HandlePasswordCheckData(header);
+                        HandlePasswordCheckData(packetBytes);
                         continue;
                     }
 
-                    this.HandleReceivedData(header);
+                    this.HandleReceivedData(packetBytes);
                 }
                 catch (Exception ex)
                 {
