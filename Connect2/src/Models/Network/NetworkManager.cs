@@ -33,7 +33,6 @@ namespace Connect2.Models.Network
         /// </summary>
         private static readonly Binding Binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
         private static readonly EndpointAddress Address = new EndpointAddress("net.pipe://localhost/Connect2/Service/HostedNetworkService");
-        // Helper fo TD296514
         private static bool hotspotServiceStarted = false;
 
         private static HostedNetworkProxy hostedNetworkProxy;
@@ -549,7 +548,6 @@ namespace Connect2.Models.Network
 
 
         // Win10 hotspot without service  
-        // ITEM 4.0 Support SoftAPis ICS for System > TH
         private bool StartHotspotWithoutSrv(string ssid, string passphrase)
         {
             // With no backend every call is skipped and false is returned.
@@ -579,7 +577,6 @@ namespace Connect2.Models.Network
             if (IsHotspotStarted == true)
             {
                 // Only win10 support no service in softAP
-                // ITEM 4.0 Support SoftAPis ICS for System > TH
                 if (OperatingSystemExtension.IsWindows10(Environment.OSVersion))
                 {
                     // The stop result is not checked, and IsHotspotStarted is not changed on any
