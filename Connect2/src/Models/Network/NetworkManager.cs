@@ -59,10 +59,10 @@ namespace Connect2.Models.Network
         {
             try
             {
-                var m = new NetshHostedNetworkManager();
-                if (m.IsHostedNetworkFunctionAvailable)
+                var netshManager = new NetshHostedNetworkManager();
+                if (netshManager.IsHostedNetworkFunctionAvailable)
                 {
-                    hostedNetworkManager = m;
+                    hostedNetworkManager = netshManager;
                 }
                 else
                 {
@@ -70,15 +70,15 @@ namespace Connect2.Models.Network
                     {
                         // The unused netsh manager is disposed before the fallback. A throwing
                         // Dispose is ignored so the fallback still runs.
-                        m?.Dispose();
+                        netshManager?.Dispose();
                     }
                     catch { }
 
                     var dll = "Connect2.Softap";
                     try
                     {
-                        var domain = Assembly.Load(dll);
-                        var type = domain?.GetType("Connect2.Softap.HostedNetworkManager");
+                        var assembly = Assembly.Load(dll);
+                        var type = assembly?.GetType("Connect2.Softap.HostedNetworkManager");
                         // If the type is not found, type is null and CreateInstance throws into
                         // the catch. If it does not derive from HostedNetworkManagerBase, "as"
                         // yields null.
