@@ -199,7 +199,7 @@ namespace Connect2.Models.Channel
                 {
                     sec = new AesSic(this.secureManager.GetTempKey());
                     bytesDec = sec.Decrypt(bytes);
-                    PacketHeader header = PacketHeader.Parse(bytesDec);
+                    PacketHeader.Parse(bytesDec);
                     return sec;
                 }
                 catch
@@ -213,7 +213,7 @@ namespace Connect2.Models.Channel
                     bytesDec = sec.Decrypt(bytes);
                     try
                     {
-                        PacketHeader header = PacketHeader.Parse(bytesDec);
+                        PacketHeader.Parse(bytesDec);
                         return sec;
                     }
                     catch

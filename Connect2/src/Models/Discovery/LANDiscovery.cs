@@ -301,11 +301,10 @@ namespace Connect2.Models.Discovery
         /// </summary>
         private void HandleStatusChanged(Device device, DeviceState status)
         {
-            var workDevice = device;
             Monitor.Enter(cleanerLock);
             try
             {
-                if (!Device.IsValidDevice(workDevice))
+                if (!Device.IsValidDevice(device))
                 {
                     return;
                 }
@@ -313,24 +312,24 @@ namespace Connect2.Models.Discovery
                 switch (status)
                 {
                     case DeviceState.Online:
-                        if (!peers.ContainsKey(workDevice.ID))
+                        if (!peers.ContainsKey(device.ID))
                         {
-                            peers.Add(workDevice.ID, workDevice);
-                            FireStatusChanged(workDevice, DeviceState.Online);
+                            peers.Add(device.ID, device);
+                            FireStatusChanged(device, DeviceState.Online);
                         }
                         else
                         {
-                            peers[workDevice.ID].AssignBy(workDevice);
+                            peers[device.ID].AssignBy(device);
                             // Refreshing LastSeen is what keeps the peer from being removed by the
                             // cleaner timer.
-                            peers[workDevice.ID].LastSeen = DateTime.Now;
+                            peers[device.ID].LastSeen = DateTime.Now;
                         }
                         break;
 
                     case DeviceState.Offline:
-                        if (peers.ContainsKey(workDevice.ID))
+                        if (peers.ContainsKey(device.ID))
                         {
-                            Device tmp = peers[workDevice.ID];
+                            Device tmp = peers[device.ID];
                             FireStatusChanged(tmp, DeviceState.Offline);
                             peers.Remove(tmp.ID);
                         }

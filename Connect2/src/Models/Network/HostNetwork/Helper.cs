@@ -101,10 +101,9 @@ namespace Connect2.Models.Network.HostNetwork
             long result = 0;
             if (dir != null && dir.Exists)
             {
-                var dirInfo = dir;
-                var subFolders = dirInfo.GetDirectories();
+                var subFolders = dir.GetDirectories();
 
-                var filesArray = dirInfo.GetFiles();
+                var filesArray = dir.GetFiles();
                 foreach (var file in filesArray)
                 {
                     result += file.Length;
