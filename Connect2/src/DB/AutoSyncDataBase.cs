@@ -85,7 +85,7 @@ namespace Connect2.DB
         private static string _DefaultDatabaseFileFullPath
         {
             // File.Create does not create folders: Default creates this folder first.
-            get { return Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "Connect2", "AutoSyncInfo.db"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "Connect2", "AutoSyncInfo.db"); }
         }
 
         private static string _TableName
@@ -198,7 +198,7 @@ namespace Connect2.DB
         /// Reads columns by position 0 to 10, matching _TableRowStructure. The reader is disposed
         /// here. On a read error, the rows parsed so far are returned.
         /// </summary>
-        private static IEnumerable<AutoSyncRecord> _ParseRecordsFromDataReader(System.Data.SQLite.SQLiteDataReader reader)
+        private static IEnumerable<AutoSyncRecord> _ParseRecordsFromDataReader(SQLiteDataReader reader)
         {
             Foundation.Util.Conditions.CheckNotNull(reader);
 

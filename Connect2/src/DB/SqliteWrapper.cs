@@ -65,7 +65,7 @@ namespace Connect2.DB
             {
                 if (!File.Exists(databaseFileFullPath))
                 {
-                    FileStream stream = File.Create(databaseFileFullPath) as FileStream;
+                    FileStream stream = File.Create(databaseFileFullPath);
                     isAvailable = stream != null;
                     stream.Close();
                 }
