@@ -131,7 +131,7 @@ namespace Connect2.Models.Protocol
             int datalength = BitConverter.ToInt32(arrByte, position);
             position += 4;
 
-            var fb_length = BitConverter.ToInt64(arrByte, position);
+            var fileLength = BitConverter.ToInt64(arrByte, position);
             position += 8;
 
             // The data length comes from the frame, so it is checked against the bytes actually
@@ -146,7 +146,7 @@ namespace Connect2.Models.Protocol
                     Data = arrDataBuffer,
                     BuffLength = datalength,
                     Offset = offset,
-                    FileLength = fb_length,
+                    FileLength = fileLength,
                     
                 };
         }
