@@ -181,7 +181,7 @@ namespace Connect2.Models.Network.HostNetwork
         protected override bool ReleaseHandle()
         {
             // specifies how to release the handle.
-            return Convert.ToBoolean(NativeMethods.WlanCloseHandle(this.handle, System.IntPtr.Zero));
+            return Convert.ToBoolean(NativeMethods.WlanCloseHandle(this.handle, IntPtr.Zero));
         }
     }
 
