@@ -94,8 +94,8 @@ namespace Evritra.QualityStats
             // The mutex names end in the app name, so every process hosting the same app shares
             // one initialize lock and one transmit lock. Giving the world SID full control lets
             // processes running under other accounts open the same mutex.
-            _InitializeLock = new Mutex(false, "7A62E6A1-AC1C-444B-92E5-4D9444AD330C" + "-" + appName, out createdNew, mSec);
-            _TransmitCacheLock = new Mutex(false, "135CC0D7-9FAF-48C6-986C-9F6998A0955E" + "-" + appName, out createdNew, mSec);
+            _InitializeLock = new Mutex(false, InitializeGuid + "-" + appName, out createdNew, mSec);
+            _TransmitCacheLock = new Mutex(false, TransmitCacheGuid + "-" + appName, out createdNew, mSec);
 
 
 
