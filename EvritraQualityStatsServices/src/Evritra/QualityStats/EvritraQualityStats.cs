@@ -173,7 +173,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in FlushCache: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in FlushCache: {0}", ex.Message);
             }
             return transmitResult;
         }
@@ -187,7 +187,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in DoesCacheContainData: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in DoesCacheContainData: {0}", ex.Message);
             }
             return containsData;
         }
@@ -208,7 +208,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in Initialize: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in Initialize: {0}", ex.Message);
             }
             return initialize;
         }
@@ -218,7 +218,7 @@ namespace Evritra.QualityStats
             LogEventStatus result = LogEventStatus.Cached;
             
             // The same message is logged for empty event names before they are rejected below.
-            Logger.Log(Logger.LogSeverity.Information, "Logging event{0}", new object[] { eventName });
+            Logger.Log(Logger.LogSeverity.Information, "Logging event{0}", eventName);
             try
             {
                 if (!string.IsNullOrEmpty(eventName))
@@ -249,14 +249,14 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
             return result;
         }
 
         public void LogEvent(string eventName, Dictionary<string, string> eventParms, string eventCategory = null, string eventSubCategory = null, EventPriority priority = EventPriority.Normal)
         {
-            Logger.Log(Logger.LogSeverity.Information, "Logging event{0}", new object[] { eventName });
+            Logger.Log(Logger.LogSeverity.Information, "Logging event{0}", eventName);
             try
             {
                 if (!string.IsNullOrEmpty(eventName))
@@ -282,7 +282,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
         }
         /// <summary>
@@ -290,7 +290,7 @@ namespace Evritra.QualityStats
         /// </summary>
         public void Cancel()
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}, {1} Threads need killing", new object[] { "Cancel", _threadPool.Count });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}, {1} Threads need killing", "Cancel", _threadPool.Count);
             // Cancel only asks each worker to stop. Workers leave the pool in RunWorkerCompleted,
             // and a sending loop notices the request between records.
             if (_threadPool.Any())
@@ -376,7 +376,7 @@ namespace Evritra.QualityStats
 
         private void ThreadedInitialize()
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "ThreadedInitialize" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "ThreadedInitialize");
             try
             {
                 BackgroundWorker backgroundInitializer = new BackgroundWorker();
@@ -389,20 +389,20 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in " + ex.Source, new object[] { ex.TargetSite.ToString() });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in " + ex.Source, ex.TargetSite.ToString());
             }
         }
 
         private void backgroundInitializer_DoWork(object sender, DoWorkEventArgs e)
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "backgroundTransmitter_DoWork" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "backgroundTransmitter_DoWork");
             try
             {
                 this.DoInitialize();
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
         }
 
@@ -464,7 +464,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in Initialize: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in Initialize: {0}", ex.Message);
             }
             finally
             {
@@ -507,7 +507,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in InitializeTransmitter: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception thrown in InitializeTransmitter: {0}", ex.Message);
             }
 
             return errors;
@@ -545,7 +545,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in DownloadSubscriptionFile {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in DownloadSubscriptionFile {0}", ex.Message);
             }
             return result;
         }
@@ -558,7 +558,7 @@ namespace Evritra.QualityStats
 
         private void ThreadedLogEvent(Dictionary<string, string> eventData, bool formatData, bool useNewFormat)
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "ThreadedLogEvent" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "ThreadedLogEvent");
             try
             {
                 BackgroundWorker backgroundTransmitter = new BackgroundWorker();
@@ -572,7 +572,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in " + ex.Source, new object[] { ex.TargetSite.ToString() });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in " + ex.Source, ex.TargetSite.ToString());
             }
         }
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -592,7 +592,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in backgroundTransmitter_RunWorkerCompleted: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in backgroundTransmitter_RunWorkerCompleted: {0}", ex.Message);
             }
         }
 
@@ -600,7 +600,7 @@ namespace Evritra.QualityStats
         {
             LogEventStatus status = LogEventStatus.NotSent;
             
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "DoLogEvent" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "DoLogEvent");
             try
             {
                 if (parms != null)
@@ -697,7 +697,7 @@ namespace Evritra.QualityStats
 
         private void backgroundTransmitter_DoWork(object sender, DoWorkEventArgs e)
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "backgroundTransmitter_DoWork" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "backgroundTransmitter_DoWork");
             try
             {
                 if (e != null)
@@ -724,7 +724,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
         }
 
@@ -747,7 +747,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in Parse Priority: {0}", new object[] { ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in Parse Priority: {0}", ex.Message);
             }
             return priority;
         }
@@ -755,13 +755,13 @@ namespace Evritra.QualityStats
         private bool TransmitCache(BackgroundWorker me, IEventCacheProvider offlineCache, JsonTransmitter transmitterUsed)
         {
             bool transmitted = false;
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "TransmitCache" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "TransmitCache");
             // WaitOne(0) does not block. If another thread or process holds the named mutex, this
             // call skips the transmit and returns false, so two senders never replay the same
             // cache file at once.
             if (_TransmitCacheLock.WaitOne(0))
             {
-                Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "TransmitCache Locked area" });
+                Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "TransmitCache Locked area");
                 try
                 {
                     List<string> offlineCachedRecords = offlineCache.ReadEventsFromCache();
@@ -819,7 +819,7 @@ namespace Evritra.QualityStats
                             }
                             catch (Exception ex)
                             {
-                                Logger.Log(Logger.LogSeverity.Information, "Exception Occurred while transmitting cache record {0} {1}", new object[] { i, ex.Message });
+                                Logger.Log(Logger.LogSeverity.Information, "Exception Occurred while transmitting cache record {0} {1}", i, ex.Message);
                                 successfullySent = false;
                             }
                         }
@@ -841,15 +841,15 @@ namespace Evritra.QualityStats
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                    Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
                 }
                 finally
                 {
                     _TransmitCacheLock.ReleaseMutex();
                 }
-                Logger.Log(Logger.LogSeverity.Information, "Exiting: {0}", new object[] { "TransmitCache Locked Area" });
+                Logger.Log(Logger.LogSeverity.Information, "Exiting: {0}", "TransmitCache Locked Area");
             }
-            Logger.Log(Logger.LogSeverity.Information, "Exiting: {0}", new object[] { "TransmitCache" });
+            Logger.Log(Logger.LogSeverity.Information, "Exiting: {0}", "TransmitCache");
 
             return transmitted;
         }
@@ -868,7 +868,7 @@ namespace Evritra.QualityStats
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", new object[] { ex.Source, ex.Message });
+                Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
         }
 
@@ -1138,7 +1138,7 @@ namespace Evritra.QualityStats
         private bool LogEventToGoogle(Dictionary<string, string> eventData, EventPriority Priority, bool useNewFormat)
         {
             bool eventLogged = false;
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "LogEventToGoogle" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "LogEventToGoogle");
             try
             {
                 if (eventData != null)
@@ -1156,7 +1156,7 @@ namespace Evritra.QualityStats
         private bool LogEventToLudp(Dictionary<string, string> eventData, EventPriority Priority, bool useNewFormat)
         {
             bool eventLogged = false;
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "LogEventToLudp" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "LogEventToLudp");
             try
             {
                 if (eventData != null)
@@ -1174,7 +1174,7 @@ namespace Evritra.QualityStats
         private bool LogJsonEvent(Dictionary<string, string> eventData, EventPriority Priority, JsonTransmitter transmitter, IEventCacheProvider cacheProvider, bool useNewFormat)
         {
             bool eventLogged = false;
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", new object[] { "LogJsonEvent" });
+            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "LogJsonEvent");
             try
             {
                 if (eventData != null)
@@ -1189,7 +1189,7 @@ namespace Evritra.QualityStats
                             eventLogged = transmitter.LogEvent(jsonString);
                         }
 
-                        Logger.Log(Logger.LogSeverity.Information, "JsonString= {0}", new object[] { jsonString.Replace(@",", @"," + Environment.NewLine) });
+                        Logger.Log(Logger.LogSeverity.Information, "JsonString= {0}", jsonString.Replace(@",", @"," + Environment.NewLine));
                     }
                     // The event is cached whenever it was not sent. That includes the cases where
                     // the subscription file has not loaded or the transmitter is null.
