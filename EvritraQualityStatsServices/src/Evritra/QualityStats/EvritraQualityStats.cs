@@ -892,7 +892,7 @@ namespace Evritra.QualityStats
         /// </summary>
         private bool LoggingToRepository(string reportSuite, string repoKey, bool notFoundValue = false)
         {
-            bool disableLogging = true;
+            bool loggingEnabled = true;
         
             if (this._subscriptionManager != null)
             {
@@ -902,37 +902,37 @@ namespace Evritra.QualityStats
                 {
                     if (loggingValue.Equals("Disabled", StringComparison.OrdinalIgnoreCase))
                     {
-                        disableLogging = false;
+                        loggingEnabled = false;
                     }
                     else if (loggingValue.Equals("Enabled", StringComparison.OrdinalIgnoreCase))
                     {
-                        disableLogging = true;
+                        loggingEnabled = true;
                     }
                     else
                     {
-                        Boolean.TryParse(loggingValue, out disableLogging);
+                        Boolean.TryParse(loggingValue, out loggingEnabled);
                     }
                 }
 
                 //Still check repo specific settings if not globally disabled
-                if (disableLogging)
+                if (loggingEnabled)
                 {
                     //Check App settings
                     var appSettings = this._subscriptionManager.GetSettings(reportSuite);
                     if (appSettings != null && appSettings.Any())
                     {
                         //The keys are case insensitive, should be Log to Adobe or Log to Google
-                        bool.TryParse(appSettings.FirstOrDefault(x => x.Key.Equals(repoKey, StringComparison.OrdinalIgnoreCase)).Value, out disableLogging);
+                        bool.TryParse(appSettings.FirstOrDefault(x => x.Key.Equals(repoKey, StringComparison.OrdinalIgnoreCase)).Value, out loggingEnabled);
                     }
                     else //use default we were provided
                     {
                         // notFoundValue applies only when the app has no settings at all.
                         // DoLogEvent passes true, while DoInitialize uses the default false.
-                        disableLogging = notFoundValue;
+                        loggingEnabled = notFoundValue;
                     }
                 }
             }
-            return disableLogging;
+            return loggingEnabled;
         }
 
         private string HashData(string input)
