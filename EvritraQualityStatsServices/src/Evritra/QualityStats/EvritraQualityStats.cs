@@ -1223,15 +1223,15 @@ namespace Evritra.QualityStats
 
         private string GetOSName()
         {
-            string valueOrDefault = Constants.OtherString;
+            string osName = Constants.OtherString;
             // When the value is missing, the registry call returns Constants.OtherString. It
             // returns null only when the key itself is missing.
             string productName = Registry.GetValue(Constants.HKeyLocalMachine + Constants.OSVersionKey, Constants.OSProductName, Constants.OtherString) as string;
             if (productName != null)
             {
-                valueOrDefault = productName;
+                osName = productName;
             }
-            return valueOrDefault;
+            return osName;
         }
 
         private string GetOSVersion()
