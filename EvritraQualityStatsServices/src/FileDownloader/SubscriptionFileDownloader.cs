@@ -88,7 +88,7 @@ namespace Evritra.QualityStats.Services.FileDownloader
                         Logger.Log(Logger.LogSeverity.Information, "XML File downloaded");
                         // The downloaded file is looked for in the temp folder under xmlFileName,
                         // not under a name taken from the URL.
-                        string tempFilePath = System.IO.Path.Combine(tempDownloadFolder, xmlFileName);
+                        string tempFilePath = Path.Combine(tempDownloadFolder, xmlFileName);
                         // Passing false means a missing downloaded file counts as untrusted, so
                         // nothing is copied.
                         if (SubscriptionFileDownloader.IsFileTrusted(tempFilePath, false))

@@ -20,7 +20,7 @@ namespace Evritra.QualityStats.Services.SessionManagement
         {
             if (subscriptionManager == null || userSettingsManager == null)
             {
-                throw new System.ArgumentNullException("Required Argurments Null for ApplicationSession");
+                throw new ArgumentNullException("Required Argurments Null for ApplicationSession");
             }
 
             _subscriptionManager = subscriptionManager;

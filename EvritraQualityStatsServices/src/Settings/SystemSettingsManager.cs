@@ -159,7 +159,7 @@ namespace Evritra.QualityStats.Services.Settings
 
                     XmlSerializer xml = new XmlSerializer(typeof(QualityStatsSystemSettings));
 
-                    reader = new System.IO.StreamReader(_qualityStatsSettingsFile);
+                    reader = new StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsSystemSettings)xml.Deserialize(reader);
                     result = true;
                     reader.Close();

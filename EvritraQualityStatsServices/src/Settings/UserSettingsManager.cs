@@ -193,7 +193,7 @@ namespace Evritra.QualityStats.Services.Settings
 
                     XmlSerializer xml = new XmlSerializer(typeof(QualityStatsUserSettings));
 
-                    reader = new System.IO.StreamReader(_qualityStatsSettingsFile);
+                    reader = new StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsUserSettings)xml.Deserialize(reader);
                     result = true;
                     reader.Close();

@@ -47,7 +47,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         {
             if (string.IsNullOrEmpty(fileLocation))
             {
-                throw new System.ArgumentNullException(fileLocation);
+                throw new ArgumentNullException(fileLocation);
             }
 
             _subscriptionFileCacheLocation = fileLocation;

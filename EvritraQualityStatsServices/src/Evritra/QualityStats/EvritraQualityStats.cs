@@ -996,7 +996,7 @@ namespace Evritra.QualityStats
                     
                     data.device_info.d_time = timeNow;
                     data.user_info = new JsonUserInfo();
-                    data.user_info.u_uid = Evritra.QualityStats.Services.Settings.Settings.UserId;
+                    data.user_info.u_uid = Settings.UserId;
                     data.user_info.u_sid = this._applicationSession.GetSessionId();
                     data.user_info.u_lid = string.Empty;
                     data.app_info = new JsonAppData();
