@@ -28,7 +28,7 @@ namespace Evritra.QualityStats.Services.FileDownloader
             bool result = true;
 
             // Perform the download if LastAttempt is more the MinDaysBetweenFileDownloads
-            if ((uint)((TimeSpan)(DateTime.Now.Date - lastAttempt.Date)).Days > MinDaysBetweenFileDownloads)
+            if ((uint)(DateTime.Now.Date - lastAttempt.Date).Days > MinDaysBetweenFileDownloads)
             {
                 result = false;
             }

@@ -204,7 +204,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
 
         public uint GetDaysBetweenSubscriptionDownloads()
         {
-            uint daysBetweenSubscriptionDownloads = (uint)defaultDaysBetweenSubscriptionDownloads;
+            uint daysBetweenSubscriptionDownloads = defaultDaysBetweenSubscriptionDownloads;
             string settingsValue = GetSettingsValue("DaysBetweenSubscriptionDownload");
 
             if (string.IsNullOrEmpty(settingsValue) == false)
