@@ -60,7 +60,6 @@ namespace Evritra.QualityStats.Services.Settings
         {
             get
             {
-                string cacheDate = string.Empty;
                 DateTime cacheTime = DateTime.MinValue;
 
                 if (_settings == null)
@@ -90,7 +89,6 @@ namespace Evritra.QualityStats.Services.Settings
         {
             get
             {
-                string cacheDate = string.Empty;
                 DateTime cacheTime = DateTime.MinValue;
 
                 if (_settings == null)

@@ -67,7 +67,6 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         public SettingReason DataCollectionGetLocation(string appId, string settingName)
         {
             SettingReason settingReason = SettingReason.NotSet;
-            var settingValue = string.Empty;
 
             if (string.IsNullOrEmpty(settingName) == false)
             {
@@ -118,7 +117,6 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         public bool DataCollectionSetByAdminOrEvritra(string appId, string settingName)
         {
             bool settingEnabled = false;
-            var settingValue = string.Empty;
 
             if (string.IsNullOrEmpty(settingName) == false)
             {
