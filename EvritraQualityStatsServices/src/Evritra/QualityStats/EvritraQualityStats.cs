@@ -1,6 +1,5 @@
 namespace Evritra.QualityStats
 {
-    using Evritra.QualityStats;
     using Evritra.QualityStats.CoreTypes;
     using Evritra.QualityStats.Services;
     using Evritra.QualityStats.Services.EventOfflineCache;
@@ -28,7 +27,6 @@ namespace Evritra.QualityStats
 
     public sealed class EvritraQualityStats : IEvritraQualityStats
     {
-        // Fields
         private readonly string _qualityStatsSystemDataFolder;
         private readonly string _qualityStatsUserDataFolder;
         private readonly ISystemSettingsManager _systemSettingsManager;
@@ -70,7 +68,6 @@ namespace Evritra.QualityStats
         private string _family;
         private AutoResetEvent threadKilledEvent = new AutoResetEvent(false);
 
-        // Methods
         public EvritraQualityStats(string appName, string appVersion, string installFolder, string appID, string appDeliveryChannel = null, bool debug = false)
         {
             this.AppDeliveryChannel = appDeliveryChannel;
@@ -1423,10 +1420,8 @@ namespace Evritra.QualityStats
           "uz"
         };
 
-        // Nested Types
         public class ErrorFlags
         {
-            // Fields
             public const int UnableToDownloadSubscriptionFile = 1;
             public const int UnableToLoadSettingsFile = 2;
             public const int UnableToLoadConversionFile = 4;
