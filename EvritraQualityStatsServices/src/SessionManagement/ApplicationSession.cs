@@ -73,10 +73,10 @@ namespace Evritra.QualityStats.Services.SessionManagement
                 int maxMinitsBetweenPosts = _subscriptionManager.GetMaxMinutesBetweenPosts();
                 int maxMinutsForSession = _subscriptionManager.GetMaxMinutesForSession();
 
-                DateTime sessionLastUpdated = DateTime.Parse(_userSettingsManager.LastEventLogged).AddMinutes(maxMinitsBetweenPosts);
-                DateTime lastLog = DateTime.Parse(_userSettingsManager.SessionCreated).AddMinutes(maxMinutsForSession);
+                DateTime inactivityLimit = DateTime.Parse(_userSettingsManager.LastEventLogged).AddMinutes(maxMinitsBetweenPosts);
+                DateTime sessionLengthLimit = DateTime.Parse(_userSettingsManager.SessionCreated).AddMinutes(maxMinutsForSession);
 
-                expired = (now > sessionLastUpdated) || (now > lastLog);
+                expired = (now > inactivityLimit) || (now > sessionLengthLimit);
             }
             catch (Exception e)
             {
