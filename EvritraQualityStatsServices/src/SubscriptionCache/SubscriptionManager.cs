@@ -116,7 +116,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         /// </summary>
         public bool DataCollectionSetByAdminOrEvritra(string appId, string settingName)
         {
-            bool settingEnabled = false;
+            bool setByAdminOrEvritra = false;
 
             if (string.IsNullOrEmpty(settingName) == false)
             {
@@ -134,26 +134,26 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
                         {
                             if (setting.KeyValue.Equals("false", StringComparison.OrdinalIgnoreCase))
                             {
-                                settingEnabled = true;
+                                setByAdminOrEvritra = true;
                             }
                             else
                             {
-                                settingEnabled = !CollectionEnabledByEvritra(appId);
+                                setByAdminOrEvritra = !CollectionEnabledByEvritra(appId);
                             }
                         }
                         else
                         {
-                            settingEnabled = !CollectionEnabledByEvritra(appId);
+                            setByAdminOrEvritra = !CollectionEnabledByEvritra(appId);
                         }
                     }
                 }
                 else
                 {
-                    settingEnabled = true;
+                    setByAdminOrEvritra = true;
                 }
             }
 
-            return settingEnabled;
+            return setByAdminOrEvritra;
         }
         
         /// <summary>
@@ -419,7 +419,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         /// </summary>
         private QualityStatsSubscription DeserializeSubscriptionFile()
         {
-            StreamReader subscription = null;
+            StreamReader reader = null;
 
             try
             {
@@ -432,8 +432,8 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
                         {
                             XmlSerializer xml = new XmlSerializer(typeof(QualityStatsSubscription));
 
-                            subscription = new StreamReader(GetSubscriptionFileName());
-                            _subscription = (QualityStatsSubscription)xml.Deserialize(subscription);
+                            reader = new StreamReader(GetSubscriptionFileName());
+                            _subscription = (QualityStatsSubscription)xml.Deserialize(reader);
                         }
                     }
                 }
@@ -444,9 +444,9 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
             }
             finally
             {
-                if (subscription != null)
+                if (reader != null)
                 {
-                    subscription.Close();
+                    reader.Close();
                 }
             }
 
