@@ -105,25 +105,25 @@ namespace Connect2.Models.Protocol
         public static FileDataMessage FromBytes(byte [] arrByte)
         {
             var position = 0;
-            var idLength = BitConverter.ToInt32(arrByte, position);
+            var stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var id = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var id = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
             
-            idLength = BitConverter.ToInt32(arrByte, position);
+            stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var fileid = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var fileid = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
 
-            idLength = BitConverter.ToInt32(arrByte, position);
+            stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var filepath = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var filepath = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
             
-            idLength = BitConverter.ToInt32(arrByte, position);
+            stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var filename = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var filename = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
 
             Int64 offset = BitConverter.ToInt64(arrByte, position);
             position += 8;

@@ -52,15 +52,15 @@ namespace Connect2.Models.Protocol
         public static ThumbnailMessage FromBytes(byte [] arrByte)
         {
             var position = 0;
-            var idLength = BitConverter.ToInt32(arrByte, position);
+            var stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var id = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var id = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
 
-            idLength = BitConverter.ToInt32(arrByte, position);
+            stringLength = BitConverter.ToInt32(arrByte, position);
             position += 4;
-            var mediaId = Encoding.Unicode.GetString(arrByte, position, idLength);
-            position += idLength;
+            var mediaId = Encoding.Unicode.GetString(arrByte, position, stringLength);
+            position += stringLength;
 
             var response = arrByte[position];
             position++;
