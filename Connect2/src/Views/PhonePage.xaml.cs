@@ -1,4 +1,0 @@
-namespace Connect2.Views
-{
-    using System.Windows.Controls;
-}
